@@ -1,0 +1,14 @@
+namespace OutPOSt.Models;
+
+/// <summary>
+/// Unknown status displays as cancelled. Draft and Cancelled transfers never shipped, so quantities
+/// are captioned as planned rather than sent.
+/// </summary>
+public sealed class StockTransfer { public long Id { get; set; } public string Number { get; set; } public long SourceWarehouseId { get; set; } public string SourceWarehouseName { get; set; } public long DestinationWarehouseId { get; set; } public string DestinationWarehouseName { get; set; } public string Status { get; set; } public string Comment { get; set; } public DateTime CreatedAt { get; set; } public string CreatedByName { get; set; } public int ItemCount { get; set; } public decimal SentQuantity { get; set; } public decimal ReceivedQuantity { get; set; } public string Revision { get; set; } public string SearchText { get; set; } public DateTime? DispatchedAt { get; set; } public DateTime? ReceivedAt { get; set; } public decimal TotalCost { get; set; } public string StatusDisplay => Infrastructure.LocalizationService.T(Status == "Draft" ? "Чернетка" : Status == "InTransit" ? "У дорозі" : Status == "PartiallyReceived" ? "Частково прийнято" : Status == "Received" ? "Прийнято" : "Скасовано"); public string QuantityCaption => Status is "Draft" or "Cancelled" ? Infrastructure.LocalizationService.T("Заплановано") : Infrastructure.LocalizationService.T("Відправлено"); public List<StockTransferItem> Items { get; set; } = []; }
+/// <summary>
+/// With batches, the total sums each batch rounded to cents separately, so it can differ by a cent
+/// from rounding the whole line; without batches SentQuantity × UnitCost is used. Remaining is
+/// floored at zero when more is received than sent.
+/// </summary>
+public sealed class StockTransferItem { public long Id { get; set; } public long ProductId { get; set; } public string InternalCode { get; set; } public string ProductName { get; set; } public string UnitName { get; set; } public decimal SentQuantity { get; set; } public decimal ReceivedQuantity { get; set; } public decimal UnitCost { get; set; } public decimal RemainingQuantity => Math.Max(0, SentQuantity-ReceivedQuantity); public string Sku { get; set; } public string CategoryName { get; set; } public long? CategoryId { get; set; } public decimal SourceStock { get; set; } public List<TransferBatchAllocation> Batches { get; set; } = []; public decimal LineTotal => Batches.Count>0 ? Batches.Sum(x=>decimal.Round(x.Quantity*x.UnitCost,2,MidpointRounding.AwayFromZero)) : decimal.Round(SentQuantity*UnitCost,2,MidpointRounding.AwayFromZero); public string BatchSummary => Batches.Count>0 ? string.Join("; ",Batches.Select(x=>x.BatchNumber+" · "+x.ExpiryDisplay+" · "+x.Quantity.ToString("N3")+OutPOSt.Infrastructure.LocalizationService.T(" / прийнято ")+x.ReceivedQuantity.ToString("N3"))) : OutPOSt.Infrastructure.LocalizationService.T("Без партійного розподілу");
+}
