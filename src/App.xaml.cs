@@ -220,8 +220,8 @@ namespace OutPOSt
                 {
                     startupWindow.Hide();
                     var pinWindow = new LitePinWindow(access.NeedsSetup
-                        ? LitePinWindow.Purpose.SetInitialPin
-                        : LitePinWindow.Purpose.EnterPin);
+                        ? LitePinWindow.Purpose.Setup
+                        : LitePinWindow.Purpose.Unlock);
                     if (pinWindow.ShowDialog() != true)
                     {
                         startupWindow.CloseFromOwner();

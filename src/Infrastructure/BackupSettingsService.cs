@@ -8,7 +8,28 @@ namespace OutPOSt.Infrastructure;
 
 public sealed class BackupSettingsService
 {
-    public BackupSettings Load() => new();
+    public BackupSettings Load()
+    {
+        // Reads back the keys Save writes; a missing or unreadable file gives the defaults.
+        var settings = new BackupSettings();
+        try
+        {
+            if (!File.Exists(AppPaths.BackupSettingsPath)) return settings;
+            foreach (string line in File.ReadAllLines(AppPaths.BackupSettingsPath))
+            {
+                int index = line.IndexOf('=');
+                if (index <= 0 || line.TrimStart().StartsWith("#", StringComparison.Ordinal)) continue;
+                string key = line.Substring(0, index).Trim();
+                string value = line.Substring(index + 1).Trim();
+                if (key == "NetworkEnabled") settings.NetworkEnabled = value == "true";
+                else if (key == "NetworkPath") settings.NetworkPath = value;
+                else if (key == "GoogleDriveEnabled") settings.GoogleDriveEnabled = value == "true";
+            }
+        }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
+        return settings;
+    }
 
     public void Save(BackupSettings settings)
     {

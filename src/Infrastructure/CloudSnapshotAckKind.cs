@@ -7,6 +7,7 @@ namespace OutPOSt.Infrastructure
  {
   Invalid=0,
   LegacyAccepted=1,
-  Exact=2
+  Exact=2,
+  NotApplied=3
  }
 }

@@ -2321,6 +2321,92 @@ namespace OutPOSt.Infrastructure
             }
         }
 
+        /// <summary>
+        /// Prints an X report (zReport false) or the Z report that closes the register's shift.
+        /// Nothing is sent over an open receipt or a monitor error, and a Z report also waits
+        /// until no queued document is unfinished. An unconfirmed X report is never repeated; an
+        /// unconfirmed Z report is settled by reading the shift state, never by sending it again.
+        /// </summary>
+        public MiniT400ReportResult PrintReport(bool zReport)
+        {
+            MiniT400Settings settings = _testFiscalSettings ?? _settingsService.Load();
+            if (!settings.Enabled)
+                throw new InvalidOperationException("Інтеграцію MINI-T400ME вимкнено.");
+            string name = zReport ? "Z-звіт" : "X-звіт";
+            if (zReport)
+            {
+                MiniT400RecoverySummary summary = _repository.GetRecoverySummary();
+                if (summary.PendingTotal > 0 || summary.NeedsReviewTotal > 0)
+                    throw new InvalidOperationException("Z-звіт не виконано: у черзі MINI-T400ME є незавершені документи (очікують: " + summary.PendingTotal + ", потребують уваги: " + summary.NeedsReviewTotal + "). Спочатку завершіть або звірте їх.");
+            }
+            MiniT400Secrets secrets = _testFiscalSecrets ?? _settingsService.LoadSecrets();
+            using (EnterDeviceOperation())
+            using (IMiniT400FiscalClient client = _fiscalClientFactory(settings))
+            {
+                MiniT400Status before = client.GetStatus();
+                if (before.ReceiptOpen)
+                    throw new InvalidOperationException(name + " не виконано: на MINI-T400ME відкритий чек.");
+                uint mask = client.GetMonitorErrorMask();
+                if (mask != 0)
+                    throw new InvalidOperationException(name + " не виконано: " + DescribeMonitor(mask));
+                if (zReport && !before.ShiftOpen)
+                    return new MiniT400ReportResult { AlreadyClosed = true, Message = "Зміна MINI-T400ME уже закрита. Повторний Z-звіт не надсилався." };
+                try
+                {
+                    client.PrintDailyReport(zReport, secrets.ReportPassword);
+                }
+                catch (MiniT400ProtocolException ex) when (ex.CommandRejected)
+                {
+                    Log("report-rejected", name + "; " + ex.Message);
+                    throw;
+                }
+                catch (Exception ex) when (ex is TimeoutException || ex is IOException || ex is InvalidDataException)
+                {
+                    Log("report-unconfirmed", name + "; " + ex.Message);
+                    if (!zReport)
+                        return new MiniT400ReportResult { NeedsReview = true, Message = "MINI-T400ME не підтвердив X-звіт. Перевірте, чи його надруковано; автоматичний повтор не виконується.\n\n" + ex.Message };
+                    return ConfirmZReport(client, ex.Message);
+                }
+                if (!zReport)
+                {
+                    Log("x-report", "shift=" + before.ThroughShiftNumber);
+                    return new MiniT400ReportResult { Success = true, Message = "MINI-T400ME: X-звіт надруковано." };
+                }
+                return ConfirmZReport(client, null);
+            }
+        }
+
+        private MiniT400ReportResult ConfirmZReport(IMiniT400FiscalClient client, string replyError)
+        {
+            // The register may close the shift some time after the report; its state is polled
+            // for about a minute.
+            int[] delaysMs = new[] { 0, 1000, 2000, 4000, 8000, 15000, 30000 };
+            string lastError = replyError;
+            for (int i = 0; i < delaysMs.Length; i++)
+            {
+                if (delaysMs[i] > 0) _retryDelay(delaysMs[i]);
+                try
+                {
+                    if (!client.GetStatus().ShiftOpen)
+                    {
+                        Log("z-report", "confirmed-by-status; attempt=" + (i + 1) + (replyError == null ? string.Empty : "; reply=" + replyError));
+                        return new MiniT400ReportResult { Success = true, Message = "MINI-T400ME: Z-звіт виконано, зміну закрито." };
+                    }
+                }
+                catch (Exception ex)
+                {
+                    lastError = ex.Message;
+                    Log("z-report-status-error", "attempt=" + (i + 1) + "; " + ex.Message);
+                }
+            }
+            return new MiniT400ReportResult
+            {
+                NeedsReview = true,
+                Message = "MINI-T400ME не підтвердив закриття зміни після Z-звіту. Перевірте апарат; повторний Z-звіт автоматично не надсилається."
+                          + (string.IsNullOrWhiteSpace(lastError) ? string.Empty : "\n\n" + lastError)
+            };
+        }
+
         public static string DescribeMonitor(uint mask)
         {
             if (mask == 0) return "Системних помилок РРО не виявлено.";

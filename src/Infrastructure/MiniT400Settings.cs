@@ -28,6 +28,35 @@ namespace OutPOSt.Infrastructure {
         private static readonly byte[] Entropy=Encoding.UTF8.GetBytes("OutPOSt.MiniT400.v0.15");
         public MiniT400Settings Load() {
             var settings = new MiniT400Settings();
+            if (!File.Exists(AppPaths.MiniT400SettingsPath)) return settings;
+            // Reads back the key=value lines Save writes; unknown keys and unreadable values keep
+            // the defaults.
+            foreach (var line in File.ReadAllLines(AppPaths.MiniT400SettingsPath, Encoding.UTF8)) {
+                int eq = line.IndexOf('=');
+                if (line.StartsWith("#") || eq <= 0) continue;
+                string key = line.Substring(0, eq).Trim(), value = line.Substring(eq + 1).Trim();
+                bool flag = string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
+                int number; bool isNumber = int.TryParse(value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out number);
+                switch (key) {
+                    case "Enabled": settings.Enabled = flag; break;
+                    case "FiscalizeSales": settings.FiscalizeSales = flag; break;
+                    case "ShowSalesFiscalStatus": settings.ShowSalesFiscalStatus = flag; break;
+                    case "AskXReportOnShiftOpen": settings.AskXReportOnShiftOpen = flag; break;
+                    case "AskZReportOnShiftClose": settings.AskZReportOnShiftClose = flag; break;
+                    case "PortName": settings.PortName = value; break;
+                    case "BaudRate": if (isNumber) settings.BaudRate = NormalizeBaudRate(number); break;
+                    case "Parity": settings.Parity = NormalizeParity(value); break;
+                    case "StopBits": if (isNumber) settings.StopBits = number == 2 ? 2 : 1; break;
+                    case "ReadTimeoutMs": if (isNumber) settings.ReadTimeoutMs = Clamp(number, 500, 15000); break;
+                    case "WriteTimeoutMs": if (isNumber) settings.WriteTimeoutMs = Clamp(number, 500, 15000); break;
+                    case "CashierNumber": if (isNumber) settings.CashierNumber = Clamp(number, 1, 8); break;
+                    case "DebtPaymentType": if (isNumber) settings.DebtPaymentType = Clamp(number, 3, 7); break;
+                    case "Department": if (isNumber) settings.Department = Clamp(number, 0, 63); break;
+                    case "DisableRroQuantityAccounting": settings.DisableRroQuantityAccounting = flag; break;
+                    case "VerifyProductWrites": settings.VerifyProductWrites = flag; break;
+                    case "AutoSyncPurchaseProducts": settings.AutoSyncPurchaseProducts = flag; break;
+                }
+            }
             return settings;
         }
         public void Save(MiniT400Settings settings) {

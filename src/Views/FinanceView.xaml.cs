@@ -264,8 +264,8 @@ namespace OutPOSt.Views
                 "Відкрити зміну",
                 "Автоматично підставлено фактичний залишок при закритті попередньої зміни. За потреби суму можна виправити вручну.",
                 suggestedBalance,
-                allowZero: false,
-                requireComment: false);
+                showComment: false,
+                commentRequired: false);
             window.Owner = Window.GetWindow(this);
             bool? result = window.ShowDialog();
             if (!result.GetValueOrDefault()) return;
@@ -316,8 +316,8 @@ namespace OutPOSt.Views
                 "Внести",
                 "Внесення збільшує фактичну готівку в касі та очікуваний залишок.",
                 0m,
-                allowZero: true,
-                requireComment: true);
+                showComment: true,
+                commentRequired: true);
             window.Owner = Window.GetWindow(this);
             bool? result = window.ShowDialog();
             if (!result.GetValueOrDefault()) return;
@@ -358,10 +358,10 @@ namespace OutPOSt.Views
                 "Вилучити",
                 "Вилучення зменшує очікувану суму готівки в касі.",
                 0m,
-                allowZero: true,
-                requireComment: true,
+                showComment: true,
+                commentRequired: true,
                 suppliers: _supplierRepository.GetAll(onlyActive: true),
-                payrollRequested: new PayrollRepository().CanWithdrawOwn(_currentUser, RegisterId));
+                showPayrollOption: new PayrollRepository().CanWithdrawOwn(_currentUser, RegisterId));
             window.Owner = Window.GetWindow(this);
             bool? result = window.ShowDialog();
             // A cancelled dialog may still carry a payroll request; in that case the payroll
@@ -419,8 +419,8 @@ namespace OutPOSt.Views
                 "Закрити зміну",
                 "За програмою в касі очікується " + expected.ToString("N2") + LocalizationService.T(" грн. Порахуйте фактичну готівку і введіть суму нижче."),
                 expected,
-                allowZero: false,
-                requireComment: false);
+                showComment: false,
+                commentRequired: false);
             window.Owner = Window.GetWindow(this);
             bool? result = window.ShowDialog();
             if (!result.GetValueOrDefault()) return;
@@ -505,9 +505,9 @@ namespace OutPOSt.Views
                 "Зберегти",
                 "Виправлення змінить існуючий рух коштів, а не створить новий.",
                 Math.Abs(movement.Amount),
-                allowZero: true,
-                requireComment: true,
-                requiredComment: movement.Comment,
+                showComment: true,
+                commentRequired: true,
+                initialComment: movement.Comment,
                 suppliers: cashOut ? _supplierRepository.GetAll(onlyActive: true) : null,
                 selectedSupplierId: movement.SupplierId);
             window.Owner = Window.GetWindow(this);

@@ -2487,9 +2487,9 @@ namespace OutPOSt.Views
                     _saleRepository.PostSale(
                         sale,
                         _currentUser.Id,
-                        createPendingFiscalization: enqueueFiscal,
-                        createMiniT400Receipt: fiscalizeWithMiniT400,
-                        stockAuthorization: stockAuthorization,
+                        enqueueFiscalReceipt: enqueueFiscal,
+                        enqueueMiniT400Receipt: fiscalizeWithMiniT400,
+                        negativeStockAuthorization: stockAuthorization,
                         deferMiniT400Receipt: deferMiniT400Receipt);
                     // From here on the sale exists in the database; every later failure must
                     // report it as saved.
