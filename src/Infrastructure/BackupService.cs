@@ -68,6 +68,7 @@ namespace OutPOSt.Infrastructure
         public BackupInfo CreatePreNegativeStockAuditBackup() => CreateKind("PRE_NEGATIVE_STOCK_AUDIT");
         internal BackupInfo CreatePreResetBackup() => CreateKind("PRE_RESET");
         public BackupInfo CreatePreImportBackup() => CreateKind("PRE_IMPORT");
+        public BackupInfo CreatePreBulkProductsBackup() => CreateKind("PRE_BULK_PRODUCTS");
 
         /// <summary>
         /// One automatic copy per calendar day. Returns the new copy, or null when today's copy

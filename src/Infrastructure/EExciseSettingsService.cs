@@ -16,12 +16,30 @@ namespace OutPOSt.Infrastructure
         private const string Scope = "EXIS_SANDBOX_TOKEN";
         private readonly EExciseRepository _repository;
 
+        /// <summary>Set when the token is kept in a DPAPI-protected file instead of the settings row.</summary>
+        private readonly string _tokenFile;
+
         public EExciseSettingsService(EExciseRepository repository = null)
         {
             _repository = repository ?? new EExciseRepository();
         }
 
-        public bool HasToken => !string.IsNullOrWhiteSpace(_repository.GetSettings().ProtectedToken);
+        /// <summary>Keeps the token in the given file, encrypted for the current Windows user.</summary>
+        public EExciseSettingsService(string tokenFile)
+        {
+            if (string.IsNullOrWhiteSpace(tokenFile)) throw new ArgumentException("Не вказано файл токена.", nameof(tokenFile));
+            _tokenFile = tokenFile;
+        }
+
+        public bool HasToken => _tokenFile != null ? System.IO.File.Exists(_tokenFile) : !string.IsNullOrWhiteSpace(_repository.GetSettings().ProtectedToken);
+
+        public string LoadToken()
+        {
+            if (_tokenFile == null) return GetToken();
+            byte[] value = ProtectedData.Unprotect(System.IO.File.ReadAllBytes(_tokenFile), EntropyFor("vm"), DataProtectionScope.CurrentUser);
+            try { return Encoding.UTF8.GetString(value); }
+            finally { Array.Clear(value, 0, value.Length); }
+        }
 
         public void SaveToken(string token)
         {
@@ -36,6 +54,11 @@ namespace OutPOSt.Infrastructure
             // The token is encrypted for the current Windows user with fixed entropy. Decryption
             // has to supply the same entropy bytes or it fails.
             byte[] encrypted = ProtectedData.Protect(Encoding.UTF8.GetBytes(value), EntropyFor("vm"), DataProtectionScope.CurrentUser);
+            if (_tokenFile != null)
+            {
+                System.IO.File.WriteAllBytes(_tokenFile, encrypted);
+                return;
+            }
             // Token and scope marker are written in one update, so a reader never sees one without
             // the other.
             _repository.UpdateSettings(settings =>
@@ -47,6 +70,11 @@ namespace OutPOSt.Infrastructure
 
         public void DeleteToken()
         {
+            if (_tokenFile != null)
+            {
+                if (System.IO.File.Exists(_tokenFile)) System.IO.File.Delete(_tokenFile);
+                return;
+            }
             _repository.UpdateSettings(settings =>
             {
                 settings.ProtectedToken = null;
@@ -148,8 +176,8 @@ namespace OutPOSt.Infrastructure
         /// </summary>
         private static DataProtectionScope SelectedScope(string value)
         {
-            if (string.Equals(value, DataProtectionScope.MachineKey.ToString(), StringComparison.OrdinalIgnoreCase))
-                return DataProtectionScope.MachineKey;
+            if (string.Equals(value, DataProtectionScope.LocalMachine.ToString(), StringComparison.OrdinalIgnoreCase))
+                return DataProtectionScope.LocalMachine;
             if (string.Equals(value, DataProtectionScope.CurrentUser.ToString(), StringComparison.OrdinalIgnoreCase))
                 return DataProtectionScope.CurrentUser;
             throw new InvalidOperationException("Прив'язку шифрування XTrace не налаштовано. Відкрийте вікно еАкциз з правом");

@@ -256,7 +256,7 @@ namespace OutPOSt.Infrastructure
             view.TextTrimming = TextTrimming.CharacterEllipsis;
             // Only free-text kinds may be cut with an ellipsis; values such as a price must fit
             // whole.
-            bool optionalText = element.Kind == LabelElementKind.Product || element.Kind == LabelElementKind.Text || element.Kind == LabelElementKind.Sku;
+            bool optionalText = element.Kind == LabelElementKind.Name || element.Kind == LabelElementKind.Text || element.Kind == LabelElementKind.Sku;
             EnsureTextFits(view, LabelLayoutService.Caption(element.Kind), optionalText);
             if (element.Wrap) FitWrappedText(view);
             return view;

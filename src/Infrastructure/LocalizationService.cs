@@ -123,8 +123,5 @@ namespace OutPOSt.Infrastructure
         {
             return text;
         }
-
-        private static readonly Dictionary<string, string> EnglishTexts = new Dictionary<string, string>(StringComparer.Ordinal);
-        private static readonly Dictionary<string, string> RussianTexts = new Dictionary<string, string>(StringComparer.Ordinal);
     }
 }

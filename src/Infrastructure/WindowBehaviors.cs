@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -82,13 +84,14 @@ namespace OutPOSt.Infrastructure
     }
 
     /// <summary>
-    /// Remembers size, position and the maximized state of each resizable window type and
-    /// restores them the next time a window of that type opens, as long as the saved place is
-    /// still on the screen.
+    /// Remembers size, position and the maximized state of each resizable window type (in
+    /// window-placement.ini of the data folder) and restores them the next time a window of that
+    /// type opens, as long as the saved place is still on the screen.
     /// </summary>
     public static class WindowPlacementBehavior
     {
         private static readonly Dictionary<string, Placement> Placements = new Dictionary<string, Placement>(StringComparer.Ordinal);
+        private static bool _loaded;
         private static readonly DependencyProperty AttachedProperty =
             DependencyProperty.RegisterAttached("PlacementAttached", typeof(bool), typeof(WindowPlacementBehavior), new PropertyMetadata(false));
 
@@ -109,7 +112,11 @@ namespace OutPOSt.Infrastructure
 
             string key = window.GetType().FullName;
             Placement saved;
-            lock (Placements) Placements.TryGetValue(key, out saved);
+            lock (Placements)
+            {
+                EnsureLoaded();
+                Placements.TryGetValue(key, out saved);
+            }
             if (saved != null) Restore(window, saved);
             window.Closing += (s, e) => Remember(key, window);
         }
@@ -143,7 +150,49 @@ namespace OutPOSt.Infrastructure
                     Height = bounds.Height,
                     Maximized = window.WindowState == WindowState.Maximized
                 };
+                Save();
             }
+        }
+
+        private static string FilePath => Path.Combine(AppPaths.DataDirectory, "window-placement.ini");
+
+        private static void EnsureLoaded()
+        {
+            if (_loaded) return;
+            _loaded = true;
+            try
+            {
+                if (!File.Exists(FilePath)) return;
+                foreach (string line in File.ReadAllLines(FilePath))
+                {
+                    int index = line.IndexOf('=');
+                    if (index <= 0) continue;
+                    string[] parts = line.Substring(index + 1).Split(';');
+                    double left, top, width, height;
+                    if (parts.Length != 5
+                        || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out left)
+                        || !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out top)
+                        || !double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out width)
+                        || !double.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out height)) continue;
+                    Placements[line.Substring(0, index)] = new Placement { Left = left, Top = top, Width = width, Height = height, Maximized = parts[4] == "1" };
+                }
+            }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
+        }
+
+        private static void Save()
+        {
+            try
+            {
+                Directory.CreateDirectory(AppPaths.DataDirectory);
+                File.WriteAllLines(FilePath, Placements.Select(x => x.Key + "=" + string.Join(";",
+                    x.Value.Left.ToString("0.##", CultureInfo.InvariantCulture), x.Value.Top.ToString("0.##", CultureInfo.InvariantCulture),
+                    x.Value.Width.ToString("0.##", CultureInfo.InvariantCulture), x.Value.Height.ToString("0.##", CultureInfo.InvariantCulture),
+                    x.Value.Maximized ? "1" : "0")));
+            }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
         }
     }
 }

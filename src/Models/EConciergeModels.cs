@@ -170,6 +170,12 @@ namespace OutPOSt.Models
         public string AcceptedTokenFingerprint { get; set; }
         /// <summary>Runtime capability flag. Remote mutations remain disabled unless explicitly enabled.</summary>
         public bool RemoteWritesEnabled { get; set; }
+        /// <summary>Sandbox token encrypted with Windows DPAPI, Base64.</summary>
+        public string ProtectedToken { get; set; }
+        /// <summary>Marker of what the protected token is for; a different marker is refused.</summary>
+        public string ProtectedTokenScope { get; set; }
+        /// <summary>DPAPI scope the token is encrypted for: CurrentUser or MachineKey.</summary>
+        public string ProtectionScope { get; set; }
     }
 
     public sealed class EExciseObject

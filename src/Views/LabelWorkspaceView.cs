@@ -492,7 +492,7 @@ namespace OutPOSt.Views
                 _template.Elements.Any(e => e.Kind == LabelElementKind.Barcode) :
                 _template.ShowBarcode);
             UiLocalizationBehavior.SetDataText(_labelBarcodeValue, showsBarcode ?
-                selected == null ? "—" : _template.BarcodeSource == BarcodeSource.InternalCode ?
+                selected == null ? "—" : _template.BarcodeSource == LabelBarcodeSource.InternalCode ?
                 selected.InternalCode : selected.ManufacturerBarcode ??
                 LocalizationService.T("Не обрано") :
                 LocalizationService.T("Не друкується"));
@@ -524,7 +524,7 @@ namespace OutPOSt.Views
             if (_template == null) return;
             _labelSize.Text = _templateFailed ? "Потрібне налаштування" :
                 _template.WidthMm.ToString("0.###") + " × " + _template.HeightMm.ToString("0.###") + " мм";
-            _labelPaper.Text = _template.PaperMode == LabelPaperMode.A4Sheet ? "Аркуші A4" : "Рулонні етикетки";
+            _labelPaper.Text = _template.PaperMode == LabelPaperMode.A4 ? "Аркуші A4" : "Рулонні етикетки";
             // Sheet layout can throw for a bad template. In that case both figures show "—"
             // instead of breaking the summary.
             try { var sheet = LabelSheetLayout.Calculate(_template);
@@ -777,9 +777,9 @@ namespace OutPOSt.Views
         {
             UiLocalizationBehavior.SetDataText(TemplateText, _template.Name + " · " +
                 _template.WidthMm + " × " + _template.HeightMm + LocalizationService.T(" мм\n") +
-                (_template.PaperMode == LabelPaperMode.A4Sheet ?
+                (_template.PaperMode == LabelPaperMode.A4 ?
                     LocalizationService.T("Аркуш A4") : LocalizationService.T("Рулонний принтер")) +
-                " · " + (_template.BarcodeSource == BarcodeSource.InternalCode ?
+                " · " + (_template.BarcodeSource == LabelBarcodeSource.InternalCode ?
                     LocalizationService.T("Штрихкод: внутрішній Код") :
                     LocalizationService.T("Штрихкод: обраний виробника")));
             // The modern inspector shows details in its own fact rows, so the template caption

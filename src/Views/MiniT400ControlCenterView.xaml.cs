@@ -179,7 +179,7 @@ namespace OutPOSt.Views
         {
             // The whole view is disabled while the queue action runs. Finally re-enables it and
             // refreshes the device and queue state even if the action threw.
-            try { IsEnabled = false; await MiniT400PendingQueueAction.RunAsync(Window.GetWindow(this), _currentUser, _service); }
+            try { IsEnabled = false; await MiniT400PendingQueueAction.RunAsync(Window.GetWindow(this), _currentUser, _service, true); }
             catch (Exception ex) { MessageBox.Show("Не вдалося обробити очікуючі чеки MINI-T400ME.\n\n" + ex.Message, "MINI-T400ME", MessageBoxButton.OK, MessageBoxImage.Error); }
             finally { IsEnabled = true; await RefreshDeviceAsync(); }
         }

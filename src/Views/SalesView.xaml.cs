@@ -2080,7 +2080,7 @@ namespace OutPOSt.Views
                 return false;
             }
 
-            var picker = new CustomerPickerWindow(_currentUser, allowNewCustomer: true)
+            var picker = new CustomerPickerWindow(_currentUser, creditOnly: true)
             {
                 Owner = Window.GetWindow(this)
             };
@@ -2195,7 +2195,7 @@ namespace OutPOSt.Views
 
             if (_selectedCustomer == null)
             {
-                var picker = new CustomerPickerWindow(_currentUser, allowNewCustomer: true)
+                var picker = new CustomerPickerWindow(_currentUser, creditOnly: true)
                 {
                     Owner = Window.GetWindow(this)
                 };
