@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Microsoft.Data.Sqlite;
 using OutPOSt.Models;
+using OutPOSt.Services;
 using OutPOSt.Data;
 
 namespace OutPOSt.Infrastructure

@@ -15,6 +15,7 @@ using OutPOSt.Data;
 using OutPOSt.Infrastructure.ReserveCash;
 using OutPOSt.Infrastructure.RemotePurchases;
 using OutPOSt.Models;
+using OutPOSt.Services;
 
 namespace OutPOSt.Infrastructure
 {

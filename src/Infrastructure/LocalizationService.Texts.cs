@@ -9,9 +9,6 @@ namespace OutPOSt.Infrastructure
     /// </summary>
     public static partial class LocalizationService
     {
-        private static readonly Dictionary<string, string> EnglishTexts = Table(0);
-        private static readonly Dictionary<string, string> RussianTexts = Table(1);
-
         private static Dictionary<string, string> Table(int column)
         {
             var table = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -125,5 +122,9 @@ namespace OutPOSt.Infrastructure
             "Головний Адмін", "Main administrator", "Главный админ",
             "Недостатньо прав для дії: ", "Not enough rights for: ", "Недостаточно прав для действия: "
         };
+
+        // Declared after Texts: static fields are initialised in the order written.
+        private static readonly Dictionary<string, string> EnglishTexts = Table(0);
+        private static readonly Dictionary<string, string> RussianTexts = Table(1);
     }
 }

@@ -2,6 +2,7 @@ using OutPOSt.Data;
 using OutPOSt.Infrastructure;
 using OutPOSt.Infrastructure.Accounting;
 using OutPOSt.Models;
+using OutPOSt.Services;
 using OutPOSt.Security;
 using System;
 using System.Collections.Generic;
