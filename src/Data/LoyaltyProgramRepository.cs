@@ -53,6 +53,48 @@ CREATE INDEX IF NOT EXISTS ix_loyalty_transactions_sale ON loyalty_transactions(
             }
         }
 
+        public LoyaltyProgramSettings GetSettings()
+        {
+            using (var connection = Database.OpenConnection())
+                return ReadSettings(connection, null);
+        }
+
+        public void SaveSettings(LoyaltyProgramSettings settings, long userId)
+        {
+            if (settings == null) throw new ArgumentNullException(nameof(settings));
+            if (settings.EarnPercent < 0m || settings.EarnPercent > 100m)
+                throw new InvalidOperationException("Відсоток нарахування має бути від 0 до 100.");
+            if (settings.MaximumSpendPercent < 0m || settings.MaximumSpendPercent > 100m)
+                throw new InvalidOperationException("Максимальна частка чека має бути від 0 до 100.");
+            using (var connection = Database.OpenConnection())
+            using (var tx = Database.BeginWriteTransaction(connection))
+            {
+                Demand(connection, tx, userId, "customers.edit");
+                string now = DateTime.UtcNow.ToString("o");
+                using (var command = Command(connection, tx, @"
+UPDATE loyalty_settings SET enabled=@enabled, earn_percent=@earn, maximum_spend_percent=@max, updated_by=@user, updated_at=@now WHERE id=1;",
+                    "@enabled", settings.Enabled ? 1 : 0, "@earn", ToDb(settings.EarnPercent), "@max", ToDb(settings.MaximumSpendPercent), "@user", userId, "@now", now))
+                    command.ExecuteNonQuery();
+                Audit(connection, tx, userId, "LOYALTY_SETTINGS_SAVED", "LoyaltySettings", 1, settings.Revision, now);
+                tx.Commit();
+            }
+        }
+
+        /// <summary>
+        /// Spreads the requested bonus spend over the cart lines. Each line can take at most its
+        /// total above the minimum price; the whole spend is limited by the balance and by the
+        /// configured share of the receipt. An impossible request throws.
+        /// </summary>
+        public LoyaltyCartQuote Quote(IList<SaleItem> cart, long? customerId, decimal spend)
+        {
+            using (var connection = Database.OpenConnection())
+            {
+                var settings = ReadSettings(connection, null);
+                decimal balance = customerId.HasValue ? Balance(connection, null, customerId.Value) : 0m;
+                return BuildQuote(settings, cart ?? new List<SaleItem>(), customerId, balance, spend);
+            }
+        }
+
         /// <summary>
         /// Rechecks the receipt's bonus and promotion figures inside the posting transaction, so a
         /// changed setting, promotion or balance since the cart was quoted stops the sale.
@@ -159,6 +201,65 @@ CREATE INDEX IF NOT EXISTS ix_loyalty_transactions_sale ON loyalty_transactions(
                 AddTransaction(connection, tx, customerId.Value, "ReturnEarn", -earnDue, saleId, returnId, string.Empty, userId, now);
             if (spendDue > 0m)
                 AddTransaction(connection, tx, customerId.Value, "ReturnSpend", spendDue, saleId, returnId, string.Empty, userId, now);
+        }
+
+        /// <summary>A manual accrual (positive) or write-off (negative) with a reason.</summary>
+        public void Adjust(long customerId, decimal amount, string comment, long userId)
+        {
+            if (amount == 0m || PromotionCalculator.Money(amount) != amount)
+                throw new InvalidOperationException("Вкажіть ненульову суму бонусів, до двох знаків.");
+            comment = (comment ?? string.Empty).Trim();
+            if (comment.Length == 0) throw new InvalidOperationException("Вкажіть причину корекції бонусів.");
+            using (var connection = Database.OpenConnection())
+            using (var tx = Database.BeginWriteTransaction(connection))
+            {
+                Demand(connection, tx, userId, "customers.edit");
+                using (var command = Command(connection, tx, "SELECT COUNT(*) FROM customers WHERE id=@id AND is_deleted=0;", "@id", customerId))
+                    if (Convert.ToInt64(command.ExecuteScalar()) == 0) throw new InvalidOperationException("Клієнта не знайдено.");
+                decimal balance = Balance(connection, tx, customerId);
+                if (amount < 0m && balance + amount < 0m)
+                    throw new InvalidOperationException("Списання перевищує бонусний баланс " + balance.ToString("N2") + ".");
+                string now = DateTime.UtcNow.ToString("o");
+                AddTransaction(connection, tx, customerId, amount > 0m ? "ManualAccrual" : "ManualWriteOff", amount, null, null, comment, userId, now);
+                tx.Commit();
+            }
+        }
+
+        public List<LoyaltyHistoryRow> GetHistory(DateTime fromLocalDate, DateTime toLocalDate, string search = null, int limit = 5000)
+        {
+            if (fromLocalDate.Date > toLocalDate.Date) throw new InvalidOperationException("Дата «від» не може бути пізнішою за дату «до».");
+            var rows = new List<LoyaltyHistoryRow>();
+            using (var connection = Database.OpenConnection())
+            using (var command = Command(connection, null, @"
+SELECT lt.created_at, c.name, COALESCE(s.number,''), lt.transaction_type, lt.amount, COALESCE(lt.comment,''), COALESCE(u.display_name,'')
+FROM loyalty_transactions lt
+JOIN customers c ON c.id=lt.customer_id
+LEFT JOIN sales s ON s.id=lt.sale_id
+LEFT JOIN users u ON u.id=lt.user_id
+WHERE lt.created_at>=@from AND lt.created_at<@to
+  AND (@search='' OR normalized_contains_ci(c.name,@search)=1 OR contains_ci(COALESCE(c.phone,''),@search)=1 OR contains_ci(COALESCE(s.number,''),@search)=1)
+ORDER BY lt.created_at DESC, lt.id DESC LIMIT @limit;",
+                "@from", fromLocalDate.Date.ToUniversalTime().ToString("o"), "@to", toLocalDate.Date.AddDays(1).ToUniversalTime().ToString("o"),
+                "@search", (search ?? string.Empty).Trim(), "@limit", Math.Max(1, limit)))
+            using (var reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    DateTime created;
+                    DateTime.TryParse(reader.GetString(0), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out created);
+                    rows.Add(new LoyaltyHistoryRow
+                    {
+                        CreatedAt = created.ToLocalTime(),
+                        CustomerName = reader.GetString(1),
+                        SaleNumber = reader.GetString(2),
+                        Operation = reader.GetString(3),
+                        Amount = ToDecimal(reader.GetValue(4)),
+                        Comment = reader.GetString(5),
+                        UserName = reader.GetString(6)
+                    });
+                }
+            }
+            return rows;
         }
 
         public static decimal Balance(SqliteConnection connection, SqliteTransaction tx, long customerId)

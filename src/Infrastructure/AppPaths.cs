@@ -14,8 +14,6 @@ namespace OutPOSt.Infrastructure
     {
         public const string QaDataDirectoryVariable = "OUTPOST_QA_DATA_DIRECTORY";
         public const string DatabaseFileName = "retailpos.db";
-        // Same value as LiteEdition.DataFolder.
-        private const string LiteDataFolder = "OutPOSt_Lite_Data";
 
         public static bool IsQaDataDirectoryOverridden =>
             !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(QaDataDirectoryVariable));
@@ -28,7 +26,7 @@ namespace OutPOSt.Infrastructure
                 if (!string.IsNullOrWhiteSpace(qa)) return Path.GetFullPath(qa.Trim());
                 return Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    LiteDataFolder);
+                    LiteEdition.DataFolder);
             }
         }
 

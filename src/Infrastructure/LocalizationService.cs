@@ -116,12 +116,14 @@ namespace OutPOSt.Infrastructure
 
         private static string CurrencySymbol()
         {
-            return "₴";
+            var choice = Array.Find(AccountingCurrency.Choices, c => c.Code == AccountingCurrency.CurrentCode);
+            return choice == null ? null : choice.Symbol;
         }
 
+        /// <summary>Texts written with "грн" or "₴" show the unit of the accounting currency.</summary>
         private static string ApplyCurrency(string text)
         {
-            return text;
+            return AccountingCurrency.Text(text);
         }
     }
 }

@@ -8,13 +8,15 @@ namespace OutPOSt.Security
     /// <summary>
     /// Permission checks for the acting user, who is passed in by each screen. Admins (and the
     /// main administrator) hold every permission; other roles hold the keys in User.Permissions,
-    /// and any action permission of a module also opens that module's ".view" permission.
+    /// and any action permission of a module also opens that module's ".view" permission. In
+    /// OutPOSt Lite only the permissions of its allow-list can be held at all.
     /// </summary>
     public static class PermissionService
     {
         public static bool Has(User user, string permission)
         {
             if (user == null || !user.IsActive || string.IsNullOrWhiteSpace(permission)) return false;
+            if (LiteEdition.Enabled && !LiteEdition.AllowsPermission(permission)) return false;
             if (user.IsSuperAdmin || string.Equals(user.RoleCode, "Admin", StringComparison.OrdinalIgnoreCase)) return true;
             var granted = user.Permissions;
             if (granted == null) return false;

@@ -297,7 +297,7 @@ namespace OutPOSt.Views
                 // The config is only saved with Enabled set after the user confirms, so cancelling
                 // leaves updates off.
                 CatalogDisk.Save(_catalog.ConfigPath, config);
-                _catalog.Start(immediate: true);
+                _catalog.Start(manual: true);
                 RefreshCatalog();
                 return "Оновлення цін увімкнено для цього магазину.";
             });
@@ -327,7 +327,7 @@ namespace OutPOSt.Views
 
         private void CatalogNow_OnClick(object sender, RoutedEventArgs e)
         {
-            try { PermissionService.Demand(_user, "reserve.configure", "Оновлення цін"); _catalog.Start(immediate: true); RefreshCatalog(); }
+            try { PermissionService.Demand(_user, "reserve.configure", "Оновлення цін"); _catalog.Start(manual: true); RefreshCatalog(); }
             catch (UnauthorizedAccessException ex) { CatalogStateText.Text = ex.Message; }
         }
 

@@ -95,4 +95,34 @@ public class ModelsTests
         Assert.Equal(0.1m, UnitRules.DefaultStep("л"));
         Assert.False(UnitRules.IsValidQuantity("шт", 0m));
     }
+
+    [Fact]
+    public void PurchaseCurrencyConvertsToBaseAtFourDecimals()
+    {
+        Assert.Equal(507.6684m, PurchaseCurrency.ToBase(12.345m, " usd ", 41.1234m, "UAH"));
+        // A base-currency cost keeps all its decimals.
+        Assert.Equal(10.00005m, PurchaseCurrency.ToBase(10.00005m, "UAH", 1m, "UAH"));
+        Assert.Throws<System.InvalidOperationException>(() => PurchaseCurrency.ValidateRate("USD", 41.1234567m, "UAH"));
+        Assert.Throws<System.InvalidOperationException>(() => PurchaseCurrency.ValidateRate("UAH", 2m, "UAH"));
+        Assert.Throws<System.InvalidOperationException>(() => PurchaseCurrency.Normalize("XYZ"));
+    }
+
+    [Fact]
+    public void PurchaseSessionValidationChecksEveryForeignLine()
+    {
+        var baseSession = new PurchaseSession { CurrencyCode = "uah", BaseCurrencyCode = "UAH", ExchangeRate = 40m };
+        baseSession.Items.Add(new PurchaseItem { UnitCost = 10m, ForeignUnitCost = 0.25m });
+        PurchaseCurrency.ValidateSession(baseSession);
+        Assert.Equal(1m, baseSession.ExchangeRate);
+        Assert.Null(baseSession.Items[0].ForeignUnitCost);
+
+        var usd = new PurchaseSession { CurrencyCode = "USD", BaseCurrencyCode = "UAH", ExchangeRate = 41.5m };
+        usd.Items.Add(new PurchaseItem { ForeignUnitCost = 2m, UnitCost = 83m });
+        PurchaseCurrency.ValidateSession(usd);
+
+        usd.Items.Add(new PurchaseItem { ForeignUnitCost = 3m, UnitCost = 124m });
+        Assert.Throws<System.InvalidOperationException>(() => PurchaseCurrency.ValidateSession(usd));
+        usd.Items[1] = new PurchaseItem { UnitCost = 124.5m };
+        Assert.Throws<System.InvalidOperationException>(() => PurchaseCurrency.ValidateSession(usd));
+    }
 }

@@ -1,0 +1,483 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Data.Sqlite;
+using OutPOSt.Infrastructure;
+using OutPOSt.Models;
+
+namespace OutPOSt.Data
+{
+    /// <summary>
+    /// Debt sales and the MINI-T400ME. A sale with a debt part gets no hardware receipt when it
+    /// is posted: it is deferred. Every repayment or write-off is allocated to the customer's
+    /// credit lots (FIFO or an explicit split). When a deferred sale's lot is fully repaid in cash
+    /// and/or by card, its receipt is queued once with the original goods and the resolved tender
+    /// mix (original cash and card parts plus the tenders that repaid the debt). A lot closed by
+    /// a write-off, another tender or a return is left for manual fiscalization.
+    /// </summary>
+    public sealed class MiniT400DebtRepository
+    {
+        private const string ManualReason = "Борг закрито не лише готівкою чи карткою (списання, інший спосіб або повернення). Чек MINI-T400ME автоматично не формується — потрібна ручна фіскалізація.";
+
+        /// <summary>Records a posted debt sale as waiting for full repayment (inside the sale transaction).</summary>
+        public static void Defer(SqliteConnection connection, SqliteTransaction tx, long saleId, decimal debtAmount, decimal totalAmount, long userId, string now)
+        {
+            long debt = Kopecks(debtAmount);
+            long total = Kopecks(totalAmount);
+            if (debt <= 0 || total <= 0 || debt > total)
+                throw new InvalidOperationException("Некоректна сума боргу для відкладеного чека MINI-T400ME.");
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = @"
+INSERT INTO mini_t400_deferred_debt_sales(sale_id,original_debt_kopecks,total_kopecks,original_fingerprint,status,created_at)
+VALUES(@sale,@debt,@total,@fingerprint,'Deferred',@now);";
+                command.Parameters.AddWithValue("@sale", saleId);
+                command.Parameters.AddWithValue("@debt", debt);
+                command.Parameters.AddWithValue("@total", total);
+                command.Parameters.AddWithValue("@fingerprint", SaleFingerprint(connection, tx, saleId));
+                command.Parameters.AddWithValue("@now", now);
+                command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// Allocates a debt reduction (repayment or write-off) stored as customer debt transaction
+        /// debtTransactionId to the customer's credit lots, inside the caller's transaction.
+        /// allocations null means FIFO; otherwise their Amount values are the split and must sum
+        /// exactly to amount. Returns the deferred sales whose receipts were queued.
+        /// </summary>
+        public static List<long> ApplyDebtReduction(SqliteConnection connection, SqliteTransaction tx, long customerId, long debtTransactionId,
+            decimal amount, string paymentType, IList<DebtPaymentAllocation> allocations, string now)
+        {
+            long total = Kopecks(amount);
+            if (total <= 0 || amount != decimal.Round(amount, 2))
+                throw new InvalidOperationException("Сума погашення боргу має бути додатною і цілою в копійках.");
+            string tender = TenderOf(paymentType);
+            List<DebtPaymentAllocation> lots = Outstanding(connection, tx, customerId);
+            var plan = new List<KeyValuePair<DebtPaymentAllocation, long>>();
+            if (allocations != null)
+            {
+                long sum = 0;
+                foreach (DebtPaymentAllocation requested in allocations.Where(x => x != null && x.Amount != 0m))
+                {
+                    long part = Kopecks(requested.Amount);
+                    if (requested.Amount < 0 || requested.Amount != decimal.Round(requested.Amount, 2))
+                        throw new InvalidOperationException("Суми розподілу боргу мають бути додатними і цілими в копійках.");
+                    DebtPaymentAllocation lot = lots.FirstOrDefault(x => x.CreditTransactionId == requested.CreditTransactionId);
+                    if (lot == null || part > Kopecks(lot.Remaining))
+                        throw new InvalidOperationException("Розподіл боргу застарів або перевищує залишок операції. Оновіть розподіл.");
+                    if (plan.Any(x => x.Key.CreditTransactionId == lot.CreditTransactionId))
+                        throw new InvalidOperationException("Одна боргова операція вказана в розподілі двічі.");
+                    plan.Add(new KeyValuePair<DebtPaymentAllocation, long>(lot, part));
+                    sum += part;
+                }
+                if (sum != total)
+                    throw new InvalidOperationException("Сума розподілу (" + (sum / 100m).ToString("N2") + ") не збігається з сумою погашення (" + amount.ToString("N2") + ").");
+            }
+            else
+            {
+                long left = total;
+                foreach (DebtPaymentAllocation lot in lots)
+                {
+                    if (left <= 0) break;
+                    long part = Math.Min(left, Kopecks(lot.Remaining));
+                    if (part <= 0) continue;
+                    plan.Add(new KeyValuePair<DebtPaymentAllocation, long>(lot, part));
+                    left -= part;
+                }
+            }
+
+            var closedSales = new List<long>();
+            foreach (KeyValuePair<DebtPaymentAllocation, long> item in plan)
+            {
+                DebtPaymentAllocation lot = item.Key;
+                string kind = lot.Kind == "CreditSale" ? (lot.HasUnmappedReduction ? "ManualUnmapped" : "CreditSale") : "LegacyOpeningDebt";
+                using (SqliteCommand command = connection.CreateCommand())
+                {
+                    command.Transaction = tx;
+                    command.CommandText = @"
+INSERT INTO debt_payment_allocations(debt_payment_transaction_id,credit_debt_transaction_id,source_sale_id,amount_kopecks,payment_type,allocation_kind,created_at)
+VALUES(@payment,@credit,@sale,@amount,@type,@kind,@now);";
+                    command.Parameters.AddWithValue("@payment", debtTransactionId);
+                    command.Parameters.AddWithValue("@credit", lot.CreditTransactionId);
+                    command.Parameters.AddWithValue("@sale", lot.Kind == "CreditSale" && lot.SourceSaleId.HasValue ? (object)lot.SourceSaleId.Value : DBNull.Value);
+                    command.Parameters.AddWithValue("@amount", item.Value);
+                    command.Parameters.AddWithValue("@type", tender);
+                    command.Parameters.AddWithValue("@kind", kind);
+                    command.Parameters.AddWithValue("@now", now);
+                    command.ExecuteNonQuery();
+                }
+                MiniT400Repository.Audit(connection, tx, null, "DEBT_PAYMENT_ALLOCATED", "CustomerDebtTransaction", debtTransactionId,
+                    "credit=" + lot.CreditTransactionId + "; sale=" + (lot.SourceSaleId.HasValue ? lot.SourceSaleId.Value.ToString(CultureInfo.InvariantCulture) : "—")
+                    + "; amount=" + (item.Value / 100m).ToString(CultureInfo.InvariantCulture) + "; type=" + tender + "; kind=" + kind);
+                if (lot.Kind == "CreditSale" && lot.SourceSaleId.HasValue && item.Value == Kopecks(lot.Remaining))
+                {
+                    if (SettleDeferred(connection, tx, lot.SourceSaleId.Value, now))
+                        closedSales.Add(lot.SourceSaleId.Value);
+                }
+            }
+            return closedSales;
+        }
+
+        /// <summary>FIFO split of amount over the lots (oldest first); refuses more than is owed.</summary>
+        public static void AutoAllocate(List<DebtPaymentAllocation> lots, decimal amount)
+        {
+            if (lots == null) return;
+            if (amount < 0) throw new InvalidOperationException("Сума погашення не може бути від'ємною.");
+            decimal left = decimal.Round(amount, 2);
+            decimal owed = lots.Sum(x => x.Remaining);
+            if (left > owed)
+                throw new InvalidOperationException("Сума погашення перевищує залишок боргу за операціями (" + owed.ToString("N2") + ").");
+            foreach (DebtPaymentAllocation lot in lots)
+            {
+                decimal part = Math.Min(left, lot.Remaining);
+                lot.Amount = part;
+                left -= part;
+            }
+        }
+
+        public List<DebtPaymentAllocation> GetOutstanding(long customerId)
+        {
+            using (SqliteConnection connection = Database.OpenConnection())
+                return Outstanding(connection, null, customerId);
+        }
+
+        /// <summary>What is still owed for the sale's own credit lot (after repayments and returns).</summary>
+        public static decimal RemainingForSale(SqliteConnection connection, SqliteTransaction tx, long customerId, long saleId)
+        {
+            return Outstanding(connection, tx, customerId)
+                .Where(x => x.Kind == "CreditSale" && x.SourceSaleId == saleId)
+                .Sum(x => x.Remaining);
+        }
+
+        /// <summary>A posted return changes the goods of a deferred sale, so it can no longer be printed as sold.</summary>
+        public static void InvalidateReturn(SqliteConnection connection, SqliteTransaction tx, long saleId)
+        {
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = "UPDATE mini_t400_deferred_debt_sales SET status='NeedsManualFiscalization',last_error=@reason WHERE sale_id=@sale AND status IN ('Deferred','Ready');";
+                command.Parameters.AddWithValue("@reason", "Після продажу в борг проведено повернення. " + ManualReason);
+                command.Parameters.AddWithValue("@sale", saleId);
+                command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>Resolved tenders of a settled deferred sale: cash first, then card (both always listed).</summary>
+        public List<Payment> GetResolvedPayments(long saleId)
+        {
+            using (SqliteConnection connection = Database.OpenConnection())
+                return ResolvedPayments(connection, null, saleId);
+        }
+
+        public static List<Payment> ResolvedPayments(SqliteConnection connection, SqliteTransaction tx, long saleId)
+        {
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = "SELECT status,cash_kopecks,card_kopecks,total_kopecks FROM mini_t400_deferred_debt_sales WHERE sale_id=@sale;";
+                command.Parameters.AddWithValue("@sale", saleId);
+                using (SqliteDataReader reader = command.ExecuteReader())
+                {
+                    if (!reader.Read())
+                        throw new InvalidOperationException("Для продажу в борг немає запису погашення MINI-T400ME. Автоматичний чек заблоковано.");
+                    if (reader.IsDBNull(1) || reader.IsDBNull(2))
+                        throw new InvalidOperationException("Борг за цим продажем ще не погашено повністю готівкою або карткою. Чек MINI-T400ME буде сформовано після погашення.");
+                    long cash = reader.GetInt64(1), card = reader.GetInt64(2), total = reader.GetInt64(3);
+                    if (cash + card != total)
+                        throw new InvalidOperationException("Склад погашення не збігається із сумою продажу. Потрібна ручна фіскалізація.");
+                    return new List<Payment>
+                    {
+                        new Payment { SaleId = saleId, PaymentType = "Cash", Amount = cash / 100m },
+                        new Payment { SaleId = saleId, PaymentType = "Card", Amount = card / 100m }
+                    };
+                }
+            }
+        }
+
+        /// <summary>A debt sale may go back to Pending only when its repayment snapshot is complete.</summary>
+        public static void DemandCanResetToPending(long saleId)
+        {
+            using (SqliteConnection connection = Database.OpenConnection())
+            {
+                string status;
+                using (SqliteCommand command = connection.CreateCommand())
+                {
+                    command.CommandText = "SELECT status FROM mini_t400_deferred_debt_sales WHERE sale_id=@sale;";
+                    command.Parameters.AddWithValue("@sale", saleId);
+                    status = command.ExecuteScalar() as string;
+                }
+                if (status == null)
+                {
+                    using (SqliteCommand command = connection.CreateCommand())
+                    {
+                        command.CommandText = "SELECT COUNT(*) FROM payments WHERE sale_id=@sale AND payment_type='Debt' AND CAST(amount AS REAL)>0;";
+                        command.Parameters.AddWithValue("@sale", saleId);
+                        if (Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture) > 0)
+                            throw new InvalidOperationException("Продаж у борг без запису погашення не можна повернути в чергу MINI-T400ME.");
+                    }
+                    return;
+                }
+                if (status != "Queued" && status != "Ready")
+                    throw new InvalidOperationException("Борг за продажем не погашено готівкою чи карткою повністю. Повернути чек у чергу MINI-T400ME не можна.");
+            }
+        }
+
+        /// <summary>
+        /// Queue rows of debt sales created before deferral existed were never started: they are
+        /// dismissed, never sent. Started ones are left for review.
+        /// </summary>
+        public static void DismissUnstartedLegacy(SqliteConnection connection, SqliteTransaction tx, string now)
+        {
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = @"
+UPDATE mini_t400_receipts
+SET status='Dismissed',last_error=COALESCE(last_error,'') || @reason,updated_at=@now
+WHERE status='Pending'
+  AND sale_id IN (SELECT sale_id FROM payments WHERE payment_type='Debt' AND CAST(amount AS REAL)>0)
+  AND sale_id NOT IN (SELECT sale_id FROM mini_t400_deferred_debt_sales);";
+                command.Parameters.AddWithValue("@reason", " | Старий запис продажу в борг виключено з черги: чек формується лише після погашення.");
+                command.Parameters.AddWithValue("@now", now);
+                command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>Deferred sales of the customer that now need a manual fiscal receipt.</summary>
+        public List<string> GetManualNotes(long customerId)
+        {
+            var notes = new List<string>();
+            using (SqliteConnection connection = Database.OpenConnection())
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.CommandText = @"
+SELECT s.number,COALESCE(d.last_error,'') FROM mini_t400_deferred_debt_sales d JOIN sales s ON s.id=d.sale_id
+WHERE s.customer_id=@customer AND d.status='NeedsManualFiscalization' ORDER BY d.sale_id;";
+                command.Parameters.AddWithValue("@customer", customerId);
+                using (SqliteDataReader reader = command.ExecuteReader())
+                    while (reader.Read())
+                        notes.Add("Продаж " + reader.GetString(0) + ": " + (string.IsNullOrWhiteSpace(reader.GetString(1)) ? ManualReason : reader.GetString(1)));
+            }
+            return notes;
+        }
+
+        // ---- internals -------------------------------------------------------------------
+
+        internal static List<DebtPaymentAllocation> Outstanding(SqliteConnection connection, SqliteTransaction tx, long customerId)
+        {
+            var lots = new List<DebtPaymentAllocation>();
+            long balance;
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = @"
+SELECT d.id,d.sale_id,COALESCE(s.number,''),d.created_at,d.due_date,CAST(d.amount AS REAL),d.transaction_type,
+       (SELECT COALESCE(SUM(a.amount_kopecks),0) FROM debt_payment_allocations a WHERE a.credit_debt_transaction_id=d.id),
+       CASE WHEN d.transaction_type='CreditSale' AND d.sale_id IS NOT NULL
+            THEN (SELECT COALESCE(SUM(CAST(r.amount AS REAL)),0) FROM customer_debt_transactions r
+                  WHERE r.customer_id=d.customer_id AND r.transaction_type='SaleReturn' AND r.sale_id=d.sale_id)
+            ELSE 0 END
+FROM customer_debt_transactions d LEFT JOIN sales s ON s.id=d.sale_id
+WHERE d.customer_id=@customer AND CAST(d.amount AS REAL)>0
+ORDER BY d.created_at,d.id;";
+                command.Parameters.AddWithValue("@customer", customerId);
+                using (SqliteDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        long original = Kopecks(Convert.ToDecimal(reader.GetDouble(5)));
+                        long allocated = reader.GetInt64(7);
+                        long returned = Kopecks(Convert.ToDecimal(reader.GetDouble(8)));
+                        long remaining = original - allocated + returned;
+                        bool creditSale = reader.GetString(6) == "CreditSale" && !reader.IsDBNull(1);
+                        lots.Add(new DebtPaymentAllocation
+                        {
+                            CreditTransactionId = reader.GetInt64(0),
+                            SourceSaleId = creditSale ? reader.GetInt64(1) : (long?)null,
+                            Document = creditSale ? "Продаж " + reader.GetString(2) : "Початковий борг",
+                            CreatedAt = ParseDate(reader.GetString(3)),
+                            DueDate = reader.IsDBNull(4) ? (DateTime?)null : ParseDate(reader.GetString(4)),
+                            OriginalAmount = original / 100m,
+                            Remaining = Math.Max(0, remaining) / 100m,
+                            Kind = creditSale ? "CreditSale" : "LegacyOpeningDebt",
+                            HasUnmappedReduction = returned != 0
+                        });
+                    }
+                }
+            }
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = "SELECT COALESCE(SUM(CAST(amount AS REAL)),0) FROM customer_debt_transactions WHERE customer_id=@customer;";
+                command.Parameters.AddWithValue("@customer", customerId);
+                balance = Kopecks(Convert.ToDecimal(command.ExecuteScalar(), CultureInfo.InvariantCulture));
+            }
+            // Reductions that were never allocated (older repayments) are taken from the oldest
+            // lots, so the lots never promise more than the customer's balance.
+            long unmapped = lots.Sum(x => Kopecks(x.Remaining)) - Math.Max(0, balance);
+            foreach (DebtPaymentAllocation lot in lots)
+            {
+                if (unmapped <= 0) break;
+                long part = Math.Min(unmapped, Kopecks(lot.Remaining));
+                if (part <= 0) continue;
+                lot.Remaining -= part / 100m;
+                lot.HasUnmappedReduction = true;
+                unmapped -= part;
+            }
+            return lots.Where(x => x.Remaining > 0m).ToList();
+        }
+
+        /// <summary>
+        /// Closes a fully repaid deferred sale: cash and card repayments make the receipt ready and
+        /// queue it once; anything else leaves it for manual fiscalization.
+        /// </summary>
+        private static bool SettleDeferred(SqliteConnection connection, SqliteTransaction tx, long saleId, string now)
+        {
+            string status, fingerprint;
+            long total;
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = "SELECT status,original_fingerprint,total_kopecks FROM mini_t400_deferred_debt_sales WHERE sale_id=@sale;";
+                command.Parameters.AddWithValue("@sale", saleId);
+                using (SqliteDataReader reader = command.ExecuteReader())
+                {
+                    if (!reader.Read()) return false;
+                    status = reader.GetString(0);
+                    fingerprint = reader.GetString(1);
+                    total = reader.GetInt64(2);
+                }
+            }
+            if (status != "Deferred") return false;
+
+            long cash = 0, card = 0, other = 0;
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = "SELECT payment_type,CAST(amount AS REAL) FROM payments WHERE sale_id=@sale;";
+                command.Parameters.AddWithValue("@sale", saleId);
+                using (SqliteDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        long value = Kopecks(Convert.ToDecimal(reader.GetDouble(1)));
+                        string type = reader.GetString(0);
+                        if (type == "Cash") cash += value;
+                        else if (type == "Card") card += value;
+                        else if (type != "Debt") other += value;
+                    }
+                }
+            }
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = @"
+SELECT a.payment_type,SUM(a.amount_kopecks) FROM debt_payment_allocations a
+JOIN customer_debt_transactions d ON d.id=a.credit_debt_transaction_id
+WHERE d.sale_id=@sale AND d.transaction_type='CreditSale' GROUP BY a.payment_type;";
+                command.Parameters.AddWithValue("@sale", saleId);
+                using (SqliteDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        string type = reader.GetString(0);
+                        long value = reader.GetInt64(1);
+                        if (type == "Cash") cash += value;
+                        else if (type == "Card") card += value;
+                        else other += value;
+                    }
+                }
+            }
+
+            string problem = null;
+            if (other > 0 || cash + card != total) problem = ManualReason;
+            else if (SaleFingerprint(connection, tx, saleId) != fingerprint)
+                problem = "Продаж змінено після відкладення чека. " + ManualReason;
+            if (problem != null)
+            {
+                using (SqliteCommand command = connection.CreateCommand())
+                {
+                    command.Transaction = tx;
+                    command.CommandText = "UPDATE mini_t400_deferred_debt_sales SET status='NeedsManualFiscalization',settled_at=@now,last_error=@reason WHERE sale_id=@sale;";
+                    command.Parameters.AddWithValue("@now", now);
+                    command.Parameters.AddWithValue("@reason", problem);
+                    command.Parameters.AddWithValue("@sale", saleId);
+                    command.ExecuteNonQuery();
+                }
+                return false;
+            }
+
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = @"
+UPDATE mini_t400_deferred_debt_sales
+SET status='Queued',cash_kopecks=@cash,card_kopecks=@card,payment_snapshot_hash=@hash,settled_at=@now,last_error=NULL
+WHERE sale_id=@sale AND status='Deferred';";
+                command.Parameters.AddWithValue("@cash", cash);
+                command.Parameters.AddWithValue("@card", card);
+                command.Parameters.AddWithValue("@hash", Sha256(fingerprint + "|cash=" + cash + "|card=" + card));
+                command.Parameters.AddWithValue("@now", now);
+                command.Parameters.AddWithValue("@sale", saleId);
+                command.ExecuteNonQuery();
+            }
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = "SELECT COUNT(*) FROM mini_t400_receipts WHERE sale_id=@sale;";
+                command.Parameters.AddWithValue("@sale", saleId);
+                if (Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture) > 0) return false;
+            }
+            MiniT400Repository.EnqueueSale(connection, tx, saleId, now);
+            return true;
+        }
+
+        private static string SaleFingerprint(SqliteConnection connection, SqliteTransaction tx, long saleId)
+        {
+            var text = new StringBuilder();
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = @"
+SELECT 'S',CAST(total_amount AS TEXT),'' ,'' FROM sales WHERE id=@sale
+UNION ALL SELECT 'I',CAST(product_id AS TEXT),CAST(quantity AS TEXT),CAST(line_total AS TEXT) FROM (SELECT * FROM sale_items WHERE sale_id=@sale ORDER BY id)
+UNION ALL SELECT 'P',payment_type,CAST(amount AS TEXT),'' FROM (SELECT * FROM payments WHERE sale_id=@sale ORDER BY id);";
+                command.Parameters.AddWithValue("@sale", saleId);
+                using (SqliteDataReader reader = command.ExecuteReader())
+                    while (reader.Read())
+                        text.Append(reader.GetValue(0)).Append('|').Append(reader.GetValue(1)).Append('|')
+                            .Append(reader.GetValue(2)).Append('|').Append(reader.GetValue(3)).Append('\n');
+            }
+            return Sha256(text.ToString());
+        }
+
+        private static string TenderOf(string paymentType)
+        {
+            if (string.Equals(paymentType, "Cash", StringComparison.OrdinalIgnoreCase)) return "Cash";
+            if (string.Equals(paymentType, "Card", StringComparison.OrdinalIgnoreCase)) return "Card";
+            return "Other";
+        }
+
+        private static long Kopecks(decimal value)
+        {
+            return (long)decimal.Round(value * 100m, 0, MidpointRounding.AwayFromZero);
+        }
+
+        private static string Sha256(string text)
+        {
+            using (SHA256 sha = SHA256.Create())
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(text)));
+        }
+
+        private static DateTime ParseDate(string text)
+        {
+            DateTime value;
+            return DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out value) ? value.ToLocalTime() : DateTime.MinValue;
+        }
+    }
+}
