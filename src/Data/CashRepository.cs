@@ -566,7 +566,7 @@ SELECT last_insert_rowid();";
             }
         }
 
-        private static decimal ExpectedForShift(SqliteConnection connection, SqliteTransaction tx, long shiftId)
+        internal static decimal ExpectedForShift(SqliteConnection connection, SqliteTransaction tx, long shiftId)
         {
             decimal total = 0m;
             using (var command = connection.CreateCommand())

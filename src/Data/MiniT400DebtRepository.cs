@@ -12,11 +12,11 @@ namespace OutPOSt.Data
 {
     /// <summary>
     /// Debt sales and the MINI-T400ME. A sale with a debt part gets no hardware receipt when it
-    /// is posted: it is deferred. Every repayment or write-off is allocated to the customer's
-    /// credit lots (FIFO or an explicit split). When a deferred sale's lot is fully repaid in cash
-    /// and/or by card, its receipt is queued once with the original goods and the resolved tender
-    /// mix (original cash and card parts plus the tenders that repaid the debt). A lot closed by
-    /// a write-off, another tender or a return is left for manual fiscalization.
+    /// is posted: it is deferred. Repayments and write-offs are allocated to the customer's credit
+    /// lots by the customer repository; when a deferred sale's lot is fully repaid in cash and/or
+    /// by card, its receipt is queued once with the original goods and the resolved tender mix
+    /// (original cash and card parts plus the tenders that repaid the debt). A lot closed by a
+    /// write-off, another tender or a return is left for manual fiscalization.
     /// </summary>
     public sealed class MiniT400DebtRepository
     {
@@ -45,82 +45,35 @@ VALUES(@sale,@debt,@total,@fingerprint,'Deferred',@now);";
         }
 
         /// <summary>
-        /// Allocates a debt reduction (repayment or write-off) stored as customer debt transaction
-        /// debtTransactionId to the customer's credit lots, inside the caller's transaction.
-        /// allocations null means FIFO; otherwise their Amount values are the split and must sum
-        /// exactly to amount. Returns the deferred sales whose receipts were queued.
+        /// Called in the repayment transaction for the sales whose credit lots the repayment has
+        /// just fully covered: each deferred sale repaid entirely in cash and/or by card gets its
+        /// MINI receipt queued once; anything else is left for manual fiscalization. Returns the
+        /// sales whose receipts were queued.
         /// </summary>
-        public static List<long> ApplyDebtReduction(SqliteConnection connection, SqliteTransaction tx, long customerId, long debtTransactionId,
-            decimal amount, string paymentType, IList<DebtPaymentAllocation> allocations, string now)
+        public static List<long> SettleFundedSales(SqliteConnection connection, SqliteTransaction tx, IEnumerable<long> saleIds, string now)
         {
-            long total = Kopecks(amount);
-            if (total <= 0 || amount != decimal.Round(amount, 2))
-                throw new InvalidOperationException("Сума погашення боргу має бути додатною і цілою в копійках.");
-            string tender = TenderOf(paymentType);
-            List<DebtPaymentAllocation> lots = Outstanding(connection, tx, customerId);
-            var plan = new List<KeyValuePair<DebtPaymentAllocation, long>>();
-            if (allocations != null)
-            {
-                long sum = 0;
-                foreach (DebtPaymentAllocation requested in allocations.Where(x => x != null && x.Amount != 0m))
-                {
-                    long part = Kopecks(requested.Amount);
-                    if (requested.Amount < 0 || requested.Amount != decimal.Round(requested.Amount, 2))
-                        throw new InvalidOperationException("Суми розподілу боргу мають бути додатними і цілими в копійках.");
-                    DebtPaymentAllocation lot = lots.FirstOrDefault(x => x.CreditTransactionId == requested.CreditTransactionId);
-                    if (lot == null || part > Kopecks(lot.Remaining))
-                        throw new InvalidOperationException("Розподіл боргу застарів або перевищує залишок операції. Оновіть розподіл.");
-                    if (plan.Any(x => x.Key.CreditTransactionId == lot.CreditTransactionId))
-                        throw new InvalidOperationException("Одна боргова операція вказана в розподілі двічі.");
-                    plan.Add(new KeyValuePair<DebtPaymentAllocation, long>(lot, part));
-                    sum += part;
-                }
-                if (sum != total)
-                    throw new InvalidOperationException("Сума розподілу (" + (sum / 100m).ToString("N2") + ") не збігається з сумою погашення (" + amount.ToString("N2") + ").");
-            }
-            else
-            {
-                long left = total;
-                foreach (DebtPaymentAllocation lot in lots)
-                {
-                    if (left <= 0) break;
-                    long part = Math.Min(left, Kopecks(lot.Remaining));
-                    if (part <= 0) continue;
-                    plan.Add(new KeyValuePair<DebtPaymentAllocation, long>(lot, part));
-                    left -= part;
-                }
-            }
+            var queued = new List<long>();
+            foreach (long saleId in (saleIds ?? Enumerable.Empty<long>()).Distinct())
+                if (SettleDeferred(connection, tx, saleId, now))
+                    queued.Add(saleId);
+            return queued;
+        }
 
-            var closedSales = new List<long>();
-            foreach (KeyValuePair<DebtPaymentAllocation, long> item in plan)
+        /// <summary>A write-off is not a tender: deferred sales it closed need a manual fiscal receipt.</summary>
+        public static void MarkWrittenOff(SqliteConnection connection, SqliteTransaction tx, IEnumerable<long> saleIds, string now)
+        {
+            foreach (long saleId in (saleIds ?? Enumerable.Empty<long>()).Distinct())
             {
-                DebtPaymentAllocation lot = item.Key;
-                string kind = lot.Kind == "CreditSale" ? (lot.HasUnmappedReduction ? "ManualUnmapped" : "CreditSale") : "LegacyOpeningDebt";
                 using (SqliteCommand command = connection.CreateCommand())
                 {
                     command.Transaction = tx;
-                    command.CommandText = @"
-INSERT INTO debt_payment_allocations(debt_payment_transaction_id,credit_debt_transaction_id,source_sale_id,amount_kopecks,payment_type,allocation_kind,created_at)
-VALUES(@payment,@credit,@sale,@amount,@type,@kind,@now);";
-                    command.Parameters.AddWithValue("@payment", debtTransactionId);
-                    command.Parameters.AddWithValue("@credit", lot.CreditTransactionId);
-                    command.Parameters.AddWithValue("@sale", lot.Kind == "CreditSale" && lot.SourceSaleId.HasValue ? (object)lot.SourceSaleId.Value : DBNull.Value);
-                    command.Parameters.AddWithValue("@amount", item.Value);
-                    command.Parameters.AddWithValue("@type", tender);
-                    command.Parameters.AddWithValue("@kind", kind);
+                    command.CommandText = "UPDATE mini_t400_deferred_debt_sales SET status='NeedsManualFiscalization',settled_at=@now,last_error=@reason WHERE sale_id=@sale AND status='Deferred';";
                     command.Parameters.AddWithValue("@now", now);
+                    command.Parameters.AddWithValue("@reason", "Борг списано. " + ManualReason);
+                    command.Parameters.AddWithValue("@sale", saleId);
                     command.ExecuteNonQuery();
                 }
-                MiniT400Repository.Audit(connection, tx, null, "DEBT_PAYMENT_ALLOCATED", "CustomerDebtTransaction", debtTransactionId,
-                    "credit=" + lot.CreditTransactionId + "; sale=" + (lot.SourceSaleId.HasValue ? lot.SourceSaleId.Value.ToString(CultureInfo.InvariantCulture) : "—")
-                    + "; amount=" + (item.Value / 100m).ToString(CultureInfo.InvariantCulture) + "; type=" + tender + "; kind=" + kind);
-                if (lot.Kind == "CreditSale" && lot.SourceSaleId.HasValue && item.Value == Kopecks(lot.Remaining))
-                {
-                    if (SettleDeferred(connection, tx, lot.SourceSaleId.Value, now))
-                        closedSales.Add(lot.SourceSaleId.Value);
-                }
             }
-            return closedSales;
         }
 
         /// <summary>FIFO split of amount over the lots (oldest first); refuses more than is owed.</summary>

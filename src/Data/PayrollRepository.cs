@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Web.Script.Serialization;
 using Microsoft.Data.Sqlite;
+using OutPOSt.Infrastructure;
 using OutPOSt.Models;
 
 namespace OutPOSt.Data
@@ -216,6 +217,434 @@ CREATE UNIQUE INDEX IF NOT EXISTS ux_director_payroll_self_day ON director_payro
             if (rule.Progressive && rule.Tiers.Count == 0) throw new InvalidOperationException("Додайте діапазони прогресивного відсотка.");
             if (rule.Maximum > 0m && rule.Minimum > rule.Maximum) throw new InvalidOperationException("Мінімум не може перевищувати ліміт.");
             if (rule.DailySteps && (rule.StepAmount <= 0m || rule.StepThreshold <= 0m)) throw new InvalidOperationException("Для щоденного бонусу вкажіть поріг і суму бонусу.");
+        }
+
+        private const string SelfPaymentKey = "payroll_self_payment_enabled";
+
+        /// <summary>Active profiles the director can set pay terms for.</summary>
+        public List<User> Employees(User actor)
+        {
+            OutPOSt.Infrastructure.DirectorAccess.Demand(actor);
+            return new UserRepository().GetAll().Where(x => x.IsActive).ToList();
+        }
+
+        /// <summary>The saved rule of the profile, or empty default terms (no Revision) when none is saved.</summary>
+        public PayrollRule GetRule(User actor, long employeeId)
+        {
+            OutPOSt.Infrastructure.DirectorAccess.Demand(actor);
+            using (var connection = Database.OpenConnection())
+            {
+                RequireEmployee(connection, null, employeeId);
+                return ReadRule(connection, null, employeeId) ?? new PayrollRule { EmployeeId = employeeId };
+            }
+        }
+
+        /// <summary>
+        /// Saves new terms with a reason; the previous terms stay in the history and documents
+        /// already saved keep the terms of their snapshot.
+        /// </summary>
+        public void SaveRule(User actor, PayrollRule rule, string reason)
+        {
+            if (rule == null) throw new ArgumentNullException(nameof(rule));
+            reason = (reason ?? "").Trim();
+            if (reason.Length == 0) throw new InvalidOperationException("Укажіть причину зміни умов.");
+            if (reason.Length > 500) throw new InvalidOperationException("Причина задовга (до 500 символів).");
+            ValidateRule(rule);
+            rule.Tiers = rule.Tiers.OrderBy(x => x.From).ToList();
+            using (var connection = Database.OpenConnection())
+            using (var tx = Database.BeginWriteTransaction(connection))
+            {
+                OutPOSt.Infrastructure.DirectorAccess.Demand(connection, tx, actor);
+                RequireEmployee(connection, tx, rule.EmployeeId);
+                rule.Revision = Guid.NewGuid().ToString("N");
+                var json = Json(rule);
+                var now = DateTime.UtcNow.ToString("o");
+                Execute(connection, tx, @"INSERT INTO director_payroll_rules(employee_id,rule_json,revision,reason,updated_by,updated_at) VALUES(@e,@json,@rev,@reason,@user,@now)
+ON CONFLICT(employee_id) DO UPDATE SET rule_json=excluded.rule_json,revision=excluded.revision,reason=excluded.reason,updated_by=excluded.updated_by,updated_at=excluded.updated_at;
+INSERT INTO director_payroll_rule_history(employee_id,rule_json,revision,reason,changed_by,changed_at) VALUES(@e,@json,@rev,@reason,@user,@now);",
+                    "@e", rule.EmployeeId, "@json", json, "@rev", rule.Revision, "@reason", reason, "@user", actor.Id, "@now", now);
+                tx.Commit();
+            }
+        }
+
+        /// <summary>Calculates the pay of a profile for the director; nothing is saved.</summary>
+        public PayrollPreview Preview(User actor, PayrollInput input)
+        {
+            if (input == null) throw new ArgumentNullException(nameof(input));
+            if (input.Range == null) throw new InvalidOperationException("Оберіть період.");
+            if ((input.Range.ToLocalExclusive - input.Range.FromLocal).TotalDays > 366) throw new InvalidOperationException("Період розрахунку — до 366 днів.");
+            OutPOSt.Infrastructure.DirectorAccess.Demand(actor);
+            using (var connection = Database.OpenConnection())
+                return PreviewIn(connection, null, input);
+        }
+
+        /// <summary>
+        /// Saves the calculation as a document. The operation id makes a retry return the
+        /// document already saved; terms changed since the calculation are refused.
+        /// </summary>
+        public long SavePreview(User actor, PayrollPreview preview, Guid operation)
+        {
+            if (preview == null || preview.Input == null || preview.Rule == null || preview.Facts == null) throw new InvalidOperationException("Спершу розрахуйте зарплатню.");
+            using (var connection = Database.OpenConnection())
+            using (var tx = Database.BeginWriteTransaction(connection))
+            {
+                OutPOSt.Infrastructure.DirectorAccess.Demand(connection, tx, actor);
+                var existing = DocumentByRequest(connection, tx, operation);
+                if (existing.HasValue) { tx.Commit(); return existing.Value; }
+                var current = ReadRule(connection, tx, preview.Input.EmployeeId);
+                if (current == null || current.Revision != preview.Rule.Revision) throw new InvalidOperationException("Умови зарплатні змінено після розрахунку. Розрахуйте повторно.");
+                var now = DateTime.UtcNow.ToString("o");
+                var id = InsertDocument(connection, tx, operation, "Director", preview, "Saved", actor.Id, now);
+                OutPOSt.Infrastructure.Accounting.AccountingOutboxWriter.EnqueuePayrollSnapshot(connection, tx, id);
+                TestBeforeCommit?.Invoke();
+                tx.Commit();
+                return id;
+            }
+        }
+
+        /// <summary>Cancels a saved (unpaid) document with a reason; its history stays.</summary>
+        public void Cancel(User actor, long documentId, string reason)
+        {
+            reason = (reason ?? "").Trim();
+            if (reason.Length == 0) throw new InvalidOperationException("Укажіть причину скасування.");
+            using (var connection = Database.OpenConnection())
+            using (var tx = Database.BeginWriteTransaction(connection))
+            {
+                OutPOSt.Infrastructure.DirectorAccess.Demand(connection, tx, actor);
+                if (Execute(connection, tx, "UPDATE director_payroll_documents SET status='Cancelled',cancel_reason=@reason,cancelled_by=@user,cancelled_at=@now WHERE id=@id AND status='Saved';",
+                    "@reason", reason, "@user", actor.Id, "@now", DateTime.UtcNow.ToString("o"), "@id", documentId) != 1)
+                    throw new InvalidOperationException("Скасувати можна лише збережений, ще не виплачений розрахунок.");
+                OutPOSt.Infrastructure.Accounting.AccountingOutboxWriter.EnqueuePayrollSnapshot(connection, tx, documentId);
+                TestBeforeCommit?.Invoke();
+                tx.Commit();
+            }
+        }
+
+        public List<PayrollDocument> Documents(User actor)
+        {
+            OutPOSt.Infrastructure.DirectorAccess.Demand(actor);
+            var result = new List<PayrollDocument>();
+            using (var connection = Database.OpenConnection())
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = @"SELECT d.id,d.employee_id,COALESCE(u.display_name,''),d.from_date,d.to_date,d.status,CAST(d.accrued AS TEXT),CAST(d.payable AS TEXT),CAST(d.paid_amount AS TEXT),d.created_at,d.paid_at,d.cancelled_at,d.cancel_reason
+FROM director_payroll_documents d LEFT JOIN users u ON u.id=d.employee_id ORDER BY d.id DESC LIMIT 500;";
+                using (var reader = command.ExecuteReader())
+                    while (reader.Read())
+                        result.Add(new PayrollDocument
+                        {
+                            Id = reader.GetInt64(0), EmployeeId = reader.GetInt64(1), Employee = reader.GetString(2), PeriodFrom = reader.GetString(3), PeriodToExclusive = reader.GetString(4),
+                            Status = reader.GetString(5), Accrued = Dec(reader.GetString(6)), Payable = Dec(reader.GetString(7)), PaidAmount = reader.IsDBNull(8) ? (decimal?)null : Dec(reader.GetString(8)),
+                            CreatedAt = reader.GetString(9), PaidAt = reader.IsDBNull(10) ? null : reader.GetString(10), CancelledAt = reader.IsDBNull(11) ? null : reader.GetString(11), CancelReason = reader.IsDBNull(12) ? null : reader.GetString(12)
+                        });
+            }
+            return result;
+        }
+
+        public bool SelfPaymentEnabled(User actor)
+        {
+            OutPOSt.Infrastructure.DirectorAccess.Demand(actor);
+            using (var connection = Database.OpenConnection()) return SelfPaymentOn(connection, null);
+        }
+
+        public void SetSelfPaymentEnabled(User actor, bool enabled)
+        {
+            using (var connection = Database.OpenConnection())
+            using (var tx = Database.BeginWriteTransaction(connection))
+            {
+                OutPOSt.Infrastructure.DirectorAccess.Demand(connection, tx, actor);
+                Execute(connection, tx, "INSERT INTO app_meta(key,value) VALUES(@k,@v) ON CONFLICT(key) DO UPDATE SET value=excluded.value;", "@k", SelfPaymentKey, "@v", enabled ? "1" : "0");
+                tx.Commit();
+            }
+        }
+
+        /// <summary>Whether the cashier may take today's own pay from this register now; never throws.</summary>
+        public bool CanWithdrawOwn(User actor, long register)
+        {
+            try
+            {
+                using (var connection = Database.OpenConnection()) { RequireOwn(connection, null, actor, register); return true; }
+            }
+            catch (Exception ex) when (ex is InvalidOperationException || ex is UnauthorizedAccessException || ex is SqliteException) { return false; }
+        }
+
+        /// <summary>Today's calculation of the cashier's own pay.</summary>
+        public PayrollPreview PreviewOwn(User actor, long register)
+        {
+            using (var connection = Database.OpenConnection())
+            {
+                RequireOwn(connection, null, actor, register);
+                return PreviewIn(connection, null, OwnInput(actor));
+            }
+        }
+
+        /// <summary>
+        /// Takes today's own pay from the register: the calculation is repeated inside the
+        /// transaction and must still match the one shown; the document, the cash withdrawal and
+        /// the accounting snapshot are written together. A retry with the same operation id
+        /// returns the document already saved.
+        /// </summary>
+        public long WithdrawOwn(User actor, long register, PayrollPreview preview, decimal amount, string reason, Guid operation)
+        {
+            if (preview == null) throw new InvalidOperationException("Оновіть розрахунок перед виплатою.");
+            reason = (reason ?? "").Trim();
+            amount = Money(amount);
+            if (amount <= 0m) throw new InvalidOperationException("Сума виплати має бути більшою за нуль.");
+            using (var connection = Database.OpenConnection())
+            using (var tx = Database.BeginWriteTransaction(connection))
+            {
+                var existing = DocumentByRequest(connection, tx, operation);
+                if (existing.HasValue) { tx.Commit(); return existing.Value; }
+                var shift = RequireOwn(connection, tx, actor, register);
+                var current = PreviewIn(connection, tx, OwnInput(actor));
+                if (current.Payable != preview.Payable || current.Rule.Revision != preview.Rule.Revision) throw new InvalidOperationException("Розрахунок змінився. Оновіть розрахунок перед виплатою.");
+                if (amount != current.Payable && reason.Length == 0) throw new InvalidOperationException("Укажіть обов'язкову причину зміни суми.");
+                var expected = CashRepository.ExpectedForShift(connection, tx, shift);
+                if (expected + 0.004m < amount) throw new InvalidOperationException("У касі недостатньо готівки. Очікується: " + expected.ToString("N2") + OutPOSt.Infrastructure.LocalizationService.T(" грн."));
+                var now = DateTime.UtcNow.ToString("o");
+                var id = InsertDocument(connection, tx, operation, "Self", current, "Paid", actor.Id, now);
+                var movement = CashRepository.InsertMovement(connection, tx, shift, register, "CashOut", -amount, "PayrollDocument", id, "Зарплатня: " + current.Employee, actor.Id, now);
+                Execute(connection, tx, "UPDATE director_payroll_documents SET paid_amount=@amount,cash_movement_id=@movement,cash_shift_id=@shift,adjustment_reason=@reason,paid_by=@user,paid_at=@now WHERE id=@id;",
+                    "@amount", amount.ToString(CultureInfo.InvariantCulture), "@movement", movement, "@shift", shift, "@reason", amount == current.Payable ? null : reason, "@user", actor.Id, "@now", now, "@id", id);
+                OutPOSt.Infrastructure.Accounting.AccountingOutboxWriter.EnqueuePayrollSnapshot(connection, tx, id);
+                TestBeforeCommit?.Invoke();
+                tx.Commit();
+                return id;
+            }
+        }
+
+        private static PayrollInput OwnInput(User actor)
+        {
+            return new PayrollInput { EmployeeId = actor.Id, Range = new AnalyticsQuery { Period = "Custom", FromLocal = DateTime.Today, ToLocalExclusive = DateTime.Today.AddDays(1), AsOfLocal = DateTime.Now } };
+        }
+
+        /// <summary>
+        /// The conditions of a self payout: the setting is on, the director module is on, the
+        /// profile may withdraw cash, has saved terms, has its own open shift on this register
+        /// and has not been paid for today. Returns the open shift.
+        /// </summary>
+        private static long RequireOwn(SqliteConnection connection, SqliteTransaction tx, User actor, long register)
+        {
+            if (actor == null || actor.Id <= 0) throw new UnauthorizedAccessException("Увійдіть у свій профіль.");
+            if (!SelfPaymentOn(connection, tx)) throw new InvalidOperationException("Самостійна виплата зарплатні вимкнена директором.");
+            if (!OutPOSt.Infrastructure.ModuleRuntime.IsEnabled("director-network")) throw new InvalidOperationException("Увімкніть модуль «Кабінет директора та мережа».");
+            if (!OutPOSt.Security.PermissionService.Has(actor, "cash.movement")) throw new UnauthorizedAccessException("Немає права на вилучення готівки.");
+            if (ReadRule(connection, tx, actor.Id) == null) throw new InvalidOperationException("Для вашого профілю не налаштовані умови зарплатні.");
+            long shift;
+            using (var command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = "SELECT id FROM cash_shifts WHERE cash_register_id=@register AND status='Open' AND opened_by=@user ORDER BY id DESC LIMIT 1;";
+                command.Parameters.AddWithValue("@register", register);
+                command.Parameters.AddWithValue("@user", actor.Id);
+                var value = command.ExecuteScalar();
+                if (value == null || value == DBNull.Value) throw new InvalidOperationException("Потрібна власна відкрита касова зміна на цій касі.");
+                shift = Convert.ToInt64(value);
+            }
+            using (var command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = "SELECT COUNT(*) FROM director_payroll_documents WHERE employee_id=@user AND kind='Self' AND from_date=@day AND status<>'Cancelled';";
+                command.Parameters.AddWithValue("@user", actor.Id);
+                command.Parameters.AddWithValue("@day", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+                if (Convert.ToInt64(command.ExecuteScalar()) > 0) throw new InvalidOperationException("Зарплатню за сьогодні вже виплачено.");
+            }
+            return shift;
+        }
+
+        private static bool SelfPaymentOn(SqliteConnection connection, SqliteTransaction tx)
+        {
+            using (var command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = "SELECT value FROM app_meta WHERE key=@k;";
+                command.Parameters.AddWithValue("@k", SelfPaymentKey);
+                return Convert.ToString(command.ExecuteScalar()) == "1";
+            }
+        }
+
+        private static PayrollPreview PreviewIn(SqliteConnection connection, SqliteTransaction tx, PayrollInput input)
+        {
+            var employee = RequireEmployee(connection, tx, input.EmployeeId);
+            var rule = ReadRule(connection, tx, input.EmployeeId) ?? throw new InvalidOperationException("Спершу налаштуйте умови зарплатні працівника.");
+            var facts = ReadFacts(connection, tx, rule, input.EmployeeId, input.Range);
+            return Calculate(employee, rule, input, facts);
+        }
+
+        private static string RequireEmployee(SqliteConnection connection, SqliteTransaction tx, long employeeId)
+        {
+            using (var command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = "SELECT display_name FROM users WHERE id=@id;";
+                command.Parameters.AddWithValue("@id", employeeId);
+                return command.ExecuteScalar() as string ?? throw new InvalidOperationException("Працівника не знайдено.");
+            }
+        }
+
+        private static PayrollRule ReadRule(SqliteConnection connection, SqliteTransaction tx, long employeeId)
+        {
+            using (var command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = "SELECT rule_json,revision FROM director_payroll_rules WHERE employee_id=@id;";
+                command.Parameters.AddWithValue("@id", employeeId);
+                using (var reader = command.ExecuteReader())
+                {
+                    if (!reader.Read()) return null;
+                    var rule = new JavaScriptSerializer().Deserialize<PayrollRule>(reader.GetString(0));
+                    rule.EmployeeId = employeeId; rule.Revision = reader.GetString(1);
+                    if (rule.Tiers == null) rule.Tiers = new List<PayrollTier>();
+                    return rule;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Shift time of the profile inside the period (overlapping shifts on several registers
+        /// counted once, an open shift up to now) and the turnover of the rule's scope per local
+        /// day.
+        /// </summary>
+        internal static PayrollFacts ReadFacts(SqliteConnection connection, SqliteTransaction tx, PayrollRule rule, long employeeId, AnalyticsQuery range)
+        {
+            var from = range.FromLocal;
+            var to = range.ToLocalExclusive;
+            var now = DateTime.Now;
+            var end = to < now ? to : now;
+            var facts = new PayrollFacts();
+            var intervals = new List<Tuple<DateTime, DateTime>>();
+            using (var command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = "SELECT opened_at,closed_at FROM cash_shifts WHERE opened_by=@user AND julianday(opened_at)<julianday(@to) AND (closed_at IS NULL OR julianday(closed_at)>julianday(@from));";
+                command.Parameters.AddWithValue("@user", employeeId);
+                command.Parameters.AddWithValue("@from", from.ToUniversalTime().ToString("o"));
+                command.Parameters.AddWithValue("@to", to.ToUniversalTime().ToString("o"));
+                using (var reader = command.ExecuteReader())
+                    while (reader.Read())
+                    {
+                        var opened = Local(reader.GetString(0));
+                        var closed = reader.IsDBNull(1) ? (DateTime?)null : Local(reader.GetString(1));
+                        if (opened >= from && opened < to) facts.Shifts++;
+                        if (!closed.HasValue) facts.OpenShifts++;
+                        var a = opened < from ? from : opened;
+                        var b = closed ?? now; if (b > end) b = end;
+                        if (b > a) intervals.Add(Tuple.Create(a, b));
+                    }
+            }
+            var worked = new HashSet<DateTime>();
+            double hours = 0;
+            DateTime? start = null, stop = null;
+            foreach (var interval in intervals.OrderBy(x => x.Item1).Concat(new[] { Tuple.Create(DateTime.MaxValue, DateTime.MaxValue) }))
+            {
+                if (start.HasValue && interval.Item1 <= stop.Value) { if (interval.Item2 > stop.Value) stop = interval.Item2; continue; }
+                if (start.HasValue)
+                {
+                    hours += (stop.Value - start.Value).TotalHours;
+                    for (var day = start.Value.Date; day < stop.Value; day = day.AddDays(1)) worked.Add(day);
+                }
+                start = interval.Item1; stop = interval.Item2;
+            }
+            facts.Hours = decimal.Round((decimal)hours, 2, MidpointRounding.AwayFromZero);
+            facts.Days = worked.Count;
+
+            var personal = rule.RevenueScope != "Store";
+            var days = new SortedDictionary<DateTime, PayrollDay>();
+            PayrollDay Day(DateTime at) { var key = at.Date; if (!days.TryGetValue(key, out var day)) days[key] = day = new PayrollDay { Date = key.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) }; return day; }
+            using (var command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = @"
+SELECT 0,s.created_at,CAST(s.total_amount AS TEXT),
+ CAST(COALESCE((SELECT SUM(CAST(i.line_total AS REAL)-CAST(i.quantity AS REAL)*CAST(i.unit_cost AS REAL)) FROM sale_items i WHERE i.sale_id=s.id),0) AS TEXT),
+ CAST(COALESCE((SELECT SUM(CAST(p.amount AS REAL)) FROM payments p WHERE p.sale_id=s.id AND p.payment_type<>'Debt'),0) AS TEXT)
+FROM sales s WHERE s.status='Posted' AND julianday(s.created_at)>=julianday(@from) AND julianday(s.created_at)<julianday(@to) AND (@all=1 OR s.created_by=@user)
+UNION ALL
+SELECT 1,r.created_at,CAST(r.total_amount AS TEXT),
+ CAST(COALESCE((SELECT SUM(CAST(i.line_total AS REAL)-CAST(i.quantity AS REAL)*CAST(i.unit_cost AS REAL)) FROM sale_return_items i WHERE i.return_id=r.id),0) AS TEXT),
+ CAST(COALESCE((SELECT SUM(CAST(p.amount AS REAL)) FROM sale_return_payments p WHERE p.return_id=r.id AND p.payment_type<>'Debt'),0) AS TEXT)
+FROM sale_returns r WHERE r.status='Posted' AND julianday(r.created_at)>=julianday(@from) AND julianday(r.created_at)<julianday(@to) AND (@all=1 OR r.created_by=@user);";
+                command.Parameters.AddWithValue("@from", from.ToUniversalTime().ToString("o"));
+                command.Parameters.AddWithValue("@to", to.ToUniversalTime().ToString("o"));
+                command.Parameters.AddWithValue("@all", personal ? 0 : 1);
+                command.Parameters.AddWithValue("@user", employeeId);
+                using (var reader = command.ExecuteReader())
+                    while (reader.Read())
+                    {
+                        var isReturn = reader.GetInt64(0) == 1;
+                        var day = Day(Local(reader.GetString(1)));
+                        decimal total = Dec(reader.GetString(2)), profit = Money(Dec(reader.GetString(3))), paid = Money(Dec(reader.GetString(4)));
+                        if (isReturn)
+                        {
+                            day.Returns += total; facts.Returns += total;
+                            if (rule.DeductReturns) { facts.GrossProfit -= profit; facts.Paid -= paid; }
+                        }
+                        else { day.Sales += total; facts.Sales += total; facts.GrossProfit += profit; facts.Paid += paid; }
+                    }
+            }
+            foreach (var date in worked) Day(date);
+            foreach (var pair in days)
+            {
+                pair.Value.Turnover = pair.Value.Sales - (rule.DeductReturns ? pair.Value.Returns : 0m);
+                pair.Value.Worked = personal || worked.Contains(pair.Key);
+            }
+            facts.Daily = days.Values.ToList();
+            return facts;
+        }
+
+        private static long InsertDocument(SqliteConnection connection, SqliteTransaction tx, Guid operation, string kind, PayrollPreview preview, string status, long user, string now)
+        {
+            using (var command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = @"INSERT INTO director_payroll_documents(request_id,kind,employee_id,from_date,to_date,status,snapshot_json,accrued,payable,created_by,created_at)
+VALUES(@request,@kind,@employee,@from,@to,@status,@json,@accrued,@payable,@user,@now); SELECT last_insert_rowid();";
+                command.Parameters.AddWithValue("@request", operation.ToString("D"));
+                command.Parameters.AddWithValue("@kind", kind);
+                command.Parameters.AddWithValue("@employee", preview.Input.EmployeeId);
+                command.Parameters.AddWithValue("@from", preview.Input.Range.FromLocal.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+                command.Parameters.AddWithValue("@to", preview.Input.Range.ToLocalExclusive.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+                command.Parameters.AddWithValue("@status", status);
+                command.Parameters.AddWithValue("@json", Json(preview));
+                command.Parameters.AddWithValue("@accrued", preview.Accrued.ToString(CultureInfo.InvariantCulture));
+                command.Parameters.AddWithValue("@payable", preview.Payable.ToString(CultureInfo.InvariantCulture));
+                command.Parameters.AddWithValue("@user", user);
+                command.Parameters.AddWithValue("@now", now);
+                return Convert.ToInt64(command.ExecuteScalar());
+            }
+        }
+
+        private static long? DocumentByRequest(SqliteConnection connection, SqliteTransaction tx, Guid operation)
+        {
+            using (var command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = "SELECT id FROM director_payroll_documents WHERE request_id=@request;";
+                command.Parameters.AddWithValue("@request", operation.ToString("D"));
+                var value = command.ExecuteScalar();
+                return value == null || value == DBNull.Value ? (long?)null : Convert.ToInt64(value);
+            }
+        }
+
+        private static int Execute(SqliteConnection connection, SqliteTransaction tx, string sql, params object[] pairs)
+        {
+            using (var command = connection.CreateCommand())
+            {
+                command.Transaction = tx;
+                command.CommandText = sql;
+                for (var i = 0; i < pairs.Length; i += 2) command.Parameters.AddWithValue((string)pairs[i], pairs[i + 1] ?? DBNull.Value);
+                return command.ExecuteNonQuery();
+            }
+        }
+
+        private static DateTime Local(string stored)
+        {
+            return DateTime.Parse(stored, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal).ToLocalTime();
+        }
+
+        private static decimal Dec(string value)
+        {
+            return decimal.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture);
         }
 
         private static decimal Money(decimal value) { return decimal.Round(value, 2, MidpointRounding.AwayFromZero); }

@@ -61,14 +61,17 @@ namespace OutPOSt.Infrastructure
                 try
                 {
                     DemandManager(connection, tx, userId, "збереження постачальника");
+                    // SQLite's NOCASE folds only Latin letters, so names are compared here, where
+                    // "АГРО" and "агро" count as one name too.
                     using (var command = connection.CreateCommand())
                     {
                         command.Transaction = tx;
-                        command.CommandText = "SELECT id FROM suppliers WHERE name=@name COLLATE NOCASE AND id<>@id LIMIT 1;";
-                        command.Parameters.AddWithValue("@name", name);
+                        command.CommandText = "SELECT name FROM suppliers WHERE id<>@id;";
                         command.Parameters.AddWithValue("@id", supplier.Id);
-                        if (command.ExecuteScalar() != null)
-                            throw new InvalidOperationException("Постачальник «" + name + "» уже є у списку.");
+                        using (var reader = command.ExecuteReader())
+                            while (reader.Read())
+                                if (string.Equals(reader.GetString(0).Trim(), name, StringComparison.CurrentCultureIgnoreCase))
+                                    throw new InvalidOperationException("Постачальник «" + name + "» уже є у списку.");
                     }
 
                     string now = DateTime.UtcNow.ToString("o");
