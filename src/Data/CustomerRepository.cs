@@ -338,7 +338,8 @@ WHERE d.customer_id=@id ORDER BY d.created_at, d.id;", "@id", customerId))
         private static List<long> Allocate(SqliteConnection connection, SqliteTransaction tx, long customerId, long reductionId, decimal amount,
             string tender, IList<DebtPaymentAllocation> requested, long userId, string now, string forcedKind = null)
         {
-            var lots = Outstanding(connection, tx, customerId);
+            // The lots are read the same way the MINI debt queue reads them, so both agree on what is owed.
+            var lots = MiniT400DebtRepository.Outstanding(connection, tx, customerId);
             var plan = new List<KeyValuePair<DebtPaymentAllocation, decimal>>();
             if (requested != null)
             {
@@ -380,46 +381,6 @@ VALUES(@payment,@credit,@sale,@kopecks,@tender,@kind,@now);",
                 if (lot.SourceSaleId.HasValue && lot.Remaining - item.Value <= 0.004m) settled.Add(lot.SourceSaleId.Value);
             }
             return settled;
-        }
-
-        /// <summary>
-        /// Credit operations (credit sales, opening debts, positive corrections) with what is still
-        /// owed on each: the original amount less its allocated reductions and less returns of the
-        /// sale credited against the debt.
-        /// </summary>
-        private static List<DebtPaymentAllocation> Outstanding(SqliteConnection connection, SqliteTransaction tx, long customerId)
-        {
-            var lots = new List<DebtPaymentAllocation>();
-            using (var command = Command(connection, tx, @"
-SELECT d.id, d.sale_id, COALESCE(s.number, d.transaction_type), d.created_at, d.due_date, d.amount,
-       COALESCE((SELECT SUM(a.amount_kopecks) FROM debt_payment_allocations a WHERE a.credit_debt_transaction_id=d.id),0),
-       CASE WHEN d.sale_id IS NULL THEN 0 ELSE COALESCE((SELECT -SUM(CAST(r.amount AS REAL)) FROM customer_debt_transactions r
-            WHERE r.customer_id=d.customer_id AND r.transaction_type='SaleReturn' AND r.sale_id=d.sale_id),0) END
-FROM customer_debt_transactions d
-LEFT JOIN sales s ON s.id=d.sale_id
-WHERE d.customer_id=@customer AND CAST(d.amount AS REAL) > 0 AND d.transaction_type<>'SaleReturn'
-ORDER BY d.created_at, d.id;", "@customer", customerId))
-            using (var reader = command.ExecuteReader())
-            {
-                while (reader.Read())
-                {
-                    decimal original = ToDecimal(reader.GetValue(5));
-                    decimal remaining = decimal.Round(original - reader.GetInt64(6) / 100m - ToDecimal(reader.GetValue(7)), 2);
-                    if (remaining <= 0.004m) continue;
-                    lots.Add(new DebtPaymentAllocation
-                    {
-                        CreditTransactionId = reader.GetInt64(0),
-                        SourceSaleId = reader.IsDBNull(1) ? (long?)null : reader.GetInt64(1),
-                        Document = reader.GetString(2),
-                        CreatedAt = ParseDate(reader.GetString(3)),
-                        DueDate = reader.IsDBNull(4) ? (DateTime?)null : ParseDay(reader.GetString(4)),
-                        OriginalAmount = original,
-                        Remaining = remaining,
-                        Kind = reader.IsDBNull(1) ? "LegacyOpeningDebt" : "CreditSale"
-                    });
-                }
-            }
-            return lots;
         }
 
         /// <summary>Outstanding debt past its due date, with repayments covering the oldest operations first.</summary>

@@ -221,10 +221,13 @@ WHERE s.customer_id=@customer AND d.status='NeedsManualFiscalization' ORDER BY d
 
         // ---- internals -------------------------------------------------------------------
 
+        /// <summary>
+        /// Credit lots (credit sales, opening debts) with what is still owed on each: the original
+        /// amount less its allocated reductions and less returns of the sale credited to the debt.
+        /// </summary>
         internal static List<DebtPaymentAllocation> Outstanding(SqliteConnection connection, SqliteTransaction tx, long customerId)
         {
             var lots = new List<DebtPaymentAllocation>();
-            long balance;
             using (SqliteCommand command = connection.CreateCommand())
             {
                 command.Transaction = tx;
@@ -262,25 +265,6 @@ ORDER BY d.created_at,d.id;";
                         });
                     }
                 }
-            }
-            using (SqliteCommand command = connection.CreateCommand())
-            {
-                command.Transaction = tx;
-                command.CommandText = "SELECT COALESCE(SUM(CAST(amount AS REAL)),0) FROM customer_debt_transactions WHERE customer_id=@customer;";
-                command.Parameters.AddWithValue("@customer", customerId);
-                balance = Kopecks(Convert.ToDecimal(command.ExecuteScalar(), CultureInfo.InvariantCulture));
-            }
-            // Reductions that were never allocated (older repayments) are taken from the oldest
-            // lots, so the lots never promise more than the customer's balance.
-            long unmapped = lots.Sum(x => Kopecks(x.Remaining)) - Math.Max(0, balance);
-            foreach (DebtPaymentAllocation lot in lots)
-            {
-                if (unmapped <= 0) break;
-                long part = Math.Min(unmapped, Kopecks(lot.Remaining));
-                if (part <= 0) continue;
-                lot.Remaining -= part / 100m;
-                lot.HasUnmappedReduction = true;
-                unmapped -= part;
             }
             return lots.Where(x => x.Remaining > 0m).ToList();
         }
@@ -407,13 +391,6 @@ UNION ALL SELECT 'P',payment_type,CAST(amount AS TEXT),'' FROM (SELECT * FROM pa
                             .Append(reader.GetValue(2)).Append('|').Append(reader.GetValue(3)).Append('\n');
             }
             return Sha256(text.ToString());
-        }
-
-        private static string TenderOf(string paymentType)
-        {
-            if (string.Equals(paymentType, "Cash", StringComparison.OrdinalIgnoreCase)) return "Cash";
-            if (string.Equals(paymentType, "Card", StringComparison.OrdinalIgnoreCase)) return "Card";
-            return "Other";
         }
 
         private static long Kopecks(decimal value)

@@ -50,14 +50,14 @@ namespace OutPOSt.Infrastructure
         private readonly BackupSettingsService _settings = new BackupSettingsService();
 
         /// <summary>The database that is copied and replaced.</summary>
-        internal static string WorkingDatabasePath => AppPaths.DatabasePath; // PENDING-DB: Database.EffectiveDatabasePath
+        internal static string WorkingDatabasePath => Database.EffectiveDatabasePath;
 
         /// <summary>
         /// Local copies live in Backups\Local. An isolated database (self-test sandbox, automated
         /// tests) keeps its copies next to itself, away from the shop's own backups.
         /// </summary>
         public static string LocalBackupDirectory =>
-            false // PENDING-DB: Database.IsDatabasePathOverridden
+            Database.IsDatabasePathOverridden
                 ? Path.Combine(Path.GetDirectoryName(WorkingDatabasePath) ?? AppPaths.DataDirectory, "Backups")
                 : Path.Combine(AppPaths.BackupDirectory, "Local");
 

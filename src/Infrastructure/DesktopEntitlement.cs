@@ -88,6 +88,21 @@ namespace OutPOSt.Infrastructure
         /// QA only: replaces the decision for the current async context, read through the delegate
         /// on each check. Allowed only inside an automated-test database scope.
         /// </summary>
+        /// <summary>
+        /// Asks the trial server for this PC's signed trial week and records it in the protected
+        /// trial state; asking again returns the same week, never a new one.
+        /// </summary>
+        public static async Task<TrialAccessDecision> ActivateTrialAsync(CancellationToken cancellation)
+        {
+            string computer = new ComputerIdentityService().GetComputerId();
+            TrialActivationReply reply;
+            using (var client = new TrialActivationClient()) reply = await client.ActivateAsync(computer, cancellation).ConfigureAwait(false);
+            var store = new TrialProtectedStateStore(System.IO.Path.Combine(AppPaths.DataDirectory, "trial-state.dat"), computer);
+            var decision = new TrialRuntimeEngine(computer, LicenseService.ResolvePublicKey, store, new TrialSystemClock()).AcceptServerResponse(reply);
+            NotifyChanged();
+            return decision;
+        }
+
         internal static IDisposable UseQaDecision(Func<TrialAccessDecision> decision)
         {
             if (decision == null) throw new ArgumentNullException("decision");

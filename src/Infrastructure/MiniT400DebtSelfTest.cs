@@ -525,7 +525,7 @@ namespace OutPOSt.Infrastructure
                     Items = new List<SaleItem> { new SaleItem { ProductId = productId, InternalCode = "12081", ProductName = "Банка 0,5л", UnitName = "шт", Quantity = 15M, UnitPrice = 13M } },
                     Payments = new List<Payment> { new Payment { PaymentType = "Cash", Amount = 195M } }
                 };
-                new SaleRepository().PostSale(sale, 1, false, hardwareFiscalizationPending: move == 1);
+                new SaleRepository().PostSale(sale, 1, false, enqueueMiniT400Receipt: move == 1);
             }
             MiniT400Repository queue = new MiniT400Repository();
             // Marks the second sale Done on the device, at counter 3142 to 3143, so it can be
@@ -540,7 +540,7 @@ namespace OutPOSt.Infrastructure
                 {
                     SaleId = sale.Id, Items = new List<SaleReturnItem> { item },
                     Payments = new List<ReturnPayment> { new ReturnPayment { PaymentType = "Cash", Amount = 195M } }
-                }, 1, false, hardwareFiscalizationPending: true);
+                }, 1, false, enqueueMiniT400Return: true);
             // The return is already committed here; the device rejection only
             // puts its fiscal job into review.
             queue.BeginReturn(returnId, 3181);
@@ -570,7 +570,7 @@ namespace OutPOSt.Infrastructure
             if (cash > 0) sale.Payments.Add(new Payment { PaymentType = "Cash", Amount = cash });
             if (card > 0) sale.Payments.Add(new Payment { PaymentType = "Card", Amount = card });
             if (total > cash + card) sale.Payments.Add(new Payment { PaymentType = "Debt", Amount = total - cash - card });
-            new SaleRepository().PostSale(sale, 1, false, hardwareFiscalizationPending: hardware);
+            new SaleRepository().PostSale(sale, 1, false, enqueueMiniT400Receipt: hardware);
             return sale;
         }
 
@@ -580,7 +580,7 @@ namespace OutPOSt.Infrastructure
             SaleReturnItem item = returns.GetReturnableItems(saleId).Single();
             // Always returns one unit for 100, matching the 100 unit price.
             item.Quantity = 1;
-            return returns.PostReturn(new SaleReturn { SaleId = saleId, Items = new List<SaleReturnItem> { item }, Payments = new List<ReturnPayment> { new ReturnPayment { PaymentType = type, Amount = 100M } } }, 1, false, hardwareFiscalizationPending: hardware);
+            return returns.PostReturn(new SaleReturn { SaleId = saleId, Items = new List<SaleReturnItem> { item }, Payments = new List<ReturnPayment> { new ReturnPayment { PaymentType = type, Amount = 100M } } }, 1, false, enqueueMiniT400Return: hardware);
         }
 
         private static MiniT400Service Service(Func<MiniT400Settings, IMiniT400FiscalClient> factory)

@@ -285,7 +285,7 @@ namespace OutPOSt.Views
                 // while the prompt is open; the finally block reloads again after IsEnabled is
                 // restored.
                 Reload();
-                MiniT400ShiftReportPrompt.Offer(_currentUser, Window.GetWindow(this));
+                MiniT400ShiftReportPrompt.Offer(_currentUser, Window.GetWindow(this), false);
                 if (result2.LinkedMode)
                 {
                     MessageBox.Show(result2.Message + (string.IsNullOrWhiteSpace(result2.Warning) ? string.Empty : "\n\n" + result2.Warning),
@@ -432,7 +432,7 @@ namespace OutPOSt.Views
             {
                 // The shift report prompt is offered before closing, including the zero report, so
                 // it runs while the fiscal shift is still open.
-                MiniT400ShiftReportPrompt.Offer(_currentUser, Window.GetWindow(this), includeZeroReport: true);
+                MiniT400ShiftReportPrompt.Offer(_currentUser, Window.GetWindow(this), closing: true);
                 ShiftDetailsText.Text = _shiftCoordinator.IsLinkedModeEnabled()
                     ? "Перевіряю фіскальну чергу та закриваю Checkbox…"
                     : "Закриваю касову зміну…";

@@ -24,7 +24,6 @@ using PrintDialog = System.Windows.Controls.PrintDialog;
 using TextBlockAlias = System.Windows.Controls.TextBlock;
 using TextBox = System.Windows.Controls.TextBox;
 using OutPOSt.Security;
-using OutPOSt.ViewModels;
 using MessageBox = System.Windows.MessageBox;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;

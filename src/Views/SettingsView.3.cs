@@ -39,7 +39,7 @@ using OutPOSt.Security;
 
 namespace OutPOSt.Views
 {
-    public partial class SettingsView : UserControl, System.Windows.Markup.IComponentConnector
+    public partial class SettingsView : UserControl
     {
         /// <summary>
         /// Only a super admin may rotate the secret. The guard is repeated in every handler, so it

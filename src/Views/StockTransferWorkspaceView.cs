@@ -116,7 +116,7 @@ public sealed class StockTransferWorkspaceView : System.Windows.Controls.UserCon
         {
             bar.ColumnDefinitions.Add(new() { Width = width });
         }
-        var fields = new[] { TransferUi.Label("Пошук:", _search), _state, _source, _destination, _period };
+        var fields = new System.Windows.FrameworkElement[] { TransferUi.Label("Пошук:", _search), _state, _source, _destination, _period };
         for (var index = 0; index < fields.Length; index++)
         {
             fields[index].Margin = new System.Windows.Thickness(0, 0, 4, 0);
@@ -388,7 +388,7 @@ public sealed class StockTransferWorkspaceView : System.Windows.Controls.UserCon
             }
             // The revision of the copy loaded in Detail goes with the request together with the
             // reason and the acting user.
-            _repo.Dispatch(new() { TransferId = t.Id, Revision = t.Revision, Reason = reason }, _user.Id);
+            _repo.Dispatch(new OutPOSt.Models.TransferOperation { TransferId = t.Id, Revision = t.Revision, Reason = reason }, _user.Id);
             CurrentLoad = ReloadAsync();
         }
         catch (Exception error)
@@ -430,7 +430,7 @@ public sealed class StockTransferWorkspaceView : System.Windows.Controls.UserCon
             }
             // Like dispatch, cancelling sends the revision the view loaded together with the
             // reason.
-            _repo.CancelDraft(new() { TransferId = t.Id, Revision = t.Revision, Reason = reason }, _user.Id);
+            _repo.CancelDraft(new OutPOSt.Models.TransferOperation { TransferId = t.Id, Revision = t.Revision, Reason = reason }, _user.Id);
             CurrentLoad = ReloadAsync();
         }
         catch (Exception error)

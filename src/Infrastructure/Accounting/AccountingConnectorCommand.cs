@@ -133,7 +133,7 @@ namespace OutPOSt.Infrastructure.Accounting
                     var request = context.Request;
                     var remote = request.RemoteEndPoint?.Address;
                     if (remote == null || (configuration.Mode == "SamePc" && !IPAddress.IsLoopback(remote))
-                        || (configuration.Mode == "LanVpn" && !IPAddress.IsLoopback(remote) && !configuration.AllowedRemoteAddresses.Contains(remote.ToString())))
+                        || (configuration.Mode == "LanVpn" && !IPAddress.IsLoopback(remote) && !AccountingLanVpnProvisioningPolicy.Allows(configuration.AllowedRemoteAddresses, remote)))
                     { Reply(response, 403, new { Error = "Адресу клієнта не дозволено." }); return; }
                     var header = request.Headers["Authorization"] ?? "";
                     if (!header.StartsWith("Bearer ", StringComparison.Ordinal) || !configuration.TokenMatches(header.Substring(7).Trim()))

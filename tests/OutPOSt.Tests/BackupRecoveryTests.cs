@@ -1,0 +1,204 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using Microsoft.Data.Sqlite;
+using OutPOSt.Infrastructure;
+using OutPOSt.Models;
+using Xunit;
+
+namespace OutPOSt.Tests
+{
+    /// <summary>
+    /// The data folder is process-wide (OUTPOST_QA_DATA_DIRECTORY), so these tests run alone.
+    /// </summary>
+    [CollectionDefinition("BackupRecovery", DisableParallelization = true)]
+    public sealed class BackupRecoveryCollection { }
+
+    [Collection("BackupRecovery")]
+    public sealed class BackupRecoveryTests : IDisposable
+    {
+        private readonly string _root;
+        private readonly string _previousDataDirectory;
+
+        public BackupRecoveryTests()
+        {
+            _root = Path.Combine(Path.GetTempPath(), "OutPOSt-BackupTests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(_root);
+            _previousDataDirectory = Environment.GetEnvironmentVariable(AppPaths.QaDataDirectoryVariable);
+            Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _root);
+            AppPaths.EnsureDataLayoutAndMigrateLegacy();
+            Database.Initialize();
+        }
+
+        public void Dispose()
+        {
+            SqliteConnection.ClearAllPools();
+            Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _previousDataDirectory);
+            try { Directory.Delete(_root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
+
+        [Fact]
+        public void BackupIsCreatedVerifiedAndRestored()
+        {
+            var service = new BackupService();
+            InsertCategory("До копії");
+
+            BackupInfo backup = service.CreateManualBackup();
+            Assert.True(File.Exists(backup.FilePath));
+            Assert.StartsWith(Path.Combine(AppPaths.BackupDirectory, "Local"), backup.FilePath);
+            Assert.Equal("ok", service.VerifyBackup(backup.FilePath));
+            Assert.Contains(service.GetBackups(), x => x.FilePath == backup.FilePath && x.Kind == "Ручна");
+
+            InsertCategory("Після копії");
+            BackupInfo safety = service.Restore(backup.FilePath);
+
+            Assert.True(File.Exists(safety.FilePath));
+            Assert.Equal(1L, CountCategories("До копії"));
+            Assert.Equal(0L, CountCategories("Після копії"));
+            // The state replaced by the restore is kept in the safety copy.
+            Assert.Equal("ok", service.VerifyBackup(safety.FilePath));
+        }
+
+        [Fact]
+        public void RecoveryCheckFlagsDamagedDatabaseAndFindsLatestHealthyBackup()
+        {
+            var service = new BackupService();
+            BackupInfo healthy = service.CreateManualBackup();
+            SqliteConnection.ClearAllPools();
+            Database.CheckpointWalAndTruncate();
+            SqliteConnection.ClearAllPools();
+            DamageHeader(AppPaths.DatabasePath);
+
+            var recovery = new StartupRecoveryService();
+            StartupRecoveryResult result = recovery.InspectPreviousSession();
+
+            Assert.False(result.DatabaseWasHealthy);
+            BackupInfo found = recovery.FindLatestHealthyBackup();
+            Assert.Equal(healthy.FilePath, found.FilePath);
+
+            recovery.Restore(result, found);
+            Assert.True(result.DatabaseWasRestored);
+            Assert.Equal("ok", new DatabaseHealthService().CheckStartupReadiness(AppPaths.DatabasePath));
+            // The unreadable database went into a quarantine archive, not a normal backup.
+            Assert.Contains(service.GetBackups(), x => x.FileName.StartsWith("OutPOSt_QUARANTINE_", StringComparison.Ordinal));
+        }
+
+        [Fact]
+        public void LatestHealthyBackupSkipsNewerDamagedCopy()
+        {
+            var service = new BackupService();
+            BackupInfo older = service.CreateManualBackup();
+            BackupInfo newer = service.CreateManualBackup();
+            DamageArchivedDatabase(newer.FilePath);
+
+            Assert.NotEqual("ok", service.VerifyBackup(newer.FilePath));
+            Assert.Equal(older.FilePath, service.FindLatestHealthyBackup().FilePath);
+        }
+
+        [Fact]
+        public void RestoreRefusesDamagedBackupAndKeepsWorkingDatabase()
+        {
+            var service = new BackupService();
+            BackupInfo backup = service.CreateManualBackup();
+            DamageArchivedDatabase(backup.FilePath);
+            InsertCategory("Поточна");
+
+            Assert.Throws<InvalidOperationException>(() => service.Restore(backup.FilePath));
+            Assert.Equal(1L, CountCategories("Поточна"));
+        }
+
+        [Fact]
+        public void InterruptedSwapIsPutBackBeforeTheCheck()
+        {
+            InsertCategory("Перед заміною");
+            SqliteConnection.ClearAllPools();
+            Database.CheckpointWalAndTruncate();
+            SqliteConnection.ClearAllPools();
+            string incoming = AppPaths.DatabasePath + ".restore-incoming-test";
+            File.Move(AppPaths.DatabasePath, incoming);
+            File.Delete(AppPaths.DatabasePath + "-wal");
+            File.Delete(AppPaths.DatabasePath + "-shm");
+
+            StartupRecoveryResult result = new StartupRecoveryService().InspectPreviousSession();
+
+            Assert.True(result.DatabaseWasHealthy);
+            Assert.False(File.Exists(incoming));
+            Assert.Equal(1L, CountCategories("Перед заміною"));
+        }
+
+        [Fact]
+        public void SessionWithoutCleanExitCountsAsUnclean()
+        {
+            var recovery = new StartupRecoveryService();
+            recovery.BeginSession();
+            Assert.True(new StartupRecoveryService().PreviousSessionWasUnclean);
+
+            recovery.EndSession();
+            Assert.False(new StartupRecoveryService().PreviousSessionWasUnclean);
+        }
+
+        [Fact]
+        public void DailyBackupIsMadeOncePerDay()
+        {
+            var service = new BackupService();
+            Assert.NotNull(service.EnsureDailyBackup());
+            Assert.Null(service.EnsureDailyBackup());
+            // A fresh daily copy also covers the intermediate (rolling) copy.
+            Assert.Null(service.EnsureRollingBackup());
+        }
+
+        private static void InsertCategory(string name)
+        {
+            using (SqliteConnection connection = Database.OpenConnection())
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.CommandText = "INSERT INTO product_categories(name) VALUES(@name);";
+                command.Parameters.AddWithValue("@name", name);
+                command.ExecuteNonQuery();
+            }
+        }
+
+        private static long CountCategories(string name)
+        {
+            using (SqliteConnection connection = OpenRaw())
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.CommandText = "SELECT COUNT(*) FROM product_categories WHERE name=@name;";
+                command.Parameters.AddWithValue("@name", name);
+                return (long)command.ExecuteScalar();
+            }
+        }
+
+        private static SqliteConnection OpenRaw()
+        {
+            var connection = new SqliteConnection("Data Source=" + AppPaths.DatabasePath + ";Pooling=False");
+            connection.Open();
+            return connection;
+        }
+
+        private static void DamageHeader(string path)
+        {
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+                stream.Write(new byte[16], 0, 16);
+        }
+
+        private static void DamageArchivedDatabase(string archive)
+        {
+            using (ZipArchive zip = ZipFile.Open(archive, ZipArchiveMode.Update))
+            {
+                ZipArchiveEntry entry = zip.GetEntry("retailpos.db");
+                byte[] content;
+                using (var memory = new MemoryStream())
+                {
+                    using (Stream input = entry.Open()) input.CopyTo(memory);
+                    content = memory.ToArray();
+                }
+                for (int i = 0; i < 16; i++) content[i] = 0;
+                entry.Delete();
+                ZipArchiveEntry replaced = zip.CreateEntry("retailpos.db");
+                using (Stream output = replaced.Open()) output.Write(content, 0, content.Length);
+            }
+        }
+    }
+}
