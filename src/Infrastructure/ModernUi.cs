@@ -339,6 +339,13 @@ namespace OutPOSt.Infrastructure
             Generation++;
         }
 
+        /// <summary>Lets reads deliver again after Deactivate, as a new generation.</summary>
+        public void Activate()
+        {
+            _active = true;
+            Generation++;
+        }
+
         /// <summary>
         /// True when the read succeeded and its result was delivered. A newer read with the same
         /// key, or a Deactivate, makes an older read deliver nothing.

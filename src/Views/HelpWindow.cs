@@ -124,4 +124,41 @@ namespace OutPOSt.Views
             _viewer.Document = document;
         }
     }
+
+    /// <summary>Help of an optional module: a "Довідка" button or the help window opened at the module's topic.</summary>
+    public static class ModuleHelp
+    {
+        private static readonly Dictionary<string, string> Topics = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "purchase-orders", "supplier-orders" },
+            { "module-orders", "supplier-orders" },
+            { "auto-replenishment", "auto-replenishment" },
+            { "multi-location-transfers", "stock-transfers" },
+            { "module-transfers", "stock-transfers" },
+            { "promotions-loyalty", "promotions-loyalty" },
+            { "labels-printing", "labels" },
+            { "batch-expiry", "batches-expiry" },
+            { "advanced-analytics", "analytics-director" },
+            { "director-network", "analytics-director" },
+            { "e-excise", "eexcise-xtrace" },
+            { "native-prro", "native-prro-setup" }
+        };
+
+        public static Button Button(FrameworkElement owner, string moduleKey)
+        {
+            var button = new Button { Content = LocalizationService.T("Довідка"), MinHeight = 34, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 0) };
+            button.SetResourceReference(FrameworkElement.StyleProperty, "ModernSecondaryButtonStyle");
+            button.Click += (s, e) => Open(owner, moduleKey);
+            return button;
+        }
+
+        public static void Open(DependencyObject owner, string moduleKey)
+        {
+            string topic;
+            if (moduleKey == null || !Topics.TryGetValue(moduleKey, out topic)) topic = "module-overview";
+            var window = new HelpWindow(null) { Owner = owner as Window ?? Window.GetWindow(owner) };
+            window.SelectTopic(topic);
+            window.ShowDialog();
+        }
+    }
 }

@@ -43,12 +43,12 @@ namespace OutPOSt.Views
 
                 string details = report.ToDisplayText();
                 foreach (DiagnosticCheckResult item in report.Checks
-                    .Where(x => x.Severity != DiagnosticSeverity.Ok)
+                    .Where(x => x.Severity != DiagnosticSeverity.Pass)
                     .Take(10))
                 {
                     details += "\n• [" + item.SeverityText + "] " + item.Area + ": " + item.Summary;
                 }
-                if (report.Checks.Count(x => x.Severity != DiagnosticSeverity.Ok) > 10)
+                if (report.Checks.Count(x => x.Severity != DiagnosticSeverity.Pass) > 10)
                     details += "\n…інші попередження є у текстовому звіті.";
                 if (!string.IsNullOrWhiteSpace(report.ReportPath))
                     details += "\n\nЗвіт:\n" + report.ReportPath;

@@ -130,6 +130,35 @@ namespace OutPOSt.Infrastructure.Accounting
             return Settle(configuration);
         }
 
+        /// <summary>Loopback address of the gateway when the accounting program runs on this PC.</summary>
+        internal const string SamePcPrefix = "http://127.0.0.1:47831/";
+
+        /// <summary>
+        /// Switches the gateway on for an accounting program on this PC: loopback HTTP only, a new
+        /// gateway id and secret, autostart, then the local health test.
+        /// </summary>
+        public AccountingConnectorState EnableSamePc()
+        {
+            var probe = new AccountingConnectorDataSource().Probe(Database.EffectiveDatabasePath);
+            if (!probe.IsReady) throw new InvalidOperationException(probe.Message);
+            var previous = TryLoad();
+            var configuration = new AccountingConnectorConfiguration
+            {
+                Enabled = true, Mode = "SamePc", Prefix = SamePcPrefix, GatewayInstanceId = Guid.NewGuid().ToString("D"),
+                DatabasePath = probe.DatabasePath, SourceInstallationId = probe.SourceInstallationId, StoreGlobalId = probe.StoreGlobalId
+            };
+            var token = AccountingConnectorConfiguration.NewToken();
+            configuration.TokenSha256 = AccountingConnectorConfiguration.Sha256(token);
+            configuration.DemandValid();
+            SaveToken(token, configuration.GatewayInstanceId);
+            configuration.Save(_configPath);
+            SetAutostart(configuration);
+            SetDatabaseFlags(true, "SamePc");
+            AccountingConnectorDiagnostics.Write("enabled", "Accounting Connector увімкнено для цього ПК.", null);
+            Launch(configuration, previous != null && previous.Enabled);
+            return Settle(configuration);
+        }
+
         public AccountingConnectorState EnableLanVpn(string endpointUrl, string certificateThumbprint, string remoteAddresses)
         {
             return ApplyLanVpn(endpointUrl, certificateThumbprint, remoteAddresses, false);
