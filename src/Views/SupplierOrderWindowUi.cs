@@ -31,10 +31,16 @@ namespace OutPOSt.Views
                     continue;
                 }
                 column.IsReadOnly = false;
+                // "N3" writes group separators (1,500.000) that cannot be read back, so an editable
+                // number shows as many decimals but no grouping: 1500.5.
+                string format = old.StringFormat;
+                var grouped = format == null ? null : System.Text.RegularExpressions.Regex.Match(format, @"^\{0:N(\d)\}$");
+                if (grouped != null && grouped.Success)
+                    format = "{0:0." + new string('#', int.Parse(grouped.Groups[1].Value)) + "}";
                 column.Binding = new Binding(path)
                 {
                     Mode = BindingMode.TwoWay,
-                    StringFormat = old.StringFormat,
+                    StringFormat = format,
                     UpdateSourceTrigger = UpdateSourceTrigger.LostFocus,
                     ValidatesOnExceptions = true,
                     NotifyOnValidationError = true
