@@ -6,6 +6,7 @@ using System.Threading;
 using Microsoft.Data.Sqlite;
 using OutPOSt.Infrastructure;
 using OutPOSt.Models;
+using static OutPOSt.Data.BatchExpiryRepository;
 
 namespace OutPOSt.Data
 {
@@ -214,13 +215,6 @@ GROUP BY si.product_id;", q))
         private static decimal Round(double value, int digits)
         {
             return Math.Round(Convert.ToDecimal(value), digits, MidpointRounding.AwayFromZero);
-        }
-
-        private static decimal Dec(object value)
-        {
-            if (value == null || value == DBNull.Value) return 0m;
-            decimal result;
-            return decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out result) ? result : 0m;
         }
     }
 }

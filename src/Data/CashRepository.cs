@@ -4,6 +4,7 @@ using System.Globalization;
 using Microsoft.Data.Sqlite;
 using OutPOSt.Infrastructure;
 using OutPOSt.Models;
+using static OutPOSt.Data.RepositoryDb;
 
 namespace OutPOSt.Data
 {
@@ -706,25 +707,6 @@ LIMIT @limit;";
                 command.Parameters.AddWithValue("@now", now);
                 command.ExecuteNonQuery();
             }
-        }
-
-        private static string ToDb(decimal value)
-        {
-            return value.ToString(CultureInfo.InvariantCulture);
-        }
-
-        private static decimal ToDecimal(object value)
-        {
-            if (value == null || value == DBNull.Value) return 0m;
-            decimal result;
-            return decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out result) ? result : 0m;
-        }
-
-        private static DateTime ParseDate(string value)
-        {
-            DateTime result;
-            if (!DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out result)) return DateTime.MinValue;
-            return result.ToLocalTime();
         }
     }
 }

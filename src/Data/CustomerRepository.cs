@@ -5,6 +5,7 @@ using System.Linq;
 using Microsoft.Data.Sqlite;
 using OutPOSt.Infrastructure;
 using OutPOSt.Models;
+using static OutPOSt.Data.RepositoryDb;
 
 namespace OutPOSt.Data
 {
@@ -286,6 +287,7 @@ WHERE d.customer_id=@id ORDER BY d.created_at, d.id;", "@id", customerId))
                     }
                     var settled = Allocate(connection, tx, customerId, paymentId, amount, type, allocations, userId, now);
                     var ready = MiniT400DebtRepository.SettleFundedSales(connection, tx, settled, now);
+                    Infrastructure.Accounting.AccountingOutboxWriter.EnqueueCustomerDebtPaymentPosted(connection, tx, paymentId);
                     tx.Commit();
                     return ready;
                 }
@@ -470,45 +472,12 @@ VALUES(@customer, @type, @amount, @sale, @payment, NULL, @comment, @user, @now);
             return result;
         }
 
-        private static void Audit(SqliteConnection connection, SqliteTransaction tx, long userId, string action, string entity, long id, string details, string now)
-        {
-            using (var command = Command(connection, tx,
-                "INSERT INTO audit_log(user_id, action, entity_type, entity_id, details, created_at) VALUES(@user, @action, @entity, @id, @details, @now);",
-                "@user", userId, "@action", action, "@entity", entity, "@id", id, "@details", details, "@now", now))
-                command.ExecuteNonQuery();
-        }
-
-        private static SqliteCommand Command(SqliteConnection connection, SqliteTransaction tx, string sql, params object[] parameters)
-        {
-            var command = connection.CreateCommand();
-            command.Transaction = tx;
-            command.CommandText = sql;
-            for (int i = 0; i + 1 < parameters.Length; i += 2)
-                command.Parameters.AddWithValue((string)parameters[i], parameters[i + 1] ?? DBNull.Value);
-            return command;
-        }
-
-        private static string ToDb(decimal value) => value.ToString(CultureInfo.InvariantCulture);
-
-        private static decimal ToDecimal(object value)
-        {
-            if (value == null || value == DBNull.Value) return 0m;
-            decimal result;
-            return decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out result) ? result : 0m;
-        }
-
         /// <summary>Due dates are stored as a calendar day; only a UTC stamp is moved to local time.</summary>
         private static DateTime? ParseDay(string value)
         {
             DateTime result;
             if (!DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out result)) return null;
             return (result.Kind == DateTimeKind.Utc ? result.ToLocalTime() : result).Date;
-        }
-
-        private static DateTime ParseDate(string value)
-        {
-            DateTime result;
-            return DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out result) ? result.ToLocalTime() : DateTime.MinValue;
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Web.Script.Serialization;
 using Microsoft.Data.Sqlite;
 using OutPOSt.Infrastructure;
 using OutPOSt.Models;
+using static OutPOSt.Data.RepositoryDb;
 
 namespace OutPOSt.Data
 {
@@ -463,13 +464,6 @@ VALUES(@family,@parent,@key,@id,@code,@name,@payload,@sha,@now);",
         private static string Now()
         {
             return DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
-        }
-
-        private static DateTime? ParseUtc(string text)
-        {
-            DateTime value;
-            if (string.IsNullOrWhiteSpace(text) || !DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out value)) return null;
-            return value.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(value, DateTimeKind.Utc) : value.ToUniversalTime();
         }
     }
 }

@@ -314,7 +314,7 @@ WHERE fiscal_profile_id=@id AND status IN ('Pending','Preparing','Sending','Erro
                 throw new InvalidOperationException("Магазин #" + storeId + " не знайдено.");
         }
 
-        private static void RequireActiveEntity(SqliteConnection db, SqliteTransaction tx, long storeId, long legalEntityId)
+        internal static void RequireActiveEntity(SqliteConnection db, SqliteTransaction tx, long storeId, long legalEntityId)
         {
             var active = PrroDb.Scalar(db, tx, "SELECT is_active FROM legal_entities WHERE id=@id AND store_id=@store;", ("@id", legalEntityId), ("@store", storeId));
             if (active == null) throw new InvalidOperationException("Суб'єкт господарювання не знайдено в цьому магазині.");

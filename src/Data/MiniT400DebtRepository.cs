@@ -7,6 +7,7 @@ using System.Text;
 using Microsoft.Data.Sqlite;
 using OutPOSt.Infrastructure;
 using OutPOSt.Models;
+using static OutPOSt.Data.RepositoryDb;
 
 namespace OutPOSt.Data
 {
@@ -402,12 +403,6 @@ UNION ALL SELECT 'P',payment_type,CAST(amount AS TEXT),'' FROM (SELECT * FROM pa
         {
             using (SHA256 sha = SHA256.Create())
                 return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(text)));
-        }
-
-        private static DateTime ParseDate(string text)
-        {
-            DateTime value;
-            return DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out value) ? value.ToLocalTime() : DateTime.MinValue;
         }
     }
 }

@@ -8,6 +8,7 @@ using Microsoft.Data.Sqlite;
 using OutPOSt.Infrastructure;
 using OutPOSt.Models;
 using OutPOSt.Security;
+using static OutPOSt.Data.RepositoryDb;
 
 namespace OutPOSt.Data
 {
@@ -398,15 +399,6 @@ WHERE " + where + ";";
         private static string Utc(DateTime value)
         {
             return value.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture);
-        }
-
-        private static DateTime? ParseUtc(string text)
-        {
-            DateTime value;
-            if (string.IsNullOrWhiteSpace(text)
-                || !DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out value))
-                return null;
-            return value.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(value, DateTimeKind.Utc) : value.ToUniversalTime();
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using Microsoft.Data.Sqlite;
 using OutPOSt.Infrastructure;
 using OutPOSt.Models;
+using static OutPOSt.Data.BatchExpiryRepository;
 
 namespace OutPOSt.Models
 {
@@ -468,13 +469,6 @@ WHERE r.status='Posted' AND r.created_at>=@from AND r.created_at<@to;", from, to
             if (DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out parsed))
                 return parsed.Kind == DateTimeKind.Unspecified ? parsed : parsed.ToLocalTime();
             return DateTime.MinValue;
-        }
-
-        private static decimal Dec(object value)
-        {
-            if (value == null || value == DBNull.Value) return 0m;
-            decimal result;
-            return decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out result) ? result : 0m;
         }
     }
 }

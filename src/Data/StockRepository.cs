@@ -4,6 +4,7 @@ using System.Globalization;
 using Microsoft.Data.Sqlite;
 using OutPOSt.Infrastructure;
 using OutPOSt.Models;
+using static OutPOSt.Data.RepositoryDb;
 
 namespace OutPOSt.Data
 {
@@ -266,13 +267,6 @@ WHERE p.item_kind='Goods' AND p.is_active=1;";
             if (minimumStock > 0) return minimumStock;
             if (lastSessionQuantity <= 0) return null;
             return Math.Max(1m, Math.Round(lastSessionQuantity / 5m, 3, MidpointRounding.AwayFromZero));
-        }
-
-        private static decimal ToDecimal(object value)
-        {
-            if (value == null || value == DBNull.Value) return 0m;
-            decimal result;
-            return decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out result) ? result : 0m;
         }
 
         private static DateTime ParseDate(string value)

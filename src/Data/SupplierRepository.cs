@@ -6,6 +6,7 @@ using Microsoft.Data.Sqlite;
 using OutPOSt.Data;
 using OutPOSt.Models;
 using OutPOSt.Security;
+using static OutPOSt.Data.RepositoryDb;
 
 namespace OutPOSt.Infrastructure
 {
@@ -549,19 +550,6 @@ VALUES(@user, @action, 'Supplier', @id, @details, @now);";
         private static object Nullable(string value)
         {
             return string.IsNullOrWhiteSpace(value) ? (object)DBNull.Value : value;
-        }
-
-        private static string ToDb(decimal value)
-        {
-            return value.ToString(CultureInfo.InvariantCulture);
-        }
-
-        private static decimal ToDecimal(object value)
-        {
-            if (value == null || value == DBNull.Value) return 0m;
-            decimal result;
-            return decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any,
-                CultureInfo.InvariantCulture, out result) ? result : 0m;
         }
 
         private static DateTime ParseDate(string value)

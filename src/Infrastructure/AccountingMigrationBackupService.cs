@@ -114,7 +114,7 @@ internal static class AccountingMigrationBackupService
         }
     }
 
-    private static SqliteConnection OpenRaw(string path)
+    internal static SqliteConnection OpenRaw(string path)
     {
         // Pooling is off so that files are released on dispose and the later deletes and moves can
         // succeed.
@@ -139,14 +139,14 @@ internal static class AccountingMigrationBackupService
             throw new InvalidDataException("SQLite integrity_check резервної копії Бухгалтерії: " + result);
     }
 
-    private static string Sha256(string path)
+    internal static string Sha256(string path)
     {
         using var input = File.OpenRead(path);
         using var sha = SHA256.Create();
         return BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "").ToLowerInvariant();
     }
 
-    private static void SafeDelete(string path)
+    internal static void SafeDelete(string path)
     {
         try { if (File.Exists(path)) File.Delete(path); }
         catch { /* best-effort cleanup only */ }

@@ -4,11 +4,11 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using OutPOSt.Models;
+using static OutPOSt.Infrastructure.AccountingMigrationBackupService;
 
 namespace OutPOSt.Infrastructure
 {
@@ -691,19 +691,6 @@ namespace OutPOSt.Infrastructure
             }.ToString());
             connection.Open();
             return connection;
-        }
-
-        private static string Sha256(string path)
-        {
-            using (SHA256 sha = SHA256.Create())
-            using (FileStream stream = File.OpenRead(path))
-                return string.Concat(sha.ComputeHash(stream).Select(x => x.ToString("x2", CultureInfo.InvariantCulture)));
-        }
-
-        private static void SafeDelete(string path)
-        {
-            try { if (!string.IsNullOrEmpty(path) && File.Exists(path)) File.Delete(path); }
-            catch { }
         }
 
         private static void AppendLog(string message)

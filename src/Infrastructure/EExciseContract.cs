@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace OutPOSt.Infrastructure
 {
@@ -41,15 +39,6 @@ namespace OutPOSt.Infrastructure
                 throw new InvalidOperationException("XTRACE_REMOTE_WRITES_MUST_STAY_LOCKED");
         }
 
-        public static string Sha256Hex(string text)
-        {
-            using (SHA256 sha = SHA256.Create())
-            {
-                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(text ?? string.Empty));
-                var result = new StringBuilder(hash.Length * 2);
-                foreach (byte b in hash) result.Append(b.ToString("x2"));
-                return result.ToString();
-            }
-        }
+        public static string Sha256Hex(string text) => SyncProtocol.Sha256Hex(text);
     }
 }

@@ -8,6 +8,7 @@ using System.Text;
 using Microsoft.Data.Sqlite;
 using OutPOSt.Data;
 using OutPOSt.Models;
+using static OutPOSt.Data.RepositoryDb;
 
 namespace OutPOSt.Infrastructure
 {
@@ -190,13 +191,6 @@ WHERE product_id=@product AND warehouse_id=@warehouse ORDER BY created_at, id;";
         {
             value = value ?? string.Empty;
             return value.IndexOfAny(new[] { ';', '"', '\n', '\r' }) >= 0 ? "\"" + value.Replace("\"", "\"\"") + "\"" : value;
-        }
-
-        private static decimal ToDecimal(object value)
-        {
-            if (value == null || value == DBNull.Value) return 0m;
-            decimal result;
-            return decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out result) ? result : 0m;
         }
     }
 }

@@ -7,6 +7,7 @@ using ClosedXML.Excel;
 using Microsoft.Data.Sqlite;
 using OutPOSt.Data;
 using OutPOSt.Models;
+using static OutPOSt.Data.RepositoryDb;
 
 namespace OutPOSt.Infrastructure
 {
@@ -446,15 +447,15 @@ FROM products ORDER BY id;";
                             Name = reader.GetString(3),
                             CategoryId = reader.IsDBNull(4) ? (long?)null : reader.GetInt64(4),
                             UnitName = reader.GetString(5),
-                            PurchasePrice = Dec(reader.GetValue(6)),
-                            RetailPrice = Dec(reader.GetValue(7)),
-                            MinimumPrice = Dec(reader.GetValue(8)),
-                            MinimumStock = Dec(reader.GetValue(9)),
+                            PurchasePrice = ToDecimal(reader.GetValue(6)),
+                            RetailPrice = ToDecimal(reader.GetValue(7)),
+                            MinimumPrice = ToDecimal(reader.GetValue(8)),
+                            MinimumStock = ToDecimal(reader.GetValue(9)),
                             IsActive = reader.GetInt64(10) == 1,
                             MiniT400TaxNumber = reader.GetInt32(11),
                             ItemKind = reader.GetString(12),
                             ServicePriceOnSale = reader.GetInt64(13) == 1,
-                            ServiceEstimatedCost = reader.IsDBNull(14) ? (decimal?)null : Dec(reader.GetValue(14)),
+                            ServiceEstimatedCost = reader.IsDBNull(14) ? (decimal?)null : ToDecimal(reader.GetValue(14)),
                             ServiceDescription = reader.GetString(15)
                         };
                         p.IsWeighted = UnitRules.IsMeasuredUnit(p.UnitName);
@@ -604,13 +605,6 @@ FROM products ORDER BY id;";
                 case "ні": case "0": case "false": case "no": case "нет": case "-": return false;
                 default: return null;
             }
-        }
-
-        private static decimal Dec(object value)
-        {
-            if (value == null || value == DBNull.Value) return 0m;
-            decimal result;
-            return decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out result) ? result : 0m;
         }
     }
 }

@@ -79,7 +79,7 @@ namespace OutPOSt.Infrastructure
                 TrialRuntimeEngine engine = new TrialRuntimeEngine(Computer, anchor, store, clock);
                 // Without a server reply there must be no trial and no state file. A first run
                 // offline must not start the clock.
-                Require(engine.GetDecision(false).State == TrialAccessState.PreActivation && !File.Exists(stateFile), "offline first run invented trial");
+                Require(engine.GetDecision(false).State == TrialAccessState.ActivationRequired && !File.Exists(stateFile), "offline first run invented trial");
                 Require(engine.AcceptServerResponse(reply(startUtc)).Remaining == TimeSpan.FromDays(7), "activation duration");
                 byte[] raw = File.ReadAllBytes(stateFile);
                 // The file must be non-empty and must not contain the token as UTF-8 text.

@@ -1048,10 +1048,10 @@ namespace OutPOSt.Views
             // order date beneath, column 1 the supplier with the warehouse beneath, and column 3
             // becomes a status badge.
             OrdersGrid.Columns[0] = StockTransferWorkspaceView.TextColumn("№ документа", 122,
-                Tuple.Create("Number", ""), Tuple.Create("OrderDate", "dd.MM.yyyy"));
+                ("Number", ""), ("OrderDate", "dd.MM.yyyy"));
             OrdersGrid.Columns[0].CellStyle = StockTransferWorkspaceView.TransferFirstCellStyle();
             OrdersGrid.Columns[1] = StockTransferWorkspaceView.TextColumn("Постачальник", 0,
-                Tuple.Create("SupplierName", ""), Tuple.Create("WarehouseName", ""));
+                ("SupplierName", ""), ("WarehouseName", ""));
             OrdersGrid.Columns[1].MinWidth = 135;
             var badge = new FrameworkElementFactory(typeof(SupplierOrderStateBadge));
             badge.SetBinding(SupplierOrderStateBadge.StatusProperty, new Binding("Status"));

@@ -23,28 +23,9 @@ namespace OutPOSt.Tests;
 public sealed class AccountingReserveTrialTests : IDisposable
 {
     private const string Computer = "OPC1-AAAA-AAAA-AAAA-AAAA-AAAA-AAAA";
-    private readonly string _folder;
-    private readonly string _previousDataFolder;
-    private readonly IDisposable _database;
+    private readonly TempDataFolder _data = new TempDataFolder("outpost-acct-").WithDatabase();
 
-    public AccountingReserveTrialTests()
-    {
-        _folder = Path.Combine(Path.GetTempPath(), "outpost-acct-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(_folder);
-        _previousDataFolder = Environment.GetEnvironmentVariable(AppPaths.QaDataDirectoryVariable);
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _folder);
-        AppPaths.EnsureDataLayoutAndMigrateLegacy();
-        _database = Database.UseDatabasePathForCurrentContext(AppPaths.DatabasePath);
-        Database.Initialize();
-    }
-
-    public void Dispose()
-    {
-        _database.Dispose();
-        SqliteConnection.ClearAllPools();
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _previousDataFolder);
-        try { Directory.Delete(_folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-    }
+    public void Dispose() => _data.Dispose();
 
     // ---- payroll ----
 
@@ -173,7 +154,7 @@ public sealed class AccountingReserveTrialTests : IDisposable
         configuration.Prefix = "http://192.168.1.20:19443/";
         Assert.Throws<InvalidOperationException>(() => configuration.DemandValid());
         Assert.False(AccountingConnectorCommand.IsRequested(new string[0]));
-        Assert.Equal(3, AccountingConnectorCommand.Run(new[] { AccountingConnectorCommand.Switch, Path.Combine(_folder, "missing.json") }));
+        Assert.Equal(3, AccountingConnectorCommand.Run(new[] { AccountingConnectorCommand.Switch, Path.Combine(_data.Folder, "missing.json") }));
     }
 
     // ---- reserve cash queue ----
@@ -181,7 +162,7 @@ public sealed class AccountingReserveTrialTests : IDisposable
     [Fact]
     public void ReserveQueueImportsRecordsAndKeepsAChangedCopyAsAConflict()
     {
-        var store = new ReserveQueueStore(Path.Combine(_folder, "reserve", "reserve-cash.sqlite"));
+        var store = new ReserveQueueStore(Path.Combine(_data.Folder, "reserve", "reserve-cash.sqlite"));
         var first = store.Import(new[] { Record("r-1", "120.50"), Record("r-2", "10") });
         Assert.Equal(2, first.Added);
 
@@ -210,7 +191,7 @@ public sealed class AccountingReserveTrialTests : IDisposable
     [Fact]
     public void ReserveEnvelopeRejectsRecordsOfAnotherShopOrWithBadFields()
     {
-        var store = new ReserveQueueStore(Path.Combine(_folder, "reserve", "reserve-cash.sqlite"));
+        var store = new ReserveQueueStore(Path.Combine(_data.Folder, "reserve", "reserve-cash.sqlite"));
         string good = Record("r-1", "10").Json();
         string otherShop = good.Replace("\"storeId\":\"shop-1\"", "\"storeId\":\"shop-2\"");
         string badTotal = Record("r-2", "10").Json().Replace("\"total\":\"10.00\"", "\"total\":\"-5\"");
@@ -233,7 +214,7 @@ public sealed class AccountingReserveTrialTests : IDisposable
             rsa.PersistKeyInCsp = false;
             var start = new DateTimeOffset(2026, 10, 9, 12, 0, 0, TimeSpan.Zero);
             var clock = new Clock { WallUtc = start };
-            var store = new TrialProtectedStateStore(Path.Combine(_folder, "trial.dat"), Computer);
+            var store = new TrialProtectedStateStore(Path.Combine(_data.Folder, "trial.dat"), Computer);
             var engine = new TrialRuntimeEngine(Computer, Anchor(rsa), store, clock);
 
             Assert.Equal(TrialAccessState.ActivationRequired, engine.GetDecision(false).State);
@@ -259,7 +240,7 @@ public sealed class AccountingReserveTrialTests : IDisposable
         {
             rsa.PersistKeyInCsp = false;
             var start = new DateTimeOffset(2026, 10, 9, 12, 0, 0, TimeSpan.Zero);
-            string file = Path.Combine(_folder, "trial.dat");
+            string file = Path.Combine(_data.Folder, "trial.dat");
             var clock = new Clock { WallUtc = start };
             var engine = new TrialRuntimeEngine(Computer, Anchor(rsa), new TrialProtectedStateStore(file, Computer), clock);
             engine.AcceptServerResponse(Reply(rsa, "job-1", start, start));

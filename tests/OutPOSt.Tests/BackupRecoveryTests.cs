@@ -18,25 +18,9 @@ namespace OutPOSt.Tests
     [Collection("BackupRecovery")]
     public sealed class BackupRecoveryTests : IDisposable
     {
-        private readonly string _root;
-        private readonly string _previousDataDirectory;
+        private readonly TempDataFolder _data = new TempDataFolder("OutPOSt-BackupTests-").WithDatabase(bindToContext: false);
 
-        public BackupRecoveryTests()
-        {
-            _root = Path.Combine(Path.GetTempPath(), "OutPOSt-BackupTests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_root);
-            _previousDataDirectory = Environment.GetEnvironmentVariable(AppPaths.QaDataDirectoryVariable);
-            Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _root);
-            AppPaths.EnsureDataLayoutAndMigrateLegacy();
-            Database.Initialize();
-        }
-
-        public void Dispose()
-        {
-            SqliteConnection.ClearAllPools();
-            Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _previousDataDirectory);
-            try { Directory.Delete(_root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        }
+        public void Dispose() => _data.Dispose();
 
         [Fact]
         public void BackupIsCreatedVerifiedAndRestored()

@@ -19,26 +19,11 @@ namespace OutPOSt.Tests;
 [Collection("DataFolder")]
 public sealed class CatalogTests : IDisposable
 {
-    private readonly string _root;
-    private readonly string _previousDataDirectory;
     private readonly ProductRepository _products = new ProductRepository();
 
-    public CatalogTests()
-    {
-        _root = Path.Combine(Path.GetTempPath(), "outpost-catalog-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(_root);
-        _previousDataDirectory = Environment.GetEnvironmentVariable(AppPaths.QaDataDirectoryVariable);
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _root);
-        AppPaths.EnsureDataLayoutAndMigrateLegacy();
-        Database.Initialize();
-    }
+    private readonly TempDataFolder _data = new TempDataFolder("outpost-catalog-").WithDatabase(bindToContext: false);
 
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _previousDataDirectory);
-        SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-    }
+    public void Dispose() => _data.Dispose();
 
     // ── jobs ─────────────────────────────────────────────────────────────
 
@@ -134,7 +119,7 @@ public sealed class CatalogTests : IDisposable
         var categoryId = _products.AddCategory("Бакалія");
         var riceId = _products.Save(new Product { Name = "Рис", CategoryId = categoryId, PurchasePrice = 40m, RetailPrice = 55m, Barcodes = { "4820000000109" } }, 1);
         var saltId = _products.Save(new Product { Name = "Сіль", PurchasePrice = 10m, RetailPrice = 15m }, 1);
-        var file = Path.Combine(_root, "products.xlsx");
+        var file = Path.Combine(_data.Folder, "products.xlsx");
         var excel = new ProductExcelService();
 
         var export = excel.Export(file);
@@ -194,7 +179,7 @@ public sealed class CatalogTests : IDisposable
     public void ImportWithoutTheRightToCreateCategoriesReportsTheUnknownCategory()
     {
         _products.Save(new Product { Name = "Олія", RetailPrice = 70m }, 1);
-        var file = Path.Combine(_root, "products.xlsx");
+        var file = Path.Combine(_data.Folder, "products.xlsx");
         var excel = new ProductExcelService();
         excel.Export(file);
         using (var book = new XLWorkbook(file)) { book.Worksheet(1).Cell(2, 5).Value = "Нова категорія"; book.Save(); }

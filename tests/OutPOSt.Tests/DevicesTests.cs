@@ -36,7 +36,7 @@ public class DevicesTests
         Assert.Equal(new byte[] { 27, 2, 0, 86, 48, 126, 124 }, MiniT400ProtocolClient.BuildPacket(27, Encoding.ASCII.GetBytes("V0")));
 
         var line = new FakeLine(frame => frame[0] == 0x1B ? Reply(0x06, "V0", Encoding.ASCII.GetBytes("MINI-T400ME 4101-9")) : null);
-        using (new TempFolder())
+        using (new TempDataFolder("OutPOSt-Devices-"))
         using (var client = new MiniT400ProtocolClient(new MiniT400Settings { PortName = "COM9", ReadTimeoutMs = 3000 }, () => line))
             Assert.Equal("MINI-T400ME 4101-9", client.GetSignature());
         Assert.Equal(Encoding.ASCII.GetBytes("V0"), line.Frames.Single().Skip(3).Take(2).ToArray());
@@ -48,7 +48,7 @@ public class DevicesTests
         byte[] reply = Reply(0x06, "O2", BitConverter.GetBytes(0L));
         reply[reply.Length - 1] ^= 0x01;
         var line = new FakeLine(frame => reply);
-        using (new TempFolder())
+        using (new TempDataFolder("OutPOSt-Devices-"))
         using (var client = new MiniT400ProtocolClient(new MiniT400Settings { PortName = "COM9", ReadTimeoutMs = 3000 }, () => line))
             Assert.Throws<InvalidDataException>(() => client.Pay(2, 200m));
         // One payment request, then only REP frames asking for the same answer again.
@@ -65,7 +65,7 @@ public class DevicesTests
             if (frame[0] == 0x1B) { requests++; return null; }
             return Reply(0x06, "O2", BitConverter.GetBytes(-16000L));
         });
-        using (new TempFolder())
+        using (new TempDataFolder("OutPOSt-Devices-"))
         using (var client = new MiniT400ProtocolClient(new MiniT400Settings { PortName = "COM9", ReadTimeoutMs = 3000 }, () => line))
             Assert.Equal(-160m, client.Pay(0, 40m));
         Assert.Equal(1, requests);
@@ -313,30 +313,10 @@ public class DevicesTests
         }
     }
 
-    /// <summary>A temporary data folder (settings, logs) set the way the program allows, removed afterwards.</summary>
-    private sealed class TempFolder : IDisposable
-    {
-        internal readonly string Folder = Path.Combine(Path.GetTempPath(), "OutPOSt-Devices-" + Guid.NewGuid().ToString("N"));
-        private readonly string _previous = Environment.GetEnvironmentVariable(AppPaths.QaDataDirectoryVariable);
-
-        internal TempFolder()
-        {
-            Directory.CreateDirectory(Folder);
-            Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, Folder);
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _previous);
-            SqliteConnection.ClearAllPools();
-            try { Directory.Delete(Folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        }
-    }
-
     /// <summary>A temporary data folder and database, removed afterwards.</summary>
     private sealed class TempData : IDisposable
     {
-        private readonly TempFolder _data = new TempFolder();
+        private readonly TempDataFolder _data = new TempDataFolder("OutPOSt-Devices-");
         private readonly IDisposable _database;
         private readonly IDisposable _licence;
         private bool _salesReady;

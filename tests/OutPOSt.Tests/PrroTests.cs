@@ -18,29 +18,11 @@ namespace OutPOSt.Tests;
 public sealed class PrroTests : IDisposable
 {
     private const long Store = 1;
-    private readonly string _folder;
-    private readonly string _previousDataFolder;
-    private readonly IDisposable _database;
     private readonly PrroRoutingManagementService _routing = new PrroRoutingManagementService();
 
-    public PrroTests()
-    {
-        _folder = Path.Combine(Path.GetTempPath(), "outpost-prro-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(_folder);
-        _previousDataFolder = Environment.GetEnvironmentVariable(AppPaths.QaDataDirectoryVariable);
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _folder);
-        AppPaths.EnsureDataLayoutAndMigrateLegacy();
-        _database = Database.UseDatabasePathForCurrentContext(AppPaths.DatabasePath);
-        Database.Initialize();
-    }
+    private readonly TempDataFolder _data = new TempDataFolder("outpost-prro-").WithDatabase();
 
-    public void Dispose()
-    {
-        _database.Dispose();
-        SqliteConnection.ClearAllPools();
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _previousDataFolder);
-        try { Directory.Delete(_folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-    }
+    public void Dispose() => _data.Dispose();
 
     private static long Insert(string sql, params (string Name, object Value)[] parameters)
     {

@@ -20,29 +20,11 @@ namespace OutPOSt.Tests;
 public sealed class PurchaseTests : IDisposable
 {
     private const long Admin = 1;
-    private readonly string _folder;
-    private readonly string _previousDataFolder;
-    private readonly IDisposable _database;
     private readonly Shop shop = new Shop();
 
-    public PurchaseTests()
-    {
-        _folder = Path.Combine(Path.GetTempPath(), "outpost-purchases-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(_folder);
-        _previousDataFolder = Environment.GetEnvironmentVariable(AppPaths.QaDataDirectoryVariable);
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _folder);
-        AppPaths.EnsureDataLayoutAndMigrateLegacy();
-        _database = Database.UseDatabasePathForCurrentContext(AppPaths.DatabasePath);
-        Database.Initialize();
-    }
+    private readonly TempDataFolder _data = new TempDataFolder("outpost-purchases-").WithDatabase();
 
-    public void Dispose()
-    {
-        _database.Dispose();
-        SqliteConnection.ClearAllPools();
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _previousDataFolder);
-        try { Directory.Delete(_folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-    }
+    public void Dispose() => _data.Dispose();
 
     [Fact]
     public void SupplierSessionWithSeveralLinesIsSavedPostedAndUnposted()

@@ -18,28 +18,9 @@ namespace OutPOSt.Tests;
 public sealed class SalesCashTests : IDisposable
 {
     private const long User = 1;
-    private readonly string _folder;
-    private readonly string _previousDataFolder;
-    private readonly IDisposable _database;
+    private readonly TempDataFolder _data = new TempDataFolder("outpost-sales-").WithDatabase();
 
-    public SalesCashTests()
-    {
-        _folder = Path.Combine(Path.GetTempPath(), "outpost-sales-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(_folder);
-        _previousDataFolder = Environment.GetEnvironmentVariable(AppPaths.QaDataDirectoryVariable);
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _folder);
-        AppPaths.EnsureDataLayoutAndMigrateLegacy();
-        _database = Database.UseDatabasePathForCurrentContext(AppPaths.DatabasePath);
-        Database.Initialize();
-    }
-
-    public void Dispose()
-    {
-        _database.Dispose();
-        SqliteConnection.ClearAllPools();
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _previousDataFolder);
-        try { Directory.Delete(_folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-    }
+    public void Dispose() => _data.Dispose();
 
     [Fact]
     public void SaleOfGoodsAndServicePaidByCashAndCardLowersStockAndShowsInSummary()

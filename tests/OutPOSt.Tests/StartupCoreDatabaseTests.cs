@@ -17,22 +17,9 @@ namespace OutPOSt.Tests;
 [Collection("DataFolder")]
 public sealed class StartupCoreDatabaseTests : IDisposable
 {
-    private readonly string _folder;
-    private readonly string _previous;
+    private readonly TempDataFolder _data = new TempDataFolder("OutPOSt-core-");
 
-    public StartupCoreDatabaseTests()
-    {
-        _folder = Path.Combine(Path.GetTempPath(), "OutPOSt-core-" + Guid.NewGuid().ToString("N"));
-        _previous = Environment.GetEnvironmentVariable(AppPaths.QaDataDirectoryVariable);
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _folder);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _previous);
-        SqliteConnection.ClearAllPools();
-        if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
-    }
+    public void Dispose() => _data.Dispose();
 
     private static string Scalar(string sql)
     {
@@ -46,7 +33,7 @@ public sealed class StartupCoreDatabaseTests : IDisposable
     public void InitializeCreatesSchemaTwiceWithoutChangeAndTheLocalOperator()
     {
         AppPaths.EnsureDataLayoutAndMigrateLegacy();
-        Assert.StartsWith(Path.GetFullPath(_folder), AppPaths.DatabasePath);
+        Assert.StartsWith(Path.GetFullPath(_data.Folder), AppPaths.DatabasePath);
 
         Database.Initialize();
         Assert.True(File.Exists(AppPaths.DatabasePath));
@@ -69,8 +56,7 @@ public sealed class StartupCoreDatabaseTests : IDisposable
     [Fact]
     public void EntitlementGuardBlocksBusinessWritesButKeepsAuditAndLoginStamp()
     {
-        Directory.CreateDirectory(_folder);
-        using (Database.UseAutomatedTestDatabaseForCurrentContext(Path.Combine(_folder, "guard.db")))
+        using (Database.UseAutomatedTestDatabaseForCurrentContext(Path.Combine(_data.Folder, "guard.db")))
         {
             Database.Initialize();
             var expired = new TrialAccessDecision { State = TrialAccessState.TrialExpired };

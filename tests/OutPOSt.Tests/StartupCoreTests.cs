@@ -15,21 +15,9 @@ namespace OutPOSt.Tests;
 [Collection("DataFolder")]
 public sealed class StartupCoreTests : IDisposable
 {
-    private readonly string _folder;
-    private readonly string _previous;
+    private readonly TempDataFolder _data = new TempDataFolder("OutPOSt-core-");
 
-    public StartupCoreTests()
-    {
-        _folder = Path.Combine(Path.GetTempPath(), "OutPOSt-core-" + Guid.NewGuid().ToString("N"));
-        _previous = Environment.GetEnvironmentVariable(AppPaths.QaDataDirectoryVariable);
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _folder);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _previous);
-        if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
-    }
+    public void Dispose() => _data.Dispose();
 
     [Fact]
     public void PinIsSetUpCheckedAndChangedThroughLiteAccess()
@@ -74,8 +62,7 @@ public sealed class StartupCoreTests : IDisposable
     [Fact]
     public void LegacyDatabaseInDataFolderMovesIntoDatabaseFolder()
     {
-        Directory.CreateDirectory(_folder);
-        string legacy = Path.Combine(_folder, AppPaths.DatabaseFileName);
+        string legacy = Path.Combine(_data.Folder, AppPaths.DatabaseFileName);
         File.WriteAllText(legacy, "legacy");
         AppPaths.EnsureDataLayoutAndMigrateLegacy();
         Assert.False(File.Exists(legacy));

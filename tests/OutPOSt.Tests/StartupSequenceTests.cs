@@ -16,20 +16,9 @@ namespace OutPOSt.Tests;
 [Collection("DataFolder")]
 public sealed class StartupSequenceTests : IDisposable
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "OutPOSt-start-" + Guid.NewGuid().ToString("N"));
-    private readonly string _previous = Environment.GetEnvironmentVariable(AppPaths.QaDataDirectoryVariable);
+    private readonly TempDataFolder _data = new TempDataFolder("OutPOSt-start-");
 
-    public StartupSequenceTests()
-    {
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _folder);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable(AppPaths.QaDataDirectoryVariable, _previous);
-        SqliteConnection.ClearAllPools();
-        if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
-    }
+    public void Dispose() => _data.Dispose();
 
     private static User Start()
     {

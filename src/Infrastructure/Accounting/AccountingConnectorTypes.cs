@@ -124,11 +124,7 @@ namespace OutPOSt.Infrastructure.Accounting
             finally { Array.Clear(bytes, 0, bytes.Length); }
         }
 
-        public static string Sha256(string value)
-        {
-            using (var sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(value ?? ""))).Replace("-", "").ToLowerInvariant();
-        }
+        public static string Sha256(string value) => SyncProtocol.Sha256Hex(value);
 
         /// <summary>Compares the hash of the presented token in constant time.</summary>
         public bool TokenMatches(string token)

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using Microsoft.Data.Sqlite;
 
 namespace OutPOSt.Infrastructure.Accounting
@@ -84,7 +82,7 @@ namespace OutPOSt.Infrastructure.Accounting
                         foreach (var document in again.Documents)
                             if (Enqueue(connection, tx, document.Key, document.Value)) created.Add(document.Key + ":" + document.Value.ToString(CultureInfo.InvariantCulture));
                         if (created.Count != again.TotalCount) throw new InvalidOperationException("Створено не всі підтверджені події; зміни скасовано.");
-                        var resultSha = Sha256(approved.PreviewSha256 + "\n" + string.Join("\n", created));
+                        var resultSha = SyncProtocol.Sha256Hex(approved.PreviewSha256 + "\n" + string.Join("\n", created));
                         using (var command = connection.CreateCommand())
                         {
                             command.Transaction = tx;
@@ -144,7 +142,7 @@ namespace OutPOSt.Infrastructure.Accounting
             preview.SaleCount = Count("Sale"); preview.ReturnCount = Count("SaleReturn"); preview.PurchaseCount = Count("PurchaseSession");
             preview.SupplierPaymentCount = Count("SupplierPayment"); preview.DebtPaymentCount = Count("DebtTransaction"); preview.CashMovementCount = Count("CashMovement");
 
-            string source = Meta(connection, tx, "accounting_source_installation_id"), store = Meta(connection, tx, "accounting_store_global_id"), live;
+            string source = AccountingPayrollBridge.Meta(connection, tx, "accounting_source_installation_id"), store = AccountingPayrollBridge.Meta(connection, tx, "accounting_store_global_id"), live;
             using (var command = connection.CreateCommand())
             {
                 command.Transaction = tx;
@@ -153,8 +151,8 @@ namespace OutPOSt.Infrastructure.Accounting
             }
             if (!Guid.TryParse(source, out var sourceId) || sourceId == Guid.Empty) preview.IdentityProblemCount++;
             if (!Guid.TryParse(store, out var storeId) || storeId == Guid.Empty || !string.Equals(store, live, StringComparison.OrdinalIgnoreCase)) preview.IdentityProblemCount++;
-            preview.CanExecute = preview.IdentityProblemCount == 0 && Meta(connection, tx, "accounting_outbox_capture") == "1";
-            preview.PreviewSha256 = Sha256("outpost.accounting-history.v1\n" + source + "\n" + store + "\n" + (fromDate.HasValue ? fromDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "-")
+            preview.CanExecute = preview.IdentityProblemCount == 0 && AccountingPayrollBridge.Meta(connection, tx, "accounting_outbox_capture") == "1";
+            preview.PreviewSha256 = SyncProtocol.Sha256Hex("outpost.accounting-history.v1\n" + source + "\n" + store + "\n" + (fromDate.HasValue ? fromDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "-")
                 + "\n" + string.Join("\n", preview.Documents.Select(x => x.Key + ":" + x.Value.ToString(CultureInfo.InvariantCulture))));
             return preview;
         }
@@ -206,22 +204,6 @@ SELECT last_insert_rowid();";
                 command.Parameters.AddWithValue("@now", DateTime.UtcNow.ToString("o"));
                 return Convert.ToInt64(command.ExecuteScalar());
             }
-        }
-
-        private static string Meta(SqliteConnection connection, SqliteTransaction tx, string key)
-        {
-            using (var command = connection.CreateCommand())
-            {
-                command.Transaction = tx;
-                command.CommandText = "SELECT value FROM app_meta WHERE key=@key;";
-                command.Parameters.AddWithValue("@key", key);
-                return Convert.ToString(command.ExecuteScalar(), CultureInfo.InvariantCulture);
-            }
-        }
-
-        private static string Sha256(string text)
-        {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
         }
     }
 }

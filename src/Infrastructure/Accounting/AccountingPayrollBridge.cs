@@ -95,7 +95,7 @@ ORDER BY d.id;";
             return result;
         }
 
-        private static string Meta(SqliteConnection connection, SqliteTransaction tx, string key)
+        internal static string Meta(SqliteConnection connection, SqliteTransaction tx, string key)
         {
             using (var command = connection.CreateCommand())
             {

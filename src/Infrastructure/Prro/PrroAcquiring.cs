@@ -101,7 +101,7 @@ WHERE m.store_id=@store ORDER BY m.is_enabled DESC, m.name COLLATE NOCASE, m.id;
             var clean = Validate(name, providerKey);
             using var db = PrroSchema.Open();
             using var tx = Database.BeginWriteTransaction(db);
-            RequireActiveEntity(db, tx, storeId, legalEntityId);
+            FiscalRoutingRepository.RequireActiveEntity(db, tx, storeId, legalEntityId);
             var now = PrroDb.Now();
             var id = PrroDb.Insert(db, tx, @"
 INSERT INTO prro_merchant_profiles(store_id, legal_entity_id, name, provider_key, merchant_label, terminal_label, is_enabled, created_at, updated_at)
@@ -122,7 +122,7 @@ VALUES(@store, @entity, @name, @key, @merchant, @terminal, 1, @now, @now);",
             var identityChanges = current.LegalEntityId != legalEntityId || !string.Equals(current.ProviderKey, clean.Key, StringComparison.Ordinal);
             if (identityChanges)
             {
-                if (current.LegalEntityId != legalEntityId) RequireActiveEntity(db, tx, storeId, legalEntityId);
+                if (current.LegalEntityId != legalEntityId) FiscalRoutingRepository.RequireActiveEntity(db, tx, storeId, legalEntityId);
                 var open = PrroDb.ScalarLong(db, tx, @"
 SELECT COUNT(*) FROM prro_acquiring_jobs WHERE merchant_profile_id=@id AND status IN ('Pending','Preparing','Sending','Error','NeedsReview');",
                     ("@id", merchantProfileId));
@@ -254,13 +254,6 @@ VALUES(@store, @profile, @type, @merchant, 1, @now, @now);",
             if (key.Length == 0) throw new InvalidOperationException("Provider key не може бути порожнім.");
             if (key.Length > 120 || key.Any(char.IsWhiteSpace)) throw new InvalidOperationException("Provider key не може містити пробілів (до 120 символів).");
             return (cleanName, key);
-        }
-
-        private static void RequireActiveEntity(SqliteConnection db, SqliteTransaction tx, long storeId, long legalEntityId)
-        {
-            var active = PrroDb.Scalar(db, tx, "SELECT is_active FROM legal_entities WHERE id=@id AND store_id=@store;", ("@id", legalEntityId), ("@store", storeId));
-            if (active == null) throw new InvalidOperationException("Суб'єкт господарювання не знайдено в цьому магазині.");
-            if (Convert.ToInt64(active) == 0) throw new InvalidOperationException("Суб'єкт господарювання неактивний.");
         }
     }
 

@@ -2,8 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
-using System.Security.Cryptography;
-using Microsoft.Data.Sqlite;
+using static OutPOSt.Infrastructure.AccountingMigrationBackupService;
 
 namespace OutPOSt.Infrastructure;
 
@@ -117,16 +116,6 @@ internal static class PrroMigrationBackupService
         }
     }
 
-    private static SqliteConnection OpenRaw(string path)
-    {
-        var con = new SqliteConnection($"Data Source={path};Cache=Private;Pooling=False");
-        con.Open();
-        using var pragma = con.CreateCommand();
-        pragma.CommandText = "PRAGMA busy_timeout=10000; PRAGMA foreign_keys=ON;";
-        pragma.ExecuteNonQuery();
-        return con;
-    }
-
     private static void VerifyIntegrity(string path)
     {
         using var con = OpenRaw(path);
@@ -135,18 +124,5 @@ internal static class PrroMigrationBackupService
         var result = Convert.ToString(cmd.ExecuteScalar(), CultureInfo.InvariantCulture);
         if (!string.Equals(result, "ok", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("SQLite integrity_check резервної копії Native ПРРО: " + result);
-    }
-
-    private static string Sha256(string path)
-    {
-        using var input = File.OpenRead(path);
-        using var sha = SHA256.Create();
-        return BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "").ToLowerInvariant();
-    }
-
-    private static void SafeDelete(string path)
-    {
-        try { if (File.Exists(path)) File.Delete(path); }
-        catch { /* best-effort cleanup only */ }
     }
 }
