@@ -48,11 +48,11 @@ namespace OutPOSt.Data
                     command.CommandText = @"
 UPDATE eexcise_settings SET selected_economic_operator_xtrace_id=@eo,selected_object_xtrace_id=@object,
  protected_token=@token,protected_token_scope=@tokenScope,protection_scope=@scope,updated_at=@now WHERE singleton_id=1;";
-                    command.Parameters.AddWithValue("@eo", Db(settings.SelectedEconomicOperatorId));
-                    command.Parameters.AddWithValue("@object", Db(settings.SelectedObjectId));
-                    command.Parameters.AddWithValue("@token", Db(settings.ProtectedToken));
-                    command.Parameters.AddWithValue("@tokenScope", Db(settings.ProtectedTokenScope));
-                    command.Parameters.AddWithValue("@scope", Db(settings.ProtectionScope));
+                    command.Parameters.AddWithValue("@eo", NullIfBlank(settings.SelectedEconomicOperatorId));
+                    command.Parameters.AddWithValue("@object", NullIfBlank(settings.SelectedObjectId));
+                    command.Parameters.AddWithValue("@token", NullIfBlank(settings.ProtectedToken));
+                    command.Parameters.AddWithValue("@tokenScope", NullIfBlank(settings.ProtectedTokenScope));
+                    command.Parameters.AddWithValue("@scope", NullIfBlank(settings.ProtectionScope));
                     command.Parameters.AddWithValue("@now", Now());
                     if (command.ExecuteNonQuery() != 1)
                         throw new InvalidOperationException("Налаштування еАкциз не ініціалізовано.");
@@ -90,7 +90,7 @@ UPDATE eexcise_settings SET selected_economic_operator_xtrace_id=@eo,selected_ob
             if (objectId != null && !GetCachedObjects(economicOperatorId).Any(x => string.Equals(x.Id, objectId, StringComparison.OrdinalIgnoreCase)))
                 throw new InvalidOperationException("Вибраний об'єкт не належить вибраному ЕО.");
             Execute("UPDATE eexcise_settings SET selected_economic_operator_xtrace_id=@eo,selected_object_xtrace_id=@object,updated_at=@now WHERE singleton_id=1;",
-                ("@eo", Db(economicOperatorId)), ("@object", Db(objectId)), ("@now", Now()));
+                ("@eo", NullIfBlank(economicOperatorId)), ("@object", NullIfBlank(objectId)), ("@now", Now()));
         }
 
         public EExciseDiagnosticsSnapshot GetDiagnostics(bool tokenConfigured, string tokenFingerprint)
@@ -113,12 +113,12 @@ UPDATE eexcise_settings SET selected_economic_operator_xtrace_id=@eo,selected_ob
                     ReadSandboxStatus = accepted ? PassStatus : EExciseSchema.BlockedStatus,
                     SelectedEconomicOperatorId = settings.SelectedEconomicOperatorId,
                     SelectedObjectId = settings.SelectedObjectId,
-                    CachedOperators = Count(connection, "SELECT COUNT(*) FROM eexcise_remote_entities WHERE family='EconomicOperator';"),
-                    CachedObjects = Count(connection, "SELECT COUNT(*) FROM eexcise_remote_entities WHERE family='Object';"),
-                    CachedDirectories = Count(connection, "SELECT COUNT(*) FROM eexcise_remote_entities WHERE family IN ('EoDictionary','AedType','AedStatus','ObjectType');"),
-                    CachedCounterparties = Count(connection, "SELECT COUNT(*) FROM eexcise_remote_entities WHERE family='Counterparty';"),
-                    PendingWrites = Count(connection, "SELECT COUNT(*) FROM eexcise_outbox WHERE status='Pending';"),
-                    NeedsReviewWrites = Count(connection, "SELECT COUNT(*) FROM eexcise_outbox WHERE status='NeedsReview';"),
+                    CachedOperators = ScalarLong(connection, "SELECT COUNT(*) FROM eexcise_remote_entities WHERE family='EconomicOperator';"),
+                    CachedObjects = ScalarLong(connection, "SELECT COUNT(*) FROM eexcise_remote_entities WHERE family='Object';"),
+                    CachedDirectories = ScalarLong(connection, "SELECT COUNT(*) FROM eexcise_remote_entities WHERE family IN ('EoDictionary','AedType','AedStatus','ObjectType');"),
+                    CachedCounterparties = ScalarLong(connection, "SELECT COUNT(*) FROM eexcise_remote_entities WHERE family='Counterparty';"),
+                    PendingWrites = ScalarLong(connection, "SELECT COUNT(*) FROM eexcise_outbox WHERE status='Pending';"),
+                    NeedsReviewWrites = ScalarLong(connection, "SELECT COUNT(*) FROM eexcise_outbox WHERE status='NeedsReview';"),
                     RemoteWritesEnabled = settings.RemoteWritesEnabled
                 };
             }
@@ -130,7 +130,7 @@ UPDATE eexcise_settings SET selected_economic_operator_xtrace_id=@eo,selected_ob
             using (SqliteConnection connection = Database.OpenConnection())
             {
                 if (ReadSettings(connection, null).RemoteWritesEnabled
-                    || Count(connection, "SELECT COUNT(*) FROM eexcise_outbox;") != 0)
+                    || ScalarLong(connection, "SELECT COUNT(*) FROM eexcise_outbox;") != 0)
                     throw new InvalidOperationException("XTRACE_REMOTE_WRITES_MUST_STAY_LOCKED");
             }
         }
@@ -186,7 +186,7 @@ UPDATE eexcise_settings SET selected_economic_operator_xtrace_id=@eo,selected_ob
         {
             string id = Guid.NewGuid().ToString("D");
             Execute("INSERT INTO eexcise_sync_runs(id,economic_operator_xtrace_id,state,started_at) VALUES(@id,@eo,'Running',@now);",
-                ("@id", id), ("@eo", Db(economicOperatorId)), ("@now", Now()));
+                ("@id", id), ("@eo", NullIfBlank(economicOperatorId)), ("@now", Now()));
             return id;
         }
 
@@ -197,16 +197,16 @@ UPDATE eexcise_settings SET selected_economic_operator_xtrace_id=@eo,selected_ob
             using (SqliteTransaction tx = Database.BeginWriteTransaction(connection))
             {
                 Execute(connection, tx, "UPDATE eexcise_sync_runs SET state='Failed',finished_at=@now,error_code=@code WHERE id=@id AND state='Running';",
-                    ("@now", Now()), ("@code", Db(errorCode)), ("@id", runId));
+                    ("@now", Now()), ("@code", NullIfBlank(errorCode)), ("@id", runId));
                 Execute(connection, tx, "UPDATE eexcise_settings SET read_sandbox_status=@blocked,accepted_token_fingerprint=NULL,last_error_code=@code,updated_at=@now WHERE singleton_id=1;",
-                    ("@blocked", EExciseSchema.BlockedStatus), ("@code", Db(errorCode)), ("@now", Now()));
+                    ("@blocked", EExciseSchema.BlockedStatus), ("@code", NullIfBlank(errorCode)), ("@now", Now()));
                 tx.Commit();
             }
         }
 
         internal void RecordApiVersion(string version)
         {
-            Execute("UPDATE eexcise_settings SET last_api_version=@version,updated_at=@now WHERE singleton_id=1;", ("@version", Db(version)), ("@now", Now()));
+            Execute("UPDATE eexcise_settings SET last_api_version=@version,updated_at=@now WHERE singleton_id=1;", ("@version", NullIfBlank(version)), ("@now", Now()));
         }
 
         /// <summary>
@@ -260,9 +260,9 @@ UPDATE eexcise_settings SET last_api_version=COALESCE(@version,last_api_version)
  selected_economic_operator_xtrace_id=COALESCE(@eo,selected_economic_operator_xtrace_id),
  selected_object_xtrace_id=CASE WHEN @eo IS NULL THEN selected_object_xtrace_id ELSE @object END,
  read_sandbox_status=@status,accepted_token_fingerprint=@fingerprint,updated_at=@now WHERE singleton_id=1;";
-                    command.Parameters.AddWithValue("@version", Db(snapshot.ApiVersion));
+                    command.Parameters.AddWithValue("@version", NullIfBlank(snapshot.ApiVersion));
                     command.Parameters.AddWithValue("@now", now);
-                    command.Parameters.AddWithValue("@eo", Db(eo));
+                    command.Parameters.AddWithValue("@eo", NullIfBlank(eo));
                     command.Parameters.AddWithValue("@object", hasObject ? (object)selectedObjectId : DBNull.Value);
                     command.Parameters.AddWithValue("@status", accepted ? PassStatus : EExciseSchema.BlockedStatus);
                     command.Parameters.AddWithValue("@fingerprint", accepted ? (object)tokenFingerprint : DBNull.Value);
@@ -315,7 +315,7 @@ INSERT INTO eexcise_bindings(binding_type,local_id,local_display_name,remote_ent
 VALUES(@type,@local,@localName,@remoteType,@xtrace,@remoteName,@user,@now)
 ON CONFLICT(binding_type,local_id) DO UPDATE SET local_display_name=excluded.local_display_name,remote_entity_type=excluded.remote_entity_type,
  xtrace_id=excluded.xtrace_id,remote_display_name=excluded.remote_display_name,updated_by=excluded.updated_by,updated_at=excluded.updated_at;",
-                    ("@type", option.BindingType), ("@local", option.LocalId), ("@localName", Db(option.DisplayName)), ("@remoteType", option.RemoteEntityType),
+                    ("@type", option.BindingType), ("@local", option.LocalId), ("@localName", NullIfBlank(option.DisplayName)), ("@remoteType", option.RemoteEntityType),
                     ("@xtrace", xtraceId), ("@remoteName", remoteName), ("@user", userId > 0 ? (object)userId : DBNull.Value), ("@now", Now()));
                 MiniT400Repository.Audit(connection, tx, userId, "EEXCISE_BINDING_SAVED", option.BindingType, option.LocalId, option.RemoteEntityType + "=" + xtraceId);
                 tx.Commit();
@@ -407,7 +407,7 @@ FROM eexcise_settings WHERE singleton_id=1;";
             Execute(connection, tx, @"
 INSERT OR REPLACE INTO eexcise_remote_entities(family,parent_remote_id,remote_key,remote_id,code,name,payload_json,source_sha256,last_seen_at)
 VALUES(@family,@parent,@key,@id,@code,@name,@payload,@sha,@now);",
-                ("@family", family), ("@parent", parent ?? string.Empty), ("@key", key), ("@id", remoteId ?? key), ("@code", Db(code)), ("@name", Db(name)),
+                ("@family", family), ("@parent", parent ?? string.Empty), ("@key", key), ("@id", remoteId ?? key), ("@code", NullIfBlank(code)), ("@name", NullIfBlank(name)),
                 ("@payload", json), ("@sha", EExciseContract.Sha256Hex(json)), ("@now", now));
         }
 
@@ -429,15 +429,6 @@ VALUES(@family,@parent,@key,@id,@code,@name,@payload,@sha,@now);",
             }
         }
 
-        private static long Count(SqliteConnection connection, string sql)
-        {
-            using (SqliteCommand command = connection.CreateCommand())
-            {
-                command.CommandText = sql;
-                return Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture);
-            }
-        }
-
         private static void Execute(string sql, params (string Name, object Value)[] parameters)
         {
             using (SqliteConnection connection = Database.OpenConnection())
@@ -454,11 +445,6 @@ VALUES(@family,@parent,@key,@id,@code,@name,@payload,@sha,@now);",
                     command.Parameters.AddWithValue(parameter.Name, parameter.Value ?? DBNull.Value);
                 return command.ExecuteNonQuery();
             }
-        }
-
-        private static object Db(string value)
-        {
-            return string.IsNullOrWhiteSpace(value) ? (object)DBNull.Value : value;
         }
 
         private static string Now()

@@ -29,6 +29,19 @@ namespace OutPOSt.Data
                 command.ExecuteNonQuery();
         }
 
+        /// <summary>The single number a query returns.</summary>
+        internal static long ScalarLong(SqliteConnection connection, string sql)
+        {
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.CommandText = sql;
+                return Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture);
+            }
+        }
+
+        /// <summary>Blank text is stored as NULL.</summary>
+        internal static object NullIfBlank(string value) => string.IsNullOrWhiteSpace(value) ? (object)DBNull.Value : value;
+
         internal static string ToDb(decimal value) => value.ToString(CultureInfo.InvariantCulture);
 
         /// <summary>Null, DBNull and any unparsable value read as 0.</summary>

@@ -98,11 +98,11 @@ SELECT changes();";
                             command.Parameters.AddWithValue("@id", id);
                         }
                         command.Parameters.AddWithValue("@name", name);
-                        command.Parameters.AddWithValue("@phone", Nullable(phone));
-                        command.Parameters.AddWithValue("@email", Nullable(email));
-                        command.Parameters.AddWithValue("@address", Nullable(address));
-                        command.Parameters.AddWithValue("@taxId", Nullable(taxId));
-                        command.Parameters.AddWithValue("@comment", Nullable(comment));
+                        command.Parameters.AddWithValue("@phone", NullIfBlank(phone));
+                        command.Parameters.AddWithValue("@email", NullIfBlank(email));
+                        command.Parameters.AddWithValue("@address", NullIfBlank(address));
+                        command.Parameters.AddWithValue("@taxId", NullIfBlank(taxId));
+                        command.Parameters.AddWithValue("@comment", NullIfBlank(comment));
                         command.Parameters.AddWithValue("@active", supplier.IsActive ? 1 : 0);
                         command.Parameters.AddWithValue("@currency", currency);
                         command.Parameters.AddWithValue("@now", now);
@@ -298,7 +298,7 @@ SELECT last_insert_rowid();";
                         command.Parameters.AddWithValue("@amount", ToDb(amount));
                         command.Parameters.AddWithValue("@method", method);
                         command.Parameters.AddWithValue("@cash", cashMovementId.HasValue ? (object)cashMovementId.Value : DBNull.Value);
-                        command.Parameters.AddWithValue("@comment", Nullable(comment));
+                        command.Parameters.AddWithValue("@comment", NullIfBlank(comment));
                         command.Parameters.AddWithValue("@user", userId);
                         command.Parameters.AddWithValue("@now", now);
                         paymentId = Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture);
@@ -420,7 +420,7 @@ SELECT last_insert_rowid();";
                 command.Parameters.AddWithValue("@s", shiftId);
                 command.Parameters.AddWithValue("@r", cashRegisterId);
                 command.Parameters.AddWithValue("@amount", ToDb(-amount));
-                command.Parameters.AddWithValue("@comment", Nullable(comment));
+                command.Parameters.AddWithValue("@comment", NullIfBlank(comment));
                 command.Parameters.AddWithValue("@user", userId);
                 command.Parameters.AddWithValue("@now", now);
                 command.Parameters.AddWithValue("@supplier", supplierId);
@@ -545,11 +545,6 @@ VALUES(@user, @action, 'Supplier', @id, @details, @now);";
             value = (value ?? string.Empty).Trim();
             if (value.Length > max) throw new InvalidOperationException(field + ": не більше " + max + " символів.");
             return value;
-        }
-
-        private static object Nullable(string value)
-        {
-            return string.IsNullOrWhiteSpace(value) ? (object)DBNull.Value : value;
         }
 
         private static DateTime ParseDate(string value)

@@ -5,6 +5,7 @@ using System.IO;
 using System.Text;
 using Microsoft.Data.Sqlite;
 using OutPOSt.Models;
+using static OutPOSt.Data.RepositoryDb;
 
 namespace OutPOSt.Infrastructure
 {
@@ -112,9 +113,9 @@ namespace OutPOSt.Infrastructure
             using (SqliteConnection connection = OpenReadOnly(path))
             {
                 report.IntegrityStatus = RunIntegrityCheck(connection, true);
-                report.PageSize = Scalar(connection, "PRAGMA page_size;");
-                report.PageCount = Scalar(connection, "PRAGMA page_count;");
-                report.FreePageCount = Scalar(connection, "PRAGMA freelist_count;");
+                report.PageSize = ScalarLong(connection, "PRAGMA page_size;");
+                report.PageCount = ScalarLong(connection, "PRAGMA page_count;");
+                report.FreePageCount = ScalarLong(connection, "PRAGMA freelist_count;");
                 using (SqliteCommand command = connection.CreateCommand())
                 {
                     command.CommandText = "PRAGMA journal_mode;";
@@ -148,15 +149,6 @@ namespace OutPOSt.Infrastructure
             }
             if (saveTextReport) SaveReport(report);
             return report;
-        }
-
-        private static long Scalar(SqliteConnection connection, string sql)
-        {
-            using (SqliteCommand command = connection.CreateCommand())
-            {
-                command.CommandText = sql;
-                return Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture);
-            }
         }
 
         private static void SaveReport(DatabaseHealthReport report)

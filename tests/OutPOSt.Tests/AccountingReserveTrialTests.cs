@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using Microsoft.Data.Sqlite;
 using OutPOSt.Data;
 using OutPOSt.Infrastructure;
 using OutPOSt.Infrastructure.Accounting;

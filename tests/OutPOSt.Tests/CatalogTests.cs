@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using ClosedXML.Excel;
-using Microsoft.Data.Sqlite;
 using OutPOSt.Data;
 using OutPOSt.Infrastructure;
 using OutPOSt.Models;

@@ -1,8 +1,6 @@
 using System;
 using System.Globalization;
-using System.IO;
 using System.Linq;
-using Microsoft.Data.Sqlite;
 using OutPOSt.Data;
 using OutPOSt.Infrastructure;
 using OutPOSt.Models;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
-using Microsoft.Data.Sqlite;
 using OutPOSt.Data;
 using OutPOSt.Infrastructure;
 using OutPOSt.Models;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using Microsoft.Data.Sqlite;
 using OutPOSt.Data;
 using OutPOSt.Infrastructure;
 using OutPOSt.Models;
