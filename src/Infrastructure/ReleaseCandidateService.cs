@@ -56,6 +56,14 @@ namespace OutPOSt.Infrastructure
                 Version version = typeof(ReleaseCandidateService).Assembly.GetName().Version;
                 return version == null ? Warn("версію не визначено") : Pass(version.ToString());
             });
+            Check(report, "Self-Test", () =>
+            {
+                SelfTestReport selfTest = new SelfTestService().Run();
+                string text = selfTest.ToDisplayText();
+                if (!selfTest.Passed)
+                    text += " · " + string.Join("; ", selfTest.Cases.Where(x => !x.Passed).Take(5).Select(x => x.Name));
+                return selfTest.Passed ? Pass(text) : Fail(text);
+            });
             Check(report, "SQLite: integrity_check і foreign keys", () =>
             {
                 DatabaseHealthReport health = new DatabaseHealthService().CheckWorkingDatabase(false);

@@ -98,6 +98,26 @@ namespace OutPOSt.Infrastructure.Accounting
             if (!DesktopAccountClient.Flag(reply, "revoked")) throw new InvalidOperationException("Сервіс не підтвердив відкликання доступу.");
         }
 
+        /// <summary>
+        /// Self-test contract: a pairing code carries the identity of this shop's gateway into its
+        /// link, and a code without an expiry in the future offers no minutes.
+        /// </summary>
+        internal static void AssertContract()
+        {
+            var source = Guid.NewGuid();
+            var code = new AccountingInternetPairingCode
+            {
+                Code = "QA-CODE 1", ExpiresAtUtc = DateTime.UtcNow.AddMinutes(10), SourceInstallationId = source,
+                StoreGlobalId = Guid.NewGuid().ToString("D"), GatewayInstanceId = Guid.NewGuid().ToString("D")
+            };
+            var link = new Uri(AccountingPairingArtifactService.BuildQrPayload(code));
+            var query = link.Query.TrimStart('?').Split('&').Select(x => x.Split('=')).ToDictionary(x => x[0], x => Uri.UnescapeDataString(x[1]));
+            if (query["code"] != code.Code || query["source"] != source.ToString("D") || query["store"] != code.StoreGlobalId || query["gateway"] != code.GatewayInstanceId)
+                throw new InvalidOperationException("Pairing link does not carry the gateway identity.");
+            if (code.ExpiresInMinutes != 10 || new AccountingInternetPairingCode { ExpiresAtUtc = DateTime.UtcNow.AddMinutes(-1) }.ExpiresInMinutes != 0)
+                throw new InvalidOperationException("Pairing code expiry is wrong.");
+        }
+
         private static async Task<Dictionary<string, object>> Send(string action, object body, CancellationToken cancellation)
         {
             if (!DesktopAccountStore.OnlineServicesAllowed) throw new InvalidOperationException("Увійдіть в акаунт у «Налаштування → Ліцензія», щоб відновити онлайн-обмін.");
@@ -178,6 +198,20 @@ namespace OutPOSt.Infrastructure.Accounting
             {
                 Array.Clear(plain, 0, plain.Length); Array.Clear(encryptionKey, 0, encryptionKey.Length); Array.Clear(macKey, 0, macKey.Length);
             }
+        }
+
+        /// <summary>
+        /// Self-test contract: there is no link without a code, and a link file needs a password
+        /// of at least 12 characters.
+        /// </summary>
+        internal static void AssertContract()
+        {
+            bool refused = false;
+            try { BuildQrPayload(new AccountingInternetPairingCode()); } catch (InvalidOperationException) { refused = true; }
+            if (!refused) throw new InvalidOperationException("A pairing link was built without a code.");
+            refused = false;
+            try { SaveProtectedLink(Path.Combine(Path.GetTempPath(), "OutPOSt-qa-" + Guid.NewGuid().ToString("N") + ".outpost-link"), "payload", "short"); } catch (InvalidOperationException) { refused = true; }
+            if (!refused) throw new InvalidOperationException("A pairing link was protected with a short password.");
         }
 
         private static byte[] Random(int length)
