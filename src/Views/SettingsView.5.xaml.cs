@@ -359,34 +359,34 @@ namespace OutPOSt.Views
             // Every category button shares SettingsCategoryButton_OnClick. The handler can only
             // tell which category was chosen from the sender, so each button must stay in its own
             // field.
-            ThemeCategoryButton = CreateCategoryButton("Appearance");
-            LanguageCategoryButton = CreateCategoryButton("Language");
+            ThemeCategoryButton = CreateCategoryButton("Appearance", "Theme");
+            LanguageCategoryButton = CreateCategoryButton("Language", "Language");
 
             TradeGroupLabel = CreateGroupLabel("Trade");
-            PurchasePostingCategoryButton = CreateCategoryButton("Purchase posting");
-            ReceiptPrintingCategoryButton = CreateCategoryButton("Receipt printing");
-            MainMenuCategoryButton = CreateCategoryButton("Main menu");
-            StockControlCategoryButton = CreateCategoryButton("Stock control");
-            PayrollCategoryButton = CreateCategoryButton("Payroll");
+            PurchasePostingCategoryButton = CreateCategoryButton("Purchase posting", "PurchasePosting");
+            ReceiptPrintingCategoryButton = CreateCategoryButton("Receipt printing", "ReceiptPrinting");
+            MainMenuCategoryButton = CreateCategoryButton("Main menu", "MainMenu");
+            StockControlCategoryButton = CreateCategoryButton("Stock control", "StockControl");
+            PayrollCategoryButton = CreateCategoryButton("Payroll", "Payroll");
 
             SystemGroupLabel = CreateGroupLabel("System");
-            ModulesCategoryButton = CreateCategoryButton("Modules");
-            LicenseCategoryButton = CreateCategoryButton("License");
-            UsersCategoryButton = CreateCategoryButton("Users");
-            TransferCategoryButton = CreateCategoryButton("Data transfer");
-            BackupCategoryButton = CreateCategoryButton("Backups");
+            ModulesCategoryButton = CreateCategoryButton("Modules", "Modules");
+            LicenseCategoryButton = CreateCategoryButton("License", "License");
+            UsersCategoryButton = CreateCategoryButton("Users", "Users");
+            TransferCategoryButton = CreateCategoryButton("Data transfer", "Transfer");
+            BackupCategoryButton = CreateCategoryButton("Backups", "Backups");
 
             FiscalizationGroupLabel = CreateGroupLabel("Fiscalization");
-            FiscalCategoryButton = CreateCategoryButton("Fiscal service");
-            MiniT400CategoryButton = CreateCategoryButton("MiniT400");
+            FiscalCategoryButton = CreateCategoryButton("Fiscal service", "Fiscal");
+            MiniT400CategoryButton = CreateCategoryButton("MiniT400", "MiniT400");
 
             IntegrationGroupLabel = CreateGroupLabel("Integration");
-            NetworkCategoryButton = CreateCategoryButton("Network and cloud");
-            AccountingCategoryButton = CreateCategoryButton("Accounting");
+            NetworkCategoryButton = CreateCategoryButton("Network and cloud", "Network");
+            AccountingCategoryButton = CreateCategoryButton("Accounting", "Accounting");
 
             SupportGroupLabel = CreateGroupLabel("Support");
-            MaintenanceCategoryButton = CreateCategoryButton("Maintenance");
-            AboutCategoryButton = CreateCategoryButton("About");
+            MaintenanceCategoryButton = CreateCategoryButton("Maintenance", "Maintenance");
+            AboutCategoryButton = CreateCategoryButton("About", "About");
 
             // Group labels and buttons are stacked in this exact order. The visual grouping comes
             // only from this sequence, because a label is just a TextBlock placed ahead of its
@@ -1268,11 +1268,12 @@ namespace OutPOSt.Views
         /// Category buttons are left-aligned and spaced vertically, unlike CreateButton, which
         /// spaces them horizontally for rows.
         /// </summary>
-        private Button CreateCategoryButton(string text)
+        private Button CreateCategoryButton(string text, string category)
         {
             var button = new Button
             {
                 Content = text,
+                Tag = category,
                 HorizontalContentAlignment = HorizontalAlignment.Left,
                 Padding = new Thickness(10, 6, 10, 6),
                 Margin = new Thickness(0, 0, 0, 4)
