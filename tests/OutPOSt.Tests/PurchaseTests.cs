@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using OutPOSt.Data;
 using OutPOSt.Infrastructure;
 using OutPOSt.Models;
@@ -181,6 +183,32 @@ public sealed class PurchaseTests : IDisposable
         Assert.Equal(7m, shop.StockOf(productId));
     }
 
+    [Fact]
+    public void SupplierIsPaidByEveryMethodThePaymentWindowOffers()
+    {
+        // The tags of the payment window's methods, as the window hands them to AddPayment.
+        string dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "src", "Views", "SupplierPaymentWindow.xaml"))) dir = Path.GetDirectoryName(dir);
+        XNamespace wpf = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
+        var tags = XDocument.Load(Path.Combine(dir, "src", "Views", "SupplierPaymentWindow.xaml")).Descendants(wpf + "ComboBoxItem")
+            .ToDictionary(x => (string)x.Attribute("Content"), x => (string)x.Attribute("Tag"));
+        foreach (string tag in tags.Values) Assert.Equal(tag, SupplierPaymentRules.NormalizeMethod(tag));
+
+        var suppliers = new SupplierRepository();
+        long supplierId = suppliers.Save(new Supplier { Name = "Оплата переказом" }, Admin);
+        long productId = shop.Product("10040", "Борошно", cost: 50m, retail: 60m);
+        var purchases = new PurchaseRepository();
+        long sessionId = shop.Session(supplierId);
+        PurchaseSession draft = purchases.GetSessionById(sessionId);
+        draft.Items = new List<PurchaseItem> { Line(productId, "10040", "Борошно", 20m, 50m, 60m) };
+        purchases.SaveDraftSession(draft, Admin);
+        purchases.PostSession(sessionId, Admin);
+
+        long paymentId = suppliers.AddPayment(supplierId, 500m, tags["Безготівковий переказ"], null, Admin);
+        Assert.Equal(500m, suppliers.GetById(supplierId).Debt);
+        Assert.Equal("BankTransfer", shop.Text("SELECT payment_method FROM supplier_payments WHERE id=@p0", paymentId));
+    }
+
     private static PurchaseItem Line(long productId, string code, string name, decimal quantity, decimal cost, decimal retail)
     {
         var item = new PurchaseItem
@@ -226,6 +254,8 @@ VALUES(@p0, 1, @p1, @p2, @p3, 1, @p4);", productId, type, quantity.ToString(Cult
         }
 
         public decimal StockOf(long productId) => Decimal(Scalar("SELECT COALESCE(SUM(CAST(quantity AS REAL)),0) FROM stock_movements WHERE product_id=@p0", productId));
+
+        public string Text(string sql, object value) => Convert.ToString(Scalar(sql, value), CultureInfo.InvariantCulture);
 
         public decimal Price(long productId, string column) => Decimal(Scalar("SELECT " + column + " FROM products WHERE id=@p0", productId));
 
