@@ -2855,6 +2855,7 @@ VALUES(@userId, @action, @entityType, @entityId, @details, @now);";
                 long sessionId=Convert.ToInt64(RemotePurchaseRepository.Scalar(c,tx,
                     "INSERT INTO purchase_sessions\n(purchase_id,number,session_date,status,total_cost,total_retail,default_markup_percent,comment,created_by,created_at,posted_at,document_number)\nVALUES(@p0,'PENDING',@p1,'Draft',0,0,0,@p2,@p3,@p4,NULL,@p5);SELECT last_insert_rowid();",
                     purchaseId,document.DocumentDate.ToString("yyyy-MM-dd"),document.Comment??"",userId,now,document.DocumentNumber??""));
+                InitializeDraftCurrency(c,tx,sessionId,purchaseId);
                 RemotePurchaseRepository.Execute(c,tx,"UPDATE purchase_sessions SET number=@p0 WHERE id=@p1","SES-"+sessionId.ToString("D6"),sessionId);
                  AddAudit(c,tx,userId,"PURCHASE_SESSION_CREATED","PurchaseSession",sessionId,"supplier_id="+document.SupplierId+"; purchase_id="+purchaseId,now);
                 tx.Commit();

@@ -253,7 +253,7 @@ namespace OutPOSt.Infrastructure
                 SqliteConnection.ClearAllPools();
                 if (File.Exists(database))
                 {
-                    if (new DatabaseHealthService().CheckFile(database, false).IntegrityOk)
+                    if (new DatabaseHealthService().CheckFile(database, true).IntegrityOk)
                     {
                         safety = CreateKind(safetyKind);
                         TryCheckpoint(database);

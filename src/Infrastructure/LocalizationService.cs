@@ -74,6 +74,8 @@ namespace OutPOSt.Infrastructure
         private static string Translate(string text, string language)
         {
             if (string.IsNullOrEmpty(text)) return text ?? string.Empty;
+            // The currency goes in first, so a translated "грн" cannot hide another currency.
+            text = ApplyCurrency(text);
             string result = text;
             Dictionary<string, string> table = language == English ? EnglishTexts : language == Russian ? RussianTexts : null;
             if (table != null)
@@ -92,7 +94,7 @@ namespace OutPOSt.Infrastructure
                     }
                 }
             }
-            return ApplyCurrency(result);
+            return result;
         }
 
         private static string Normalize(string value)

@@ -9,8 +9,8 @@ using static OutPOSt.Infrastructure.SelfTestChecks;
 namespace OutPOSt.Infrastructure
 {
     /// <summary>
-    /// A posted purchase line keeps its cost to four decimals (3 × 3.33335 = 10.0001), the
-    /// session total is the sum of the rounded lines, and the stock grows by the exact quantity.
+    /// A posted purchase line is rounded to kopecks (1.5 × 33.33 = 49.995 → 50.00), the session
+    /// total is the sum of the rounded lines, and the stock grows by the exact quantity.
     /// </summary>
     internal static class PurchaseRoundingSelfTest
     {
@@ -25,14 +25,14 @@ namespace OutPOSt.Infrastructure
             session.Items.Add(new PurchaseItem
             {
                 ProductId = productId, InternalCode = "97201", ProductName = "QA округлення закупівлі", UnitName = "шт",
-                Quantity = 3m, UnitCost = 3.33335m, RetailPrice = 15m, CurrentRetailPrice = 15m, MarkupPercent = 30m
+                Quantity = 1.5m, UnitCost = 33.33m, RetailPrice = 15m, CurrentRetailPrice = 15m, MarkupPercent = 30m
             });
             purchases.SaveDraftSession(session, 1);
             purchases.PostSession(sessionId, 1, null, null);
             decimal line = decimal.Parse(Scalar("SELECT line_total FROM purchase_items WHERE session_id=" + sessionId + ";"), CultureInfo.InvariantCulture);
             decimal total = decimal.Parse(Scalar("SELECT total_cost FROM purchase_sessions WHERE id=" + sessionId + ";"), CultureInfo.InvariantCulture);
-            Check(line == 10.0001m && total == 10.0001m, "Purchase line or session total was not rounded to four decimals: " + line + " / " + total + ".");
-            Check(Scalar("SELECT COALESCE(SUM(CAST(quantity AS REAL)),0) FROM stock_movements WHERE product_id=" + productId + ";") == "3", "Posting did not add exactly 3 to stock.");
+            Check(line == 50m && total == 50m, "Purchase line or session total was not rounded to kopecks: " + line + " / " + total + ".");
+            Check(Scalar("SELECT COALESCE(SUM(CAST(quantity AS REAL)),0) FROM stock_movements WHERE product_id=" + productId + ";") == "1.5", "Posting did not add exactly 1.5 to stock.");
             Check(Scalar("SELECT status FROM purchase_sessions WHERE id=" + sessionId + ";") == "Posted", "The session was not posted.");
         }
     }

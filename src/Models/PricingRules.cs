@@ -4,7 +4,7 @@ namespace OutPOSt.Models
 {
     /// <summary>
     /// Money and retail-price rounding shared by sales, purchases and the catalog.
-    /// Accounting amounts keep four decimals, sale lines are exact to the kopeck, and retail
+    /// Accounting amounts and sale lines are exact to the kopeck, and retail
     /// prices follow the shop's configured rounding mode.
     /// </summary>
     public static class PricingRules
@@ -20,10 +20,10 @@ namespace OutPOSt.Models
             set { _currentMode = Enum.IsDefined(typeof(RetailPriceRoundingMode), value) ? value : RetailPriceRoundingMode.LegacyDownTenth; }
         }
 
-        /// <summary>Four decimals, midpoint away from zero: 8.30375 → 8.3038.</summary>
+        /// <summary>Kopecks, midpoint away from zero: 49.995 → 50.00.</summary>
         public static decimal ToAccountingMoney(decimal value)
         {
-            return Math.Round(value, 4, MidpointRounding.AwayFromZero);
+            return Math.Round(value, 2, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>A sale line is exact to the kopeck: 2.092 × 36.00 = 75.312 → 75.31.</summary>

@@ -2573,9 +2573,8 @@ namespace OutPOSt.Views
                 var debt = payments
                     .Where(x => x.PaymentType == "Debt")
                     .Sum(x => x.Amount);
-                // N1 shows one decimal place here, unlike the N2 used elsewhere.
                 var message = "Продаж " + sale.Number + " проведено.\n" +
-                    "Сума: " + sale.TotalAmount.ToString("N1") + LocalizationService.T(" грн.");
+                    "Сума: " + sale.TotalAmount.ToString("N2") + LocalizationService.T(" грн.");
                 if (debt > 0)
                 {
                     message += "\nУ борг: " + debt.ToString("N2") + LocalizationService.T(" грн.");

@@ -93,6 +93,28 @@ namespace OutPOSt.Tests
         }
 
         [Fact]
+        public void RestoreQuarantinesADatabaseThatOnlyTheFullCheckFindsDamaged()
+        {
+            var service = new BackupService();
+            BackupInfo backup = service.CreateManualBackup();
+            // An index whose entries no longer match its table: quick_check passes, integrity_check does not.
+            using (SqliteConnection connection = OpenRaw())
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.CommandText = "CREATE TABLE qa_rows(a TEXT, b TEXT); CREATE INDEX qa_rows_a ON qa_rows(a); INSERT INTO qa_rows VALUES('x','y');"
+                    + "PRAGMA writable_schema=ON; UPDATE sqlite_master SET sql='CREATE INDEX qa_rows_a ON qa_rows(b)' WHERE name='qa_rows_a';";
+                command.ExecuteNonQuery();
+            }
+            SqliteConnection.ClearAllPools();
+            Assert.True(new DatabaseHealthService().CheckFile(AppPaths.DatabasePath, false).IntegrityOk);
+
+            BackupInfo safety = service.Restore(backup.FilePath);
+
+            Assert.StartsWith("OutPOSt_QUARANTINE_", safety.FileName);
+            Assert.True(new DatabaseHealthService().CheckFile(AppPaths.DatabasePath, true).IntegrityOk);
+        }
+
+        [Fact]
         public void InterruptedSwapIsPutBackBeforeTheCheck()
         {
             InsertCategory("Перед заміною");

@@ -143,8 +143,9 @@ public sealed class PurchaseTests : IDisposable
         long productId = shop.Product("10020", "Чай", cost: 500m, retail: 650m);
         long sessionId = shop.Session(new SupplierRepository().Save(new Supplier { Name = "Імпорт", CurrencyCode = "USD" }, Admin));
         PurchaseSession draft = purchases.GetSessionById(sessionId);
-        draft.CurrencyCode = "USD";
-        draft.BaseCurrencyCode = "UAH";
+        // A session started for the supplier takes the supplier's currency.
+        Assert.Equal("USD", draft.CurrencyCode);
+        Assert.Equal("UAH", draft.BaseCurrencyCode);
         draft.ExchangeRate = 41.1234m;
         PurchaseItem line = Line(productId, "10020", "Чай", 4m, 514.0425m, 700m);
         line.ForeignUnitCost = 12.5m;
@@ -181,6 +182,28 @@ public sealed class PurchaseTests : IDisposable
         Assert.Contains("Цукор", refused.Message);
         Assert.Equal("Posted", purchases.GetSessionById(sessionId).Status);
         Assert.Equal(7m, shop.StockOf(productId));
+    }
+
+    [Fact]
+    public void WeighedGoodsAreFullyPaidAtPostingWithTheSessionTotalInKopecks()
+    {
+        long supplierId = new SupplierRepository().Save(new Supplier { Name = "Сирна ферма" }, Admin);
+        long productId = shop.Product("10050", "Сир ваговий", cost: 30m, retail: 45m);
+        var purchases = new PurchaseRepository();
+        long sessionId = shop.Session(supplierId);
+        PurchaseSession draft = purchases.GetSessionById(sessionId);
+        PurchaseItem line = Line(productId, "10050", "Сир ваговий", 1.5m, 33.33m, 45m);
+        draft.Items = new List<PurchaseItem> { line };
+        purchases.SaveDraftSession(draft, Admin);
+
+        // The edit window hands the rounded total to the settlement window, which pays it in kopecks.
+        decimal total = PricingRules.ToAccountingMoney(line.LineTotal);
+        purchases.PostSession(sessionId, Admin, new SupplierSettlement { SupplierId = supplierId, Amount = decimal.Round(total, 2), PaymentMethod = "External" }, null);
+        PurchaseSession posted = purchases.GetSessionById(sessionId);
+        Assert.Equal("Posted", posted.Status);
+        Assert.Equal(50m, posted.TotalCost);
+        Assert.Equal(0m, posted.DebtAmount);
+        Assert.Equal(0m, new SupplierRepository().GetById(supplierId).Debt);
     }
 
     [Fact]

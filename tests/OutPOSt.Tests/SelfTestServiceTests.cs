@@ -38,7 +38,7 @@ public sealed class SelfTestServiceTests : IDisposable
         { "23 · ", Wpf },
         { "33 · ", Wpf },
         { "21A · ", "expects a fixed SHA-256 that ties CloudHistoryHash to the cloud server's canonical form, which is not in the files." },
-        { "22D · ", "its fixture needs ToAccountingMoney to round to kopecks (791.99) while case 04 of the same suite requires four decimals (8.30375 → 8.3038)." }
+        { "04 · ", "requires ToAccountingMoney to keep four decimals (8.30375 → 8.3038), while case 22D, the settlement window and the posting check count supplier money in kopecks." }
     };
 
     [Fact]

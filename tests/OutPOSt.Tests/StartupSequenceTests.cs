@@ -51,6 +51,9 @@ public sealed class StartupSequenceTests : IDisposable
         new PurchaseCurrencySettingsRepository().Save("EUR", new Dictionary<string, decimal?>(), owner.Id);
         AccountingCurrency.Load();
         Assert.Equal("EUR", AccountingCurrency.CurrentCode);
+        LocalizationService.Initialize("en");
+        try { Assert.Equal("12.50 EUR", "12.50" + LocalizationService.T(" грн")); }
+        finally { LocalizationService.Initialize("uk"); }
 
         var backups = new BackupService();
         var backup = backups.CreateManualBackup();
