@@ -843,6 +843,7 @@ WHERE ps.id=@id AND ps.is_hidden=0 AND p.is_hidden=0;";
 
                     string now = DateTime.UtcNow.ToString("o");
                     var reconciledProducts = new HashSet<long>();
+                    var createdProducts = new Dictionary<string, long>(StringComparer.Ordinal);
                     // The batch snapshot is taken before any movement is written, so
                     // BatchFlowRepository can compare stock before and after this posting.
                     BatchSnapshot batchSnapshot = BatchFlowRepository.Capture(connection, tx);
@@ -859,7 +860,17 @@ WHERE ps.id=@id AND ps.is_hidden=0 AND p.is_hidden=0;";
 
                         if (item.ProductId <= 0)
                         {
-                            item.ProductId = CreateProductFromDraft(connection, tx, item, userId, now);
+                            long createdProductId;
+                            if (createdProducts.TryGetValue(productKey, out createdProductId))
+                            {
+                                item.ProductId = createdProductId;
+                                EnsureProductBarcodes(connection, tx, item.ProductId, GetNormalizedBarcodes(item));
+                            }
+                            else
+                            {
+                                item.ProductId = CreateProductFromDraft(connection, tx, item, userId, now);
+                                createdProducts.Add(productKey, item.ProductId);
+                            }
                         }
                         else
                         {

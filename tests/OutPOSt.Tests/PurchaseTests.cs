@@ -207,6 +207,21 @@ public sealed class PurchaseTests : IDisposable
     }
 
     [Fact]
+    public void ANewProductOnTwoLinesIsCreatedOnceAtPosting()
+    {
+        long supplierId = new SupplierRepository().Save(new Supplier { Name = "Два рядки" }, Admin);
+        var purchases = new PurchaseRepository();
+        long sessionId = shop.Session(supplierId);
+        PurchaseSession draft = purchases.GetSessionById(sessionId);
+        draft.Items = new List<PurchaseItem> { Line(0, "10060", "Кава нова", 2m, 80m, 120m), Line(0, "10060", "Кава нова", 3m, 80m, 120m) };
+        purchases.SaveDraftSession(draft, Admin);
+
+        purchases.PostSession(sessionId, Admin);
+        Assert.Equal("1", shop.Text("SELECT COUNT(*) FROM products WHERE internal_code=@p0", "10060"));
+        Assert.Equal(5m, shop.StockOf(shop.ProductId("10060")));
+    }
+
+    [Fact]
     public void SupplierIsPaidByEveryMethodThePaymentWindowOffers()
     {
         // The tags of the payment window's methods, as the window hands them to AddPayment.
