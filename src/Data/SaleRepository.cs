@@ -372,7 +372,7 @@ VALUES(@customerId, 'CreditSale', @amount, @saleId, 'Debt', @dueDate, NULL, @use
                         // asked.
                         if (debtAmount > 0m && (enqueueMiniT400Receipt || deferMiniT400Receipt) && !enqueueFiscalReceipt)
                             MiniT400DebtRepository.Defer(connection, tx, saleId, debtAmount, sale.TotalAmount, userId, nowText);
-                        else if (enqueueMiniT400Receipt && debtAmount <= 0m)
+                        else if (enqueueMiniT400Receipt && debtAmount <= 0m && !enqueueFiscalReceipt)
                             MiniT400Repository.EnqueueSale(connection, tx, saleId, nowText);
 
                         using (SqliteCommand log = connection.CreateCommand())
