@@ -179,6 +179,7 @@ namespace OutPOSt.Infrastructure
             state.Timer.Stop();
             SaveGrid(state);
             state.Loaded = false;
+            UnwatchColumns(state);
          };
          grid.ColumnReordered += (s, args) => ScheduleSave(state);
          grid.ColumnDisplayIndexChanged += (s, args) => ScheduleSave(state);
@@ -253,6 +254,17 @@ namespace OutPOSt.Infrastructure
             if (widthDescriptor != null)
                widthDescriptor.AddValueChanged(column, handler);
          }
+      }
+
+      private static void UnwatchColumns(GridState state)
+      {
+         DependencyPropertyDescriptor widthDescriptor =
+             DependencyPropertyDescriptor.FromProperty(
+                 DataGridColumn.WidthProperty,
+                 typeof(DataGridColumn));
+         foreach (KeyValuePair<DataGridColumn, EventHandler> pair in state.WatchedColumns)
+            widthDescriptor?.RemoveValueChanged(pair.Key, pair.Value);
+         state.WatchedColumns.Clear();
       }
 
       private static void ApplySavedLayout(GridState state)
