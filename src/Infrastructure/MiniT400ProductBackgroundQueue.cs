@@ -44,7 +44,9 @@ namespace OutPOSt.Infrastructure
             // No timer thread wakes an idle no-MINI install. Immediate work
             // starts its worker here; already scheduled jobs already exist in
             // SQLite and resume on the next launch before the first loop sleep.
-            lock (_sync) { if (_loop == null || _loop.IsCompleted) return; }
+            bool start;
+            lock (_sync) { start = _loop == null || _loop.IsCompleted; }
+            if (start) { Start(); return; }
             try { _signal.Release(); }
             catch (SemaphoreFullException) { }
         }
