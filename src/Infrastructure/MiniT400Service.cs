@@ -2002,6 +2002,10 @@ namespace OutPOSt.Infrastructure
 
         public void DismissSaleNeedsReview(long saleId, long userId, string reason)
         {
+            PermissionService.Demand(
+                new UserRepository().GetById(userId),
+                "rro.minit400.manage",
+                "виключення продажу з черги MINI-T400ME");
             MiniT400ReceiptRecord record = _repository.GetForSale(saleId);
             if (record == null || !string.Equals(record.Status, "NeedsReview", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Продаж не перебуває у стані NeedsReview MINI-T400ME.");
