@@ -41,9 +41,8 @@ public sealed class DirectorManagementSettingsView : UserControl
         save.Click += async (_, _) => { if (_busy) return; _busy = true; try { DirectorManagementSettings.Save(_user, _enabled.IsChecked == true); await DirectorManagementCoordinator.Shared.Tick(); Load(); } catch (Exception ex) { _status.Text = ex.Message; } finally { _busy = false; } };
         buttons.Children.Add(save);
         var check = new Button { Content = "Перевірити зв’язок" };
-        // Without a catch here, an exception from Tick propagates out of the async handler; only
-        // _busy is reset.
-        check.Click += async (_, _) => { if (_busy) return; _busy = true; try { await DirectorManagementCoordinator.Shared.Tick(); Load(); } finally { _busy = false; } };
+        // An exception from Tick is shown in the status line, and _busy is reset either way.
+        check.Click += async (_, _) => { if (_busy) return; _busy = true; try { await DirectorManagementCoordinator.Shared.Tick(); Load(); } catch (Exception ex) { _status.Text = ex.Message; } finally { _busy = false; } };
         buttons.Children.Add(check);
         var pricing = new Button { Content = "Ціни директора → РРО", Margin = new Thickness(10, 0, 0, 0) };
         pricing.Click += (_, _) => new DirectorPriceRroWindow(_user) { Owner = Window.GetWindow(this) }.ShowDialog();
