@@ -32,7 +32,7 @@ namespace OutPOSt.Views
         private readonly EExciseRepository _repository = new EExciseRepository();
         private readonly EExciseSettingsService _settings = new EExciseSettingsService();
         private readonly EExciseService _service;
-        private readonly CancellationTokenSource _lifetime = new CancellationTokenSource();
+        private CancellationTokenSource _lifetime = new CancellationTokenSource();
         private bool _busy;
         private bool _refreshing;
         private string _documentsEoId;
@@ -62,6 +62,11 @@ namespace OutPOSt.Views
             // Cancelling the lifetime source also cancels any running operation, because that
             // operation's source is linked to it.
             Unloaded += (_, _) => _lifetime.Cancel();
+            // A view shown again gets a fresh lifetime source, so later reads are not cancelled.
+            Loaded += (_, _) =>
+            {
+                if (_lifetime.IsCancellationRequested) _lifetime = new CancellationTokenSource();
+            };
             RefreshLocalState();
         }
         /// <summary>
@@ -158,7 +163,7 @@ namespace OutPOSt.Views
                 OperatorBox.SelectedItem = operators.FirstOrDefault(x =>
                     string.Equals(x.Id, selectedOperatorId, StringComparison.OrdinalIgnoreCase));
                 string eoId = (OperatorBox.SelectedItem as EExciseEconomicOperator)?.Id;
-                LoadObjects(eoId, settings.SelectedObjectId);
+                LoadObjects(eoId, (ObjectBox.SelectedItem as EExciseObject)?.Id ?? settings.SelectedObjectId);
 
                 List<EExciseLocalBindingOption> localOptions = _repository.GetLocalBindingOptions();
                 LocalEconomicOptionBox.ItemsSource = localOptions
