@@ -176,9 +176,13 @@ namespace OutPOSt.Views
                 // stays null and the displays fall back to remote status.
                 FiscalShiftLinkRecord link = shift == null ? null : _fiscal.GetShiftForLocalCashShift(shift.Id);
 
+                FiscalReceiptRecord previous = RecentGrid.SelectedItem as FiscalReceiptRecord;
                 RecentGrid.ItemsSource = recent;
-                // Selects the first row only when nothing is selected, so a periodic reload does
-                // not move the user's selection back to the top.
+                FiscalReceiptRecord match = previous == null ? null : recent.FirstOrDefault(r => string.Equals(r.DocumentType, previous.DocumentType, StringComparison.OrdinalIgnoreCase) && r.SaleId == previous.SaleId && r.ReturnId == previous.ReturnId);
+                if (match != null) RecentGrid.SelectedItem = match;
+                // The previous selection is restored when the document is still listed. The first
+                // row is selected only when nothing is selected, so a periodic reload does not
+                // move the user's selection back to the top.
                 if (RecentGrid.SelectedItem == null && recent.Count > 0) RecentGrid.SelectedIndex = 0;
 
                 LocalShiftText.Text = shift == null ? "Закрита" : "Відкрита · #" + shift.Id;
