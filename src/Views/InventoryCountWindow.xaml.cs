@@ -263,6 +263,7 @@ namespace OutPOSt.Views
 
         private void ItemsGrid_OnCellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel) return;
             if (_inventory == null || !string.Equals(_inventory.Status, "Draft", StringComparison.OrdinalIgnoreCase)) return;
             var item = e.Row.Item as InventoryItem; if (item == null || !string.Equals(Convert.ToString(e.Column.Header), "Фактично", StringComparison.Ordinal)) return;
             var editor = e.EditingElement as TextBox; if (editor == null) return;
