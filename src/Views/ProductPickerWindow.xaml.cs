@@ -22,6 +22,7 @@ namespace OutPOSt.Views
         private readonly User _currentUser;
         private bool _reloadRunning;
         private bool _reloadPending;
+        private TaskCompletionSource<bool> _reloadCompletion;
         private bool _dialogCompletionStarted;
         private readonly bool _modernInterface;
 
@@ -202,16 +203,18 @@ namespace OutPOSt.Views
 
         private async Task ReloadAsync()
         {
-            // Only one reload runs at a time. A call that arrives while one is in flight just
-            // marks a pending rerun, which the running loop picks up, so results from overlapping
-            // searches never race to fill the grid.
+            // Only one reload runs at a time. A call that arrives while one is in flight marks a
+            // pending rerun, which the running loop picks up, and waits for that loop to finish,
+            // so results from overlapping searches never race to fill the grid.
             if (_reloadRunning)
             {
                 _reloadPending = true;
+                await _reloadCompletion.Task;
                 return;
             }
 
             _reloadRunning = true;
+            _reloadCompletion = new TaskCompletionSource<bool>();
             try
             {
                 // The loop repeats while a rerun is pending and the window is still loaded, so the
@@ -325,7 +328,9 @@ namespace OutPOSt.Views
             {
                 // Cleared in finally so an exception or early return never leaves reloads blocked
                 // for the rest of the dialog's life.
+                var completion = _reloadCompletion;
                 _reloadRunning = false;
+                completion.TrySetResult(true);
             }
         }
 
