@@ -28,7 +28,7 @@ namespace OutPOSt.Views
         private readonly string _settingsPath;
         private readonly bool _desktopProfile;
         private ReserveCloudSettings _settings;
-        private readonly System.Threading.CancellationTokenSource _lifetime = new System.Threading.CancellationTokenSource();
+        private System.Threading.CancellationTokenSource _lifetime = new System.Threading.CancellationTokenSource();
         private bool _busy, _ready;
         private int _offset, _filteredCount;
 
@@ -68,8 +68,9 @@ namespace OutPOSt.Views
             catch (Exception ex) { _settings = null; StatusText.Text = ex is InvalidDataException ? ex.Message : "Не вдалося прочитати захищене підключення. Введіть ключ повторно."; }
             ConnectionPanel.Visibility = PermissionService.Has(user, "reserve.configure") ? Visibility.Visible : Visibility.Collapsed;
             // Cancelling the lifetime source aborts any Run in progress when the view leaves the
-            // tree.
+            // tree. A new source is made when the view is loaded again.
             Unloaded += (s, e) => _lifetime.Cancel();
+            Loaded += (s, e) => { if (_lifetime.IsCancellationRequested) _lifetime = new System.Threading.CancellationTokenSource(); };
             if (_settings == null)
             {
                 try
