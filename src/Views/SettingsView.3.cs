@@ -382,15 +382,16 @@ namespace OutPOSt.Views
                 return;
             }
 
-            // The current state decides between updating an active LanVpn gateway and enabling one
-            // fresh. The mode is compared with an exact ordinal match on "LanVpn".
-            AccountingConnectorState currentState = await Task.Run(
-                () => _accountingConnectorLifecycle.GetState());
-            bool isUpdate = currentState.Enabled &&
-                string.Equals(currentState.Mode, "LanVpn", StringComparison.Ordinal);
+            bool isUpdate;
             AccountingLanVpnReadinessPlan plan;
             try
             {
+                // The current state decides between updating an active LanVpn gateway and enabling one
+                // fresh. The mode is compared with an exact ordinal match on "LanVpn".
+                AccountingConnectorState currentState = await Task.Run(
+                    () => _accountingConnectorLifecycle.GetState());
+                isUpdate = currentState.Enabled &&
+                    string.Equals(currentState.Mode, "LanVpn", StringComparison.Ordinal);
                 string endpoint = AccountingLanVpnEndpointText.Text;
                 string thumbprint = AccountingLanVpnCertificateThumbprintText.Text;
                 string remoteAddresses = AccountingLanVpnRemoteAddressesText.Text;
