@@ -65,13 +65,13 @@ namespace OutPOSt.Views
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             root.RowDefinitions.Add(new RowDefinition());
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            // Without receiving, the "Вже прийнято" (index 6) and "Всього" (index 5) columns go,
+            // Without receiving, the "Вже прийнято" (index 5) and "Всього" (index 4) columns go,
             // highest index first so the other index stays valid, and the "Доступно / в дорозі"
             // column moves to index 4 and is renamed.
             if (!showReceiving)
             {
-                ItemsGrid.Columns.RemoveAt(6);
                 ItemsGrid.Columns.RemoveAt(5);
+                ItemsGrid.Columns.RemoveAt(4);
                 ItemsGrid.Columns[4].Header = "Залишок партії";
             }
             var note = ModernWorkspaceUi.Text(
