@@ -25,26 +25,26 @@ public static class DirectorOperationalReports {
  /// A registerId of zero reports every register; otherwise only that one.
  /// </summary>
  public static object CashFlow(SqliteConnection c,SqliteTransaction tx,string from,string to,long registerId=0){
-  var registers=new List<Dictionary<string,object>>();var byType=new Dictionary<string,Dictionary<string,object>>();decimal opening=0,incoming=0,outgoing=0,actual=0,movements=0;
+  var registers=new List<Dictionary<string,object>>();var byType=new Dictionary<string,Dictionary<string,object>>();decimal opening=0,incoming=0,outgoing=0,reconciliation=0,closing=0;
   foreach(var register in Rows(c,tx,"SELECT id,name cashRegister FROM cash_registers WHERE @p0=0 OR id=@p0 ORDER BY id",registerId)){
-   long id=Convert.ToInt64(register["id"]);decimal ri=0,ro=0;long count=0;
+   long id=Convert.ToInt64(register["id"]);decimal registerIncoming=0,registerOutgoing=0;long count=0;
    // The period is half-open, from inclusive and to exclusive, compared through julianday so
    // differently formatted timestamps order correctly.
    foreach(var row in Rows(c,tx,"SELECT amount,movement_type FROM cash_movements WHERE cash_register_id=@p0 AND julianday(created_at)>=julianday(@p1) AND julianday(created_at)<julianday(@p2) ORDER BY id",id,from,to)){
     // Positive and zero amounts count as incoming; negative ones are added to outgoing as positive
     // values, so -30 makes outgoing 30.
-    decimal amount=Number(row["amount"]);if(amount>=0)ri+=amount;else ro-=amount;count++;
+    decimal amount=Number(row["amount"]);if(amount>=0)registerIncoming+=amount;else registerOutgoing-=amount;count++;
     // Movement types are pooled across all registers in the report, not per register.
     string type=Convert.ToString(row["movement_type"]);if(!byType.TryGetValue(type,out var item)){item=new Dictionary<string,object>{{"type",type},{"incoming",0m},{"outgoing",0m},{"netFlow",0m}};byType[type]=item;}
     item[amount>=0?"incoming":"outgoing"]=(decimal)item[amount>=0?"incoming":"outgoing"]+Math.Abs(amount);item["netFlow"]=(decimal)item["netFlow"]+amount;
    }
    // Reconciliation is what the balances show beyond the movements: opening 100, in 50, out 20 and
    // closing 125 give -5.
-   decimal opening_balance=Balance(c,tx,id,from),close_balance=Balance(c,tx,id,to),recon=close_balance-opening_balance-ri+ro;
-   register["openingBalance"]=opening_balance;register["incoming"]=ri;register["outgoing"]=ro;register["netFlow"]=ri-ro;register["reconciliation"]=recon;register["closingBalance"]=close_balance;register["operationCount"]=count;registers.Add(register);
-   opening+=opening_balance;incoming+=ri;outgoing+=ro;actual+=recon;movements+=close_balance;
+   decimal openingBalance=Balance(c,tx,id,from),closingBalance=Balance(c,tx,id,to),recon=closingBalance-openingBalance-registerIncoming+registerOutgoing;
+   register["openingBalance"]=openingBalance;register["incoming"]=registerIncoming;register["outgoing"]=registerOutgoing;register["netFlow"]=registerIncoming-registerOutgoing;register["reconciliation"]=recon;register["closingBalance"]=closingBalance;register["operationCount"]=count;registers.Add(register);
+   opening+=openingBalance;incoming+=registerIncoming;outgoing+=registerOutgoing;reconciliation+=recon;closing+=closingBalance;
   }
-  return new{generatedAt=DateTime.UtcNow.ToString("o"),registers,byType=byType.Values.ToList(),summary=new{opening,incoming,outgoing,net=incoming-outgoing,reconciliation=actual,closing=movements},catalogRevision=(long?)null,warning="Готівкові каси. Звірка враховує фактичне закриття та початкові залишки наступних змін. Карткові оплати показані в аналітиці продажів; це не виписка банківського рахунку."};
+  return new{generatedAt=DateTime.UtcNow.ToString("o"),registers,byType=byType.Values.ToList(),summary=new{opening,incoming,outgoing,net=incoming-outgoing,reconciliation,closing},catalogRevision=(long?)null,warning="Готівкові каси. Звірка враховує фактичне закриття та початкові залишки наступних змін. Карткові оплати показані в аналітиці продажів; це не виписка банківського рахунку."};
  }
 }
 }
