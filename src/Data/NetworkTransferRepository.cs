@@ -296,7 +296,7 @@ AND (u.is_super_admin=1 OR r.code='Admin' OR EXISTS(SELECT 1 FROM user_permissio
                 // The quantity received now is limited to what is still outstanding on the line.
                 // For example, 10 sent with 4 already received allows at most 6.
                 var line=lines.Single(x=>x.LineId==sent.lineId);var old=prior.lines.SingleOrDefault(x=>x.lineId==sent.lineId);decimal done=old==null?0:N(old.received);if(line.QuantityNow<0||Decimal.Round(line.QuantityNow,3)!=line.QuantityNow||line.QuantityNow>N(sent.quantity)-done)throw new InvalidOperationException(sent.name+": перевірте фактично отриману кількість.");
-                var rline=new NetworkTransferReceiptLine{lineId=sent.lineId,productId=old==null?null:old.productId,productCode=old==null?null:old.productCode,received=D(done+line.QuantityNow)};
+                var receiptLine=new NetworkTransferReceiptLine{lineId=sent.lineId,productId=old==null?null:old.productId,productCode=old==null?null:old.productCode,received=D(done+line.QuantityNow)};
                 if(line.QuantityNow>0)
                 {
                     var product=RemotePurchaseDirectory.Product(c,tx,line.ProductId,false);
@@ -304,7 +304,7 @@ AND (u.is_super_admin=1 OR r.code='Admin' OR EXISTS(SELECT 1 FROM user_permissio
                     // A product mapping becomes fixed once part of the line has been received.
                     // Otherwise one line's stock would be split across two products.
                     if(done>0&&old.productId!=line.ProductId.ToString())throw new InvalidOperationException("Не можна змінювати зіставлення вже прийнятого товару.");
-                    rline.productId=line.ProductId.ToString();rline.productCode=Convert.ToString(product["code"]);changed=true;
+                    receiptLine.productId=line.ProductId.ToString();receiptLine.productCode=Convert.ToString(product["code"]);changed=true;
                 }
                 // Every sent batch must appear exactly once, including batches received as 0. When
                 // batches exist, their quantities received now must add up to the line's quantity.
@@ -316,10 +316,10 @@ AND (u.is_super_admin=1 OR r.code='Admin' OR EXISTS(SELECT 1 FROM user_permissio
                     {
                         var allocation=line.ReceiveBatches.SingleOrDefault(x=>x.AllocationId.ToString()==b.batchId)??throw new InvalidOperationException("Невідома партія.");
                         var oldBatch=old==null?null:old.batches.SingleOrDefault(x=>x.batchId==b.batchId);decimal doneBatch=oldBatch==null?0:N(oldBatch.received);if(allocation.ReceiveNow<0||Decimal.Round(allocation.ReceiveNow,3)!=allocation.ReceiveNow||allocation.ReceiveNow>N(b.quantity)-doneBatch)throw new InvalidOperationException("Перевірте кількість партії.");
-                        rline.batches.Add(new NetworkTransferReceiptBatch{batchId=b.batchId,received=D(doneBatch+allocation.ReceiveNow)});
+                        receiptLine.batches.Add(new NetworkTransferReceiptBatch{batchId=b.batchId,received=D(doneBatch+allocation.ReceiveNow)});
                         if(allocation.ReceiveNow==0)continue;
                         var link=Rows(c,tx,"SELECT target_batch_id FROM network_transfer_batches WHERE document_id=@p0 AND line_id=@p1 AND batch_key=@p2",id,sent.lineId,b.batchId).SingleOrDefault();long target;
-                        var tb=new TransferBatchAllocation{SourceBatchId=long.Parse(b.batchId),BatchNumber=b.number,ExpiryKey=b.expiry,Quantity=N(b.quantity),ReceivedQuantity=doneBatch+allocation.ReceiveNow,UnitCost=N(b.cost),SupplierId=null,SupplierName=b.supplierName,SourceDisplay="Магазин "+env.sourceName+" · "+env.id,Comment=env.comment};
+                        var batchSnapshot=new TransferBatchAllocation{SourceBatchId=long.Parse(b.batchId),BatchNumber=b.number,ExpiryKey=b.expiry,Quantity=N(b.quantity),ReceivedQuantity=doneBatch+allocation.ReceiveNow,UnitCost=N(b.cost),SupplierId=null,SupplierName=b.supplierName,SourceDisplay="Магазин "+env.sourceName+" · "+env.id,Comment=env.comment};
                         // The first receipt of a batch creates a new local batch and links it.
                         // Later partial receipts only add to that linked batch. Since
                         // target_batch_id is unique, each local batch belongs to one transfer
@@ -328,8 +328,8 @@ AND (u.is_super_admin=1 OR r.code='Admin' OR EXISTS(SELECT 1 FROM user_permissio
                         {
                             target=Convert.ToInt64(Sql(c,tx,"INSERT INTO inventory_batches(product_id,warehouse_id,batch_number,expiry_date,quantity,unit_cost,supplier_id,purchase_session_id,comment,created_by,created_at,updated_at) VALUES(@p0,@p1,@p2,@p3,@p4,@p5,NULL,NULL,@p6,@p7,@p8,@p8);SELECT last_insert_rowid();",line.ProductId,warehouse,b.number,b.expiry??"",D(allocation.ReceiveNow),b.cost,"З магазину "+env.sourceName+" · "+env.id,user.Id,receipt.at));
                             Sql(c,tx,"INSERT INTO inventory_batch_control(batch_id,legacy) VALUES(@p0,0)",target);
-                            Sql(c,tx,"INSERT INTO network_transfer_batches(document_id,line_id,batch_key,target_batch_id,quantity,received_quantity,snapshot_json) VALUES(@p0,@p1,@p2,@p3,@p4,@p5,@p6)",id,sent.lineId,b.batchId,target,b.quantity,D(doneBatch+allocation.ReceiveNow),Json(tb));
-                        }else{target=Convert.ToInt64(link["target_batch_id"]);BatchFlowRepository.Change(c,tx,target,allocation.ReceiveNow,receipt.at);Sql(c,tx,"UPDATE network_transfer_batches SET received_quantity=@p0,snapshot_json=@p1 WHERE document_id=@p2 AND line_id=@p3 AND batch_key=@p4",D(doneBatch+allocation.ReceiveNow),Json(tb),id,sent.lineId,b.batchId);}
+                            Sql(c,tx,"INSERT INTO network_transfer_batches(document_id,line_id,batch_key,target_batch_id,quantity,received_quantity,snapshot_json) VALUES(@p0,@p1,@p2,@p3,@p4,@p5,@p6)",id,sent.lineId,b.batchId,target,b.quantity,D(doneBatch+allocation.ReceiveNow),Json(batchSnapshot));
+                        }else{target=Convert.ToInt64(link["target_batch_id"]);BatchFlowRepository.Change(c,tx,target,allocation.ReceiveNow,receipt.at);Sql(c,tx,"UPDATE network_transfer_batches SET received_quantity=@p0,snapshot_json=@p1 WHERE document_id=@p2 AND line_id=@p3 AND batch_key=@p4",D(doneBatch+allocation.ReceiveNow),Json(batchSnapshot),id,sent.lineId,b.batchId);}
                         parts.Add(target);Movement(c,tx,line.ProductId,warehouse,allocation.ReceiveNow,N(b.cost),id,user.Id,receipt.at);
                     }
                 }
@@ -343,7 +343,7 @@ AND (u.is_super_admin=1 OR r.code='Admin' OR EXISTS(SELECT 1 FROM user_permissio
                 }
                 // complete stays true only if every line, including ones not touched in this call,
                 // now equals its sent quantity.
-                complete&=N(rline.received)==N(sent.quantity);receipt.lines.Add(rline);
+                complete&=N(receiptLine.received)==N(sent.quantity);receipt.lines.Add(receiptLine);
             }
             // A call that receives nothing on any line is rejected, so revisions only advance on a
             // real receipt.
