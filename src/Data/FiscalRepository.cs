@@ -885,7 +885,7 @@ FROM fiscal_receipts WHERE provider='Checkbox';";
 
         private static FiscalReceiptRecord ReadReceipt(SqliteDataReader reader)
         {
-            var item = new FiscalReceiptRecord
+            return new FiscalReceiptRecord
             {
                 Id = reader.GetInt64(0),
                 Provider = reader.GetString(1),
@@ -908,7 +908,6 @@ FROM fiscal_receipts WHERE provider='Checkbox';";
                 FiscalizedAt = ParseNullable(reader, 18),
                 LocalCashShiftId = reader.IsDBNull(19) ? (long?)null : reader.GetInt64(19)
             };
-            return item;
         }
 
         private static FiscalShiftLinkRecord ReadShift(SqliteDataReader reader)

@@ -346,7 +346,7 @@ GROUP BY so.id ORDER BY so.id DESC LIMIT @limit;";
 
         private static SupplierOrder ReadOrder(SqliteDataReader r)
         {
-            var o = new SupplierOrder { Id=r.GetInt64(0), Number=r.GetString(1), SupplierId=r.GetInt64(2), SupplierName=r.GetString(3), WarehouseId=r.GetInt64(4), WarehouseName=r.GetString(5), Status=r.GetString(6), OrderDate=DateTime.Parse(r.GetString(7)), ExpectedDate=r.IsDBNull(8)?(DateTime?)null:DateTime.Parse(r.GetString(8)), Comment=r.GetString(9), CreatedByName=r.GetString(10), CreatedAt=DateTime.Parse(r.GetString(11)).ToLocalTime(), ItemCount=r.GetInt32(12), OrderedQuantity=Dec(r.GetValue(13)), ReceivedQuantity=Dec(r.GetValue(14)), TotalCost=Dec(r.GetValue(15))}; return o;
+            return new SupplierOrder { Id=r.GetInt64(0), Number=r.GetString(1), SupplierId=r.GetInt64(2), SupplierName=r.GetString(3), WarehouseId=r.GetInt64(4), WarehouseName=r.GetString(5), Status=r.GetString(6), OrderDate=DateTime.Parse(r.GetString(7)), ExpectedDate=r.IsDBNull(8)?(DateTime?)null:DateTime.Parse(r.GetString(8)), Comment=r.GetString(9), CreatedByName=r.GetString(10), CreatedAt=DateTime.Parse(r.GetString(11)).ToLocalTime(), ItemCount=r.GetInt32(12), OrderedQuantity=Dec(r.GetValue(13)), ReceivedQuantity=Dec(r.GetValue(14)), TotalCost=Dec(r.GetValue(15))};
         }
         private static ReplenishmentRule ReadRule(SqliteDataReader r)
         {
