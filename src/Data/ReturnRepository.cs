@@ -537,15 +537,15 @@ FROM sale_items si WHERE si.id=@saleItemId AND si.sale_id=@saleId;";
         {
             decimal plainLine=decimal.Round(item.Quantity*item.UnitPrice,2);
             decimal remaining=item.SoldQuantity-item.AlreadyReturnedQuantity;
-            decimal discountShare;
+            decimal lineTotal;
             // With no sold quantity there is nothing to divide by, so the line is refunded at full
             // price with a zero discount.
-            if(item.SoldQuantity<=0m)discountShare=plainLine;
-            else if(Math.Abs(item.Quantity-remaining)<0.0001m)discountShare=decimal.Round(Math.Max(0m,item.OriginalLineTotal-item.AlreadyReturnedAmount),2);
-            else discountShare=decimal.Round(item.OriginalLineTotal/item.SoldQuantity*item.Quantity,2);
+            if(item.SoldQuantity<=0m)lineTotal=plainLine;
+            else if(Math.Abs(item.Quantity-remaining)<0.0001m)lineTotal=decimal.Round(Math.Max(0m,item.OriginalLineTotal-item.AlreadyReturnedAmount),2);
+            else lineTotal=decimal.Round(item.OriginalLineTotal/item.SoldQuantity*item.Quantity,2);
             // LineTotal is what the customer gets back. DiscountAmount is the gap to the
             // undiscounted price for the same quantity.
-            item.LineTotal=discountShare;item.DiscountAmount=decimal.Round(plainLine-discountShare,2);
+            item.LineTotal=lineTotal;item.DiscountAmount=decimal.Round(plainLine-lineTotal,2);
         }
         /// <summary>
         /// Expected drawer cash is the opening balance plus the signed sum of all movements in the
@@ -581,8 +581,8 @@ FROM sale_items si WHERE si.id=@saleItemId AND si.sale_id=@saleId;";
             }
             decimal customerDebt=GetCustomerDebt(connection,tx,customerId);
             var saleAccount=Math.Min(Math.Max(0m,debtPaid-returnedDebt),Math.Max(0m,customerDebt));
-            var mobilityAccount=MiniT400DebtRepository.RemainingForSale(connection,tx,customerId,saleId);
-            return decimal.Round(Math.Min(saleAccount,mobilityAccount),2);
+            var lotRemaining=MiniT400DebtRepository.RemainingForSale(connection,tx,customerId,saleId);
+            return decimal.Round(Math.Min(saleAccount,lotRemaining),2);
         }
         private static decimal GetCustomerDebtNoTransaction(SqliteConnection connection,long customerId){using(var command=connection.CreateCommand()){command.CommandText="SELECT COALESCE(SUM(CAST(amount AS REAL)),0) FROM customer_debt_transactions WHERE customer_id=@id;";command.Parameters.AddWithValue("@id",customerId);return ToDecimal(command.ExecuteScalar());}}
         private static decimal GetCustomerDebt(SqliteConnection connection,SqliteTransaction tx,long customerId){using(var command=connection.CreateCommand()){command.Transaction=tx;command.CommandText="SELECT COALESCE(SUM(CAST(amount AS REAL)),0) FROM customer_debt_transactions WHERE customer_id=@id;";command.Parameters.AddWithValue("@id",customerId);return ToDecimal(command.ExecuteScalar());}}
