@@ -2668,17 +2668,17 @@ VALUES(@userId, @action, @entityType, @entityId, @details, @now);";
                             if (line.productEdits.taxNumber != null) line.taxNumber = line.productEdits.taxNumber.Value;
                             if (line.productEdits.barcodes != null)
                             {
-                                List<string> hand = line.productEdits.barcodes;
-                                if (hand.Count > 64 || hand.Any(x => string.IsNullOrWhiteSpace(x) || x.Length > 64 || x.Any(char.IsControl)))
+                                List<string> editedBarcodes = line.productEdits.barcodes;
+                                if (editedBarcodes.Count > 64 || editedBarcodes.Any(x => string.IsNullOrWhiteSpace(x) || x.Length > 64 || x.Any(char.IsControl)))
                                     throw new InvalidDataException("Перевірте штрихкоди товару.");
                                 // Remote edits may only add barcodes; leaving out any existing
                                 // barcode is rejected.
-                                if (line.barcodes.Except(hand).Any())
+                                if (line.barcodes.Except(editedBarcodes).Any())
                                     throw new InvalidDataException("Наявні штрихкоди магазину змінюйте у картці товару на ПК.");
-                                foreach (string added in hand.Except(line.barcodes))
+                                foreach (string added in editedBarcodes.Except(line.barcodes))
                                     if (RemotePurchaseRepository.Scalar(c, tx, "SELECT product_id FROM product_barcodes WHERE barcode=@p0 AND product_id<>@p1 LIMIT 1", added, productId) != null)
                                         throw new InvalidOperationException("Доданий штрихкод уже належить іншому товару.");
-                                line.barcodes = hand.Distinct().ToList();
+                                line.barcodes = editedBarcodes.Distinct().ToList();
                             }
                         }
                     }
