@@ -138,16 +138,16 @@ namespace OutPOSt.Infrastructure
                 if (page > MaxDirectoryPages) throw new InvalidOperationException("XTRACE_PAGINATION_INVALID");
                 object value = await GetAsync("v1/economic-operators/" + eo + "/dictionaries?page=" + page + "&pageSize=100", true, cancellationToken).ConfigureAwait(false);
                 Dictionary<string, object> body = Read("XTRACE_PAGINATION_INVALID", () => EExciseAedJson.Object(value));
-                int? items1 = Read("XTRACE_PAGINATION_INVALID", () => EExciseAedJson.OptionalInt(body, "totalItems"));
+                int? pageTotalItems = Read("XTRACE_PAGINATION_INVALID", () => EExciseAedJson.OptionalInt(body, "totalItems"));
                 int? pages = Read("XTRACE_PAGINATION_INVALID", () => EExciseAedJson.OptionalInt(body, "totalPages"));
                 int? current = Read("XTRACE_PAGINATION_INVALID", () => EExciseAedJson.OptionalInt(body, "currentPage"));
-                if (!items1.HasValue || !pages.HasValue || !current.HasValue || current.Value != page
-                    || items1.Value < 0 || pages.Value < 0 || pages.Value > MaxDirectoryPages
-                    || (items1.Value == 0) != (pages.Value == 0))
+                if (!pageTotalItems.HasValue || !pages.HasValue || !current.HasValue || current.Value != page
+                    || pageTotalItems.Value < 0 || pages.Value < 0 || pages.Value > MaxDirectoryPages
+                    || (pageTotalItems.Value == 0) != (pages.Value == 0))
                     throw new InvalidOperationException("XTRACE_PAGINATION_INVALID");
-                if (totalItems.HasValue && (totalItems != items1 || totalPages != pages))
+                if (totalItems.HasValue && (totalItems != pageTotalItems || totalPages != pages))
                     throw new InvalidOperationException("XTRACE_PAGINATION_CHANGED");
-                totalItems = items1;
+                totalItems = pageTotalItems;
                 totalPages = pages;
                 List<Dictionary<string, object>> rows = Read("XTRACE_PAGINATION_INVALID", () => EExciseAedJson.Array(body, "items"));
                 if (EExciseAedJson.OptionalBool(body, "success") == false) throw new InvalidOperationException("XTRACE_RESPONSE_INVALID");

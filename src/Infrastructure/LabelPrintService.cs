@@ -167,9 +167,9 @@ namespace OutPOSt.Infrastructure
             }
             if (detailHeight > 0)
             {
-                var details2 = Text(detailText, detailSize, w, detailHeight);
-                details2.TextTrimming = TextTrimming.CharacterEllipsis;
-                Canvas.SetTop(details2, y); layout.Children.Add(details2);
+                var detailsBlock = Text(detailText, detailSize, w, detailHeight);
+                detailsBlock.TextTrimming = TextTrimming.CharacterEllipsis;
+                Canvas.SetTop(detailsBlock, y); layout.Children.Add(detailsBlock);
                 y += detailHeight;
             }
             if (t.ShowBarcode)

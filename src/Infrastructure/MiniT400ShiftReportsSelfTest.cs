@@ -386,13 +386,13 @@ namespace OutPOSt.Infrastructure
                 }
                 if (Mode == "CashRoundStays")
                 {
-                    decimal rounded0 = Decimal.Round(Total, 1, MidpointRounding.AwayFromZero);
-                    if (Paid >= rounded0)
+                    decimal roundedTotal = Decimal.Round(Total, 1, MidpointRounding.AwayFromZero);
+                    if (Paid >= roundedTotal)
                     {
                         ReceiptOpen = false;
                         Counter++;
                     }
-                    return Paid - rounded0;
+                    return Paid - roundedTotal;
                 }
                 if (Mode == "Underpaid") return -.01m;
                 if (Mode == "EarlyClose")

@@ -48,11 +48,11 @@ CREATE TRIGGER qa_watch_identity AFTER UPDATE ON sync_entity_identity BEGIN INSE
                     // The open BEGIN holds a read snapshot, so a later checkpoint cannot copy
                     // every WAL frame into the database.
                     reader.Open();command.CommandText="BEGIN; SELECT COUNT(*) FROM qa_reader_fixture;";Require(Convert.ToInt32(command.ExecuteScalar())==1,"Reader fixture failed.");
-                    Execute("INSERT INTO qa_reader_fixture VALUES(2);");Stopwatch checkpointTime=Stopwatch.StartNew();WalCheckpointResult result2=Database.CheckpointWalForStartup();checkpointTime.Stop();
-                    Require(result2.Mode=="PASSIVE","Startup unexpectedly waits for readers.");Require(checkpointTime.ElapsedMilliseconds<2000,"Startup checkpoint blocked on an active reader.");
+                    Execute("INSERT INTO qa_reader_fixture VALUES(2);");Stopwatch checkpointTime=Stopwatch.StartNew();WalCheckpointResult checkpointResult=Database.CheckpointWalForStartup();checkpointTime.Stop();
+                    Require(checkpointResult.Mode=="PASSIVE","Startup unexpectedly waits for readers.");Require(checkpointTime.ElapsedMilliseconds<2000,"Startup checkpoint blocked on an active reader.");
                     // LogFrames above CheckpointedFrames shows the reader really pinned the WAL;
                     // without that the PASSIVE timing check would prove nothing.
-                    Require(result2.LogFrames>result2.CheckpointedFrames,"Fixture did not retain a WAL read snapshot.");Require(Scalar("SELECT COUNT(*) FROM qa_reader_fixture;")=="2","Committed WAL data became invisible.");
+                    Require(checkpointResult.LogFrames>checkpointResult.CheckpointedFrames,"Fixture did not retain a WAL read snapshot.");Require(Scalar("SELECT COUNT(*) FROM qa_reader_fixture;")=="2","Committed WAL data became invisible.");
                     // Ends the snapshot before the truncating checkpoint, which would otherwise
                     // report busy.
                     command.CommandText="ROLLBACK;";command.ExecuteNonQuery();

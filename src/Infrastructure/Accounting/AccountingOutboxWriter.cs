@@ -788,12 +788,12 @@ FROM director_payroll_documents d LEFT JOIN cash_movements m ON m.id=d.cash_move
             // Saved maps to 1, Paid to 2, and any other status to 3. Each status step gets its own
             // outbox version and dedupe key.
             var version=p.Status=="Saved"?1:p.Status=="Paid"?2:3;
-            using(var c2=c.CreateCommand()){c2.Transaction=tx;
+            using(var identityCmd=c.CreateCommand()){identityCmd.Transaction=tx;
             // The identity row is created on first use with a new global id, and is kept on later
             // calls. MAX keeps the revision from going down when an older status is sent again.
-            c2.CommandText="INSERT OR IGNORE INTO sync_entity_identity(entity_type,local_id,global_id,revision,updated_at)\nVALUES('PayrollDocument',@id,@uid,@v,@now);\nUPDATE sync_entity_identity SET revision=MAX(revision,@v),updated_at=@now WHERE entity_type='PayrollDocument' AND local_id=@id;";
-            c2.Parameters.AddWithValue("@id",id);c2.Parameters.AddWithValue("@uid",Guid.NewGuid().ToString("D"));c2.Parameters.AddWithValue("@v",version);
-            c2.Parameters.AddWithValue("@now",DateTime.UtcNow.ToString("o"));c2.ExecuteNonQuery();}
+            identityCmd.CommandText="INSERT OR IGNORE INTO sync_entity_identity(entity_type,local_id,global_id,revision,updated_at)\nVALUES('PayrollDocument',@id,@uid,@v,@now);\nUPDATE sync_entity_identity SET revision=MAX(revision,@v),updated_at=@now WHERE entity_type='PayrollDocument' AND local_id=@id;";
+            identityCmd.Parameters.AddWithValue("@id",id);identityCmd.Parameters.AddWithValue("@uid",Guid.NewGuid().ToString("D"));identityCmd.Parameters.AddWithValue("@v",version);
+            identityCmd.Parameters.AddWithValue("@now",DateTime.UtcNow.ToString("o"));identityCmd.ExecuteNonQuery();}
             using(var chk=c.CreateCommand()){chk.Transaction=tx;
             // The id is compared as text because source_entity_id is written as text by Enqueue.
             chk.CommandText="SELECT payload_json FROM sync_outbox WHERE event_type=@event AND source_entity_type='PayrollDocument' AND source_entity_id=@id AND source_entity_version=@v;";
