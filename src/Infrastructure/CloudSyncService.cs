@@ -554,8 +554,7 @@ namespace OutPOSt.Infrastructure
             // Redirects are not followed, so a redirect reply is returned as a non-success status
             // and the bearer token is not resent to another address.
             var handler = new HttpClientHandler { AllowAutoRedirect = false, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate };
-            var client = new HttpClient(handler, true) { Timeout = TimeSpan.FromSeconds(20), MaxResponseContentBufferSize = MaxResponseCharacters };
-            return client;
+            return new HttpClient(handler, true) { Timeout = TimeSpan.FromSeconds(20), MaxResponseContentBufferSize = MaxResponseCharacters };
         }
 
         private static async Task<string> ReadSmallResponseAsync(HttpResponseMessage response)
