@@ -280,17 +280,17 @@ namespace OutPOSt.Views
                 ShiftDetailsText.Text = _shiftCoordinator.IsLinkedModeEnabled()
                     ? "Відкриваю локальну та фіскальну зміни…"
                     : "Відкриваю касову зміну…";
-                ShiftCoordinationResult result2 = await _shiftCoordinator.OpenAsync(RegisterId, window.Amount, _currentUser.Id);
+                ShiftCoordinationResult shiftResult = await _shiftCoordinator.OpenAsync(RegisterId, window.Amount, _currentUser.Id);
                 // Reload runs before the report prompt so the screen already shows the new shift
                 // while the prompt is open; the finally block reloads again after IsEnabled is
                 // restored.
                 Reload();
                 MiniT400ShiftReportPrompt.Offer(_currentUser, Window.GetWindow(this), false);
-                if (result2.LinkedMode)
+                if (shiftResult.LinkedMode)
                 {
-                    MessageBox.Show(result2.Message + (string.IsNullOrWhiteSpace(result2.Warning) ? string.Empty : "\n\n" + result2.Warning),
+                    MessageBox.Show(shiftResult.Message + (string.IsNullOrWhiteSpace(shiftResult.Warning) ? string.Empty : "\n\n" + shiftResult.Warning),
                                     "ПРРО / зміна", MessageBoxButton.OK,
-                                    string.IsNullOrWhiteSpace(result2.Warning) ? MessageBoxImage.Information : MessageBoxImage.Warning);
+                                    string.IsNullOrWhiteSpace(shiftResult.Warning) ? MessageBoxImage.Information : MessageBoxImage.Warning);
                 }
             }
             catch (Exception ex)
@@ -436,21 +436,21 @@ namespace OutPOSt.Views
                 ShiftDetailsText.Text = _shiftCoordinator.IsLinkedModeEnabled()
                     ? "Перевіряю фіскальну чергу та закриваю Checkbox…"
                     : "Закриваю касову зміну…";
-                ShiftCoordinationResult result2 = await _shiftCoordinator.CloseAsync(RegisterId, window.Amount, _currentUser.Id);
-                CashShift closedShift = result2.LocalShift;
+                ShiftCoordinationResult shiftResult = await _shiftCoordinator.CloseAsync(RegisterId, window.Amount, _currentUser.Id);
+                CashShift closedShift = shiftResult.LocalShift;
                 // With no closed shift returned, the difference is treated as 0 and the dialog
                 // shows an information icon unless there is a warning.
                 decimal difference = closedShift?.Difference ?? 0m;
-                string message = result2.Message
+                string message = shiftResult.Message
                     + "\nОчікувалось: " + (closedShift?.ExpectedClosingBalance ?? expected).ToString("N2") + LocalizationService.T(" грн\nФактично: ")
                     + window.Amount.ToString("N2") + LocalizationService.T(" грн\nРізниця: ")
                     + difference.ToString("N2") + LocalizationService.T(" грн");
-                if (!string.IsNullOrWhiteSpace(result2.Warning))
-                    message += "\n\n" + result2.Warning;
+                if (!string.IsNullOrWhiteSpace(shiftResult.Warning))
+                    message += "\n\n" + shiftResult.Warning;
                 MessageBox.Show(message,
-                                result2.LinkedMode ? "ПРРО / зміна" : "OutPOSt",
+                                shiftResult.LinkedMode ? "ПРРО / зміна" : "OutPOSt",
                                 MessageBoxButton.OK,
-                                Math.Abs(difference) > 0.004m || !string.IsNullOrWhiteSpace(result2.Warning)
+                                Math.Abs(difference) > 0.004m || !string.IsNullOrWhiteSpace(shiftResult.Warning)
                                     ? MessageBoxImage.Warning
                                     : MessageBoxImage.Information);
                 Reload();
