@@ -186,14 +186,14 @@ namespace OutPOSt.Views
                 var changed = sender as TextBox;
                 decimal changedValue;
                 decimal received;
-                bool receivedTotal = TryGetExplicitReceived(out received);
+                bool explicitReceived = TryGetExplicitReceived(out received);
                 // A received text that is present but unparseable blocks auto-completion, so the
                 // cashier is not shown a split against the full total.
                 if (changed != null && (ReferenceEquals(changed, MixedCashBox) || ReferenceEquals(changed, MixedCardBox)) &&
                     TryParseMoney(changed.Text, out changedValue) && changedValue >= 0 &&
-                    (receivedTotal ? received >= 0 : string.IsNullOrWhiteSpace(_initialReceivedText)))
+                    (explicitReceived ? received >= 0 : string.IsNullOrWhiteSpace(_initialReceivedText)))
                 {
-                    decimal collectible = receivedTotal ? Math.Min(received, _total) : _total;
+                    decimal collectible = explicitReceived ? Math.Min(received, _total) : _total;
                     var counterpart = ReferenceEquals(changed, MixedCashBox) ? MixedCardBox : MixedCashBox;
                     _updatingMixedFields = true;
                     try

@@ -2363,12 +2363,12 @@ namespace OutPOSt.Views
                 // any cash amount, and also for a card sale when shifts are linked with the fiscal
                 // shift.
                 LiteEdition.EnsureLocalCashShift(_currentUser.Id);
-                var positiveShift = _cashRepository.GetOpenShift(1);
+                var openShift = _cashRepository.GetOpenShift(1);
                 var requiresCash = payments.Sum(x =>
                     string.Equals(x.PaymentType, "Cash", StringComparison.OrdinalIgnoreCase)
                     ? x.Amount
                     : 0m) > 0m;
-                if (requiresCash && positiveShift == null)
+                if (requiresCash && openShift == null)
                 {
                     MessageBox.Show(
                         "Для готівкової оплати спочатку відкрийте касову зміну у розділі «Фінанси».",
@@ -2377,7 +2377,7 @@ namespace OutPOSt.Views
                     return;
                 }
 
-                if (enqueueFiscal && fiscalSettings.LinkCashAndFiscalShifts && positiveShift == null && !debtPayment)
+                if (enqueueFiscal && fiscalSettings.LinkCashAndFiscalShifts && openShift == null && !debtPayment)
                 {
                     MessageBox.Show(
                         "Увімкнено зв'язування касової та фіскальної зміни. Перед будь-яким фіскальним продажем — навіть оплатою карткою — відкрийте зміну у розділі «Фінанси».\n\nOutPOSt відкриє локальну й фіскальну зміни разом.",
