@@ -230,7 +230,7 @@ namespace OutPOSt.Views
                     selected.UnionWith(_initialProductIds);
                 // The passed-in ids go to the candidate query together with a cap of 10000 rows;
                 // the status text below treats a count equal to the cap as a hit limit.
-                var products = await Task.Run(() => _service.LoadCandidates(warehouseId, _initialProductIds, 10000));
+                var products = await Task.Run(() => _service.LoadCandidates(warehouseId, _initialProductIds, ProductBulkEditService.MaximumProducts));
                 // Handlers are detached before clearing so discarded rows no longer drive the
                 // selection counter.
                 foreach (var oldRow in _rows) oldRow.PropertyChanged -= Row_OnPropertyChanged;
@@ -247,7 +247,7 @@ namespace OutPOSt.Views
                 _view.Filter = FilterRow;
                 ProductsGrid.ItemsSource = _view;
                 _initialSelectionApplied = true;
-                LoadStatusText.Text = "Завантажено товарів: " + products.Count + (products.Count >= 10000 ? " (досягнуто ліміт пакета)" : string.Empty);
+                LoadStatusText.Text = "Завантажено товарів: " + products.Count + (products.Count >= ProductBulkEditService.MaximumProducts ? " (досягнуто ліміт пакета)" : string.Empty);
                 var loadedProductIds = new HashSet<long>(products.Select(x => x.Id));
                 // Passed-in ids that did not come back from the load are only reported, not
                 // removed, so the scope filter can leave fewer visible rows than the title count.

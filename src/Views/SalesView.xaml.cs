@@ -105,7 +105,7 @@ namespace OutPOSt.Views
         /// Four slots that match QuickProductButton1..4 by their Tag value 0..3; null means the
         /// slot is empty.
         /// </summary>
-        private long?[] _quickProductIds = new long?[4];
+        private long?[] _quickProductIds = new long?[QuickProductsSettingsService.SlotCount];
         private HashSet<string> _visibleCartColumns = SalesCartColumnsSettingsService.CreateDefaults();
         private bool _showProjectedStockColumn = true;
         private readonly bool _creditMode;
@@ -1374,7 +1374,7 @@ namespace OutPOSt.Views
                     NumberStyles.Integer,
                     CultureInfo.InvariantCulture,
                     out slot) &&
-                slot >= 0 && slot < 4;
+                slot >= 0 && slot < QuickProductsSettingsService.SlotCount;
         }
 
         /// <summary>
