@@ -207,9 +207,9 @@ namespace OutPOSt
                     if (ModuleRuntime.IsEnabled("native-prro"))
                         new PrroAcquiringStartupRecoveryService().Recover();
                 }
-                catch (Exception closeEx)
+                catch (Exception recoveryEx)
                 {
-                    try { DiagnosticsService.WriteOperationalLog("prro-acquiring-startup-recovery", closeEx); }
+                    try { DiagnosticsService.WriteOperationalLog("prro-acquiring-startup-recovery", recoveryEx); }
                     catch { }
                 }
                 startupTiming.Mark("local-identity-and-fiscal-recovery");
