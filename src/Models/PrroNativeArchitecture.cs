@@ -40,7 +40,7 @@ namespace OutPOSt.Models
         /// <summary>
         /// Only status code 1 counts as success.
         /// </summary>
-        public bool IsSuccess { get { return StatusCode == 1; } }
+        public bool IsSuccess { get { return StatusCode == PrroDpsStatusCodes.Ok; } }
     }
 
     public sealed class PrroDpsStatusResponse
@@ -50,7 +50,7 @@ namespace OutPOSt.Models
         public string LastSigner { get; set; }
         public int StatusCode { get; set; }
         public string ErrorMessage { get; set; }
-        public bool IsSuccess { get { return StatusCode == 1; } }
+        public bool IsSuccess { get { return StatusCode == PrroDpsStatusCodes.Ok; } }
     }
 
     public sealed class PrroDpsOperatorInfo
@@ -79,7 +79,7 @@ namespace OutPOSt.Models
         public int LocalCashRegisterNumber { get; set; }
         public string TaxpayerName { get; set; }
         public string ErrorMessage { get; set; }
-        public bool IsSuccess { get { return StatusCode == 1; } }
+        public bool IsSuccess { get { return StatusCode == PrroDpsStatusCodes.Ok; } }
         public List<PrroDpsOperatorInfo> Operators { get; set; } = new List<PrroDpsOperatorInfo>();
     }
 
