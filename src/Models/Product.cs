@@ -23,7 +23,7 @@ namespace OutPOSt.Models
         /// <summary>
         /// MINI T400 tax group 1..5; 2 is the database default.
         /// </summary>
-        public int MiniT400TaxNumber { get; set; } = 2;
+        public int MiniT400TaxNumber { get; set; } = MiniT400TaxGroups.DefaultTaxNumber;
         public decimal StockQuantity { get; set; }
         public List<string> Barcodes { get; set; } = new List<string>();
 

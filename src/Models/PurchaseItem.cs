@@ -36,7 +36,7 @@ namespace OutPOSt.Models
         /// The product's retail price when the line was entered.
         /// </summary>
         public decimal CurrentRetailPrice { get; set; }
-        public int MiniT400TaxNumber { get; set; } = 2;
+        public int MiniT400TaxNumber { get; set; } = MiniT400TaxGroups.DefaultTaxNumber;
         /// <summary>
         /// Stock snapshot in the books when the line was entered, and the counted stock, if the
         /// user counted it; their difference corrects stock on posting.
