@@ -22,7 +22,7 @@ internal static class DesktopFileUpdateProtocol
     {
         var row = raw as Dictionary<string, object>;
         if (row == null || Integer(row, "schema") != 1 ||
-            String(row, "contract") != "outpost-inno-net48-x86-v1")
+            String(row, "contract") != VerifiedFileUpdate.Contract)
         {
             throw new InvalidDataException("Невідомий формат файлового оновлення.");
         }
@@ -296,7 +296,7 @@ internal static class DesktopUpdateTransport
                 RequireResponse(response, url);
                 // The declared length is checked first, and the loop below enforces the same 128
                 // KiB limit when the length is absent or wrong.
-                if (response.Content.Headers.ContentLength > 131072)
+                if (response.Content.Headers.ContentLength > DesktopUpdateProtocol.MaxEnvelopeBytes)
                     throw new InvalidDataException("Завеликий опис оновлення.");
                 using (var input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                 using (var output = new MemoryStream())
@@ -305,7 +305,7 @@ internal static class DesktopUpdateTransport
                     int read;
                     while ((read = await input.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false)) != 0)
                     {
-                        if (output.Length + read > 131072)
+                        if (output.Length + read > DesktopUpdateProtocol.MaxEnvelopeBytes)
                             throw new InvalidDataException("Завеликий опис оновлення.");
                         output.Write(buffer, 0, read);
                     }
