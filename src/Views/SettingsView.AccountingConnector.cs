@@ -1,7 +1,5 @@
 using System;
 using Microsoft.Win32;
-using Microsoft.Win32;
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -23,18 +21,7 @@ using System.Windows.Threading;
 using System.Xml.Serialization;
 using OutPOSt.Infrastructure;
 using OutPOSt.Models;
-using Microsoft.Win32;
-using System;
-using System.Collections.Generic;
-using System.Globalization;
-using System.Linq;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using OutPOSt.Infrastructure;
 using OutPOSt.Infrastructure.Accounting;
-using OutPOSt.Models;
 using OutPOSt.Security;
 
 namespace OutPOSt.Views

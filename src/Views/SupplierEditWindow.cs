@@ -1,10 +1,8 @@
 using System;
 using OutPOSt.Data;
 using OutPOSt.Infrastructure;
-using OutPOSt.Infrastructure;
 using OutPOSt.Models;
 using OutPOSt.Security;
-using OutPOSt.Models;
 using System.Windows;
 
 namespace OutPOSt.Views
