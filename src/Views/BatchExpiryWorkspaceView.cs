@@ -434,8 +434,8 @@ namespace OutPOSt.Views
         }
         private void Reset()
         {
-            _filter = new BatchFilter { SoonDays = _filter.SoonDays };
             _search.Text = "";
+            _filter = new BatchFilter { SoonDays = _filter.SoonDays };
             if (_snapshot != null) { SetChoices(); Filter(true); }
         }
         private void Options()

@@ -134,18 +134,18 @@ namespace OutPOSt.Views
             try
             {
                 var armed = _service.Arm(_storeId, row.FiscalJobId, _user.Id);
+                Reload();
                 // The expiry time is shown in local time; on success the text notes that no
                 // network call was made.
                 SummaryText.Text = "TEST session Armed · " + armed.NonceDisplay + " · expires "
                     + armed.ExpiresAt.ToLocalTime().ToString("HH:mm:ss") + ". Network call не виконувався.";
-                Reload();
             }
             catch (Exception ex)
             {
-                SummaryText.Text = "Arm відхилено: " + ex.Message;
                 // The grid is reloaded on failure as well, so it shows the job's current state
                 // rather than the state from before the attempt.
                 Reload();
+                SummaryText.Text = "Arm відхилено: " + ex.Message;
             }
         }
 
@@ -161,17 +161,17 @@ namespace OutPOSt.Views
             try
             {
                 var cancelled = _service.Cancel(_storeId, row.FiscalJobId, _user.Id);
+                Reload();
                 // A false result means no active armed session was left to cancel, which is
                 // reported as a message, not as an error.
                 SummaryText.Text = cancelled
                     ? "Armed session скасовано до transport handoff."
                     : "Активної Armed session уже немає.";
-                Reload();
             }
             catch (Exception ex)
             {
-                SummaryText.Text = "Не вдалося скасувати arm: " + ex.Message;
                 Reload();
+                SummaryText.Text = "Не вдалося скасувати arm: " + ex.Message;
             }
         }
 

@@ -2758,6 +2758,32 @@ namespace OutPOSt.Views
             }
             finally
             {
+                // The merchandise receipt goes out only for a committed sale; a printer error
+                // never touches that sale.
+                if (committedReceipt != null)
+                {
+                    try
+                    {
+                        ReceiptDispatcher.Dispatch(
+                            committedReceipt,
+                            new ReceiptPrintSettingsService(null).Load(),
+                            receipt => MessageBox.Show(
+                                LocalizationService.T("Друкувати товарний чек?"),
+                                "OutPOSt",
+                                MessageBoxButton.YesNo,
+                                MessageBoxImage.Question) == MessageBoxResult.Yes,
+                            ReceiptDocumentBuilder.Print);
+                    }
+                    catch (Exception receiptException)
+                    {
+                        DiagnosticsService.WriteOperationalLog("receipt-print-after-sale", receiptException);
+                        MessageBox.Show(
+                            LocalizationService.T("Не вдалося передати товарний чек принтеру. Продаж не змінено. Перевірте чергу Windows перед повторним друком.") + "\n\n" + receiptException.Message,
+                            LocalizationService.T("Друк чека"),
+                            MessageBoxButton.OK,
+                            MessageBoxImage.Warning);
+                    }
+                }
                 IsEnabled = true;
                 Interlocked.Exchange(ref _postingSale, 0);
                 Dispatcher.BeginInvoke(new Action(() => BarcodeBox.Focus()), System.Windows.Threading.DispatcherPriority.Background);
